@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Microsoft.AspNet.Loader.IIS.NativeStructures;
@@ -25,6 +26,22 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
             get
             {
                 return _requestHeaders ?? (_requestHeaders = PopulateRequestHeaders());
+            }
+        }
+
+        String IHttpRequest.HttpMethod
+        {
+            get
+            {
+                if (_httpMethod == null)
+                {
+                    HTTP_REQUEST_V1* pRequest = &_pNativeHttpRequest->RequestV1;
+                    _httpMethod = (pRequest->Verb == HTTP_VERB.HttpVerbUnknown)
+                        ? NativeStructuresUtil.GetString(pRequest->pUnknownVerb, pRequest->UnknownVerbLength)
+                        : pRequest->Verb.ToString().Substring("HttpVerb".Length);
+                }
+
+                return _httpMethod;
             }
         }
 
@@ -64,6 +81,26 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
         IPEndPoint IHttpRequest.RemoteEndPoint
         {
             get { return _remoteEndPoint ?? (_remoteEndPoint = SockAddrUtil.GetIPEndPoint(_pNativeHttpRequest->RequestV1.Address.pRemoteAddress)); }
+        }
+
+        ITlsTokenBindingInfo IHttpRequest.TlsTokenBindingInfo
+        {
+            get
+            {
+                EnsureContextNotDisposed();
+                HTTP_REQUEST_TOKEN_BINDING_INFO* pTokenBindingInfo = GetTlsTokenBindingRequestInfo();
+
+                if (pTokenBindingInfo == null)
+                {
+                    return null;
+                }
+
+                Byte[] providedTokenBindingId;
+                Byte[] referredTokenBindingId;
+                TokenBindingUtil.GetTokenBindingIds(pTokenBindingInfo->TokenBinding, pTokenBindingInfo->TokenBindingSize,
+                    out providedTokenBindingId, out referredTokenBindingId);
+                return new HeliosTlsTokenBindingInfo(providedTokenBindingId, referredTokenBindingId);
+            }
         }
 
         /// <summary>
@@ -110,6 +147,43 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
             }
 
             return completionWrapper.Task;
+        }
+
+        private Task NegotiateClientCertificateAsync()
+        {
+            _completionCallbackManager.MarkIOOperationAboutToStart();
+            var completionWrapper = CompletionCallbackHelper.Create(this, CompletionCallbackFailFlags.OnAllFailures);
+            _completionCallbackManager.SetCompletionCallbackHelper(completionWrapper);
+
+            bool pending;
+            int hr = _interopFunctions.IHttpRequest_NegotiateClientCertificate(_pHttpRequest, true, out pending);
+
+            if (!pending)
+            {
+                completionWrapper.CompleteSynchronously(hr, 0);
+            }
+
+            return completionWrapper.Task;
+        }
+
+        private X509Certificate2 GetClientCertificateAfterNegotiation()
+        {
+            HTTP_SSL_CLIENT_CERT_INFO* pClientCertInfo;
+            bool negotiated;
+            Marshal.ThrowExceptionForHR(_interopFunctions.IHttpRequest_GetClientCertificate(_pHttpRequest, out pClientCertInfo, out negotiated));
+
+            // A client that sent no certificate leaves nothing to read.
+            if (pClientCertInfo == null || pClientCertInfo->CertEncodedSize == 0)
+            {
+                return null;
+            }
+
+            return X509CertificateLoader.LoadCertificate(new ReadOnlySpan<Byte>(pClientCertInfo->pCertEncoded, (Int32)pClientCertInfo->CertEncodedSize));
+        }
+
+        private Dictionary<String, String[]> PopulateRequestHeaders()
+        {
+            return HeaderUtil.ListToDictionary(NativeStructuresUtil.GetHeaders(_pNativeHttpRequest));
         }
 
         private HTTP_REQUEST_TOKEN_BINDING_INFO* GetTlsTokenBindingRequestInfo()

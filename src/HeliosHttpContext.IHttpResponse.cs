@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNet.Loader.IIS.NativeStructures;
 using Microsoft.AspNet.Loader.IIS.Util;
@@ -115,6 +117,29 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
         {
             EnsureContextNotDisposed();
             _interopFunctions.IHttpResponse_SuppressHeaders(_pHttpResponse);
+        }
+
+        Task IHttpResponse.WriteEntityBodyAsync(Byte[] buffer, Int32 offset, Int32 count)
+        {
+            EnsureContextNotDisposed();
+            PinnedBuffer.ValidateBufferOffsets(buffer, offset, count);
+            _completionCallbackManager.MarkIOOperationAboutToStart();
+
+            if (!ShouldUseBufferedResponseWriter)
+            {
+                EnsureHeadersWritten();
+                return WriteEntityBodyAsync_Bufferless(buffer, offset, count);
+            }
+
+            (_responseWriter ?? (_responseWriter = new ResponseWriter(_pNativeHttpResponse))).Append(buffer, offset, count);
+
+            // The headers go out only with the first bytes that leave the buffer.
+            if (_responseBufferingDisabled || _responseWriter.ShouldFlushToResponse)
+            {
+                EnsureHeadersWritten();
+            }
+
+            return FlushUnderlyingBuffersAfterAppendIfNecessary();
         }
 
         internal Boolean RequiresFinalFlush
@@ -275,6 +300,21 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
             return new HeaderCollection(HeaderUtil.ListToDictionary(headers)) {Sent = _responseHeadersWritten};
         }
 
+        private void SendStatusCodeAndReasonPhrase()
+        {
+            // A status never set here leaves the native response's own.
+            if (_statusCode == 0)
+            {
+                return;
+            }
+
+            // The reason phrase is the status's name with its words spaced, such as "Not Found".
+            String reason = Regex.Replace(((HttpStatusCode)_statusCode).ToString(), "(?<=[a-z])(?=[A-Z])", " ");
+            _pNativeHttpResponse->ResponseV1.StatusCode = _statusCode;
+            _pNativeHttpResponse->ResponseV1.pReason = HeaderUtil.CopyToRequestMemory(_interopFunctions, _pHttpContext,
+                reason, out _pNativeHttpResponse->ResponseV1.ReasonLength);
+        }
+
         private void SetResponseCachePolicy()
         {
             // We only want to enable kernel caching for responses with 200 status code.
@@ -368,6 +408,26 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
             }
 
             return completionWrapper.Task;
+        }
+    }
+
+    internal sealed partial class HeliosHttpContext
+    {
+        async Task IHttpResponse.TransmitFileAsync(String fileName, Int64 offset, Int64? count)
+        {
+            EnsureContextNotDisposed();
+            SafeFileHandle fileHandle = File.OpenHandle(GetAbsolutePathToFile(fileName));
+            UInt64 length = (UInt64)(count ?? RandomAccess.GetLength(fileHandle) - offset);
+
+            // What was written before the file has to reach the client before it.
+            if (ResponseWriterHasData)
+            {
+                await ((IHttpResponse)this).FlushAsync(false);
+            }
+
+            _completionCallbackManager.MarkIOOperationAboutToStart();
+            EnsureHeadersWritten();
+            await TransmitFileAsync_Bufferless(fileHandle, (UInt64)offset, length);
         }
     }
 }

@@ -84,7 +84,7 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
         private readonly bool _isWebSocketRequest;
         private readonly HeliosHttpApplication _httpApplication;
         private readonly Helios_CHeliosHttpStoredContext* _pHttpStoredContext;
-        private readonly IIS_IHttpContext3* _pHttpContext;
+        internal readonly IIS_IHttpContext3* _pHttpContext;
         private readonly IIS_IHttpRequest3* _pHttpRequest;
         private readonly IIS_IHttpResponse2* _pHttpResponse;
         private readonly IIS_IHttpServer2* _pHttpServer;
@@ -283,6 +283,38 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
             {
                 throw new ObjectDisposedException(typeof(HeliosHttpContext).Name);
             }
+        }
+
+        private Dictionary<String, String> PopulateServerVariables()
+        {
+            EnsureContextNotDisposed();
+            var serverVariables = new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase);
+
+            foreach (String name in new[] { "APPL_PHYSICAL_PATH", "AUTH_TYPE", "CONTENT_LENGTH", "CONTENT_TYPE", "HTTPS",
+                "IIS_EnableDynamicCompression", "LOCAL_ADDR", "QUERY_STRING", "REMOTE_ADDR", "REMOTE_PORT",
+                "REQUEST_METHOD", "SERVER_NAME", "SERVER_PORT", "SERVER_PROTOCOL", "URL" })
+            {
+                Char* pValue;
+                UInt32 valueLength;
+
+                // A variable that the host does not know is left out rather than failing the whole set.
+                if (_interopFunctions.IHttpContext_GetServerVariable(_pHttpContext, name, out pValue, out valueLength) >= 0)
+                {
+                    serverVariables[name] = new String(pValue, 0, (Int32)valueLength);
+                }
+            }
+
+            return serverVariables;
+        }
+
+        /// <summary>
+        /// Response writes go out at once from here on, since WebSocket frames can't wait in a buffer.
+        /// </summary>
+        private WebSocket GetWebSocketAfterHandshake()
+        {
+            ((IHttpResponse)this).DisableBuffering();
+            _webSocket = new HeliosWebSocket(this, this);
+            return _webSocket;
         }
     }
 

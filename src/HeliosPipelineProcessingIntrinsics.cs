@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using Microsoft.AspNet.Loader.IIS.NativeStructures;
 using Microsoft.AspNet.Loader.IIS.Util;
 using Microsoft.Win32;
 

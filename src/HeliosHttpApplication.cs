@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNet.Http;
+using Microsoft.AspNet.Loader.IIS.NativeStructures;
+using Microsoft.AspNet.Loader.IIS.Util;
+
+namespace Microsoft.AspNet.Loader.IIS.Infrastructure;
+
+/// <summary>
+/// The managed entry points that the host calls: one request at a time is wrapped in a HeliosHttpContext
+/// and handed to the web application's handler.
+/// </summary>
+internal sealed class HeliosHttpApplication
+{
+    private readonly InteropFunctions _interopFunctions;
+    private readonly String _applicationPhysicalPath;
+    private readonly Func<IHttpContext, Task> _processRequest;
+
+    public HeliosHttpApplication(InteropFunctions interopFunctions, String applicationPhysicalPath, Func<IHttpContext, Task> processRequest)
+    {
+        _interopFunctions = interopFunctions;
+        _applicationPhysicalPath = applicationPhysicalPath;
+        _processRequest = processRequest;
+    }
+
+    internal String MapPath(String relativePath)
+    {
+        return Path.Combine(_applicationPhysicalPath, relativePath);
+    }
+
+    internal unsafe REQUEST_NOTIFICATION_STATUS ProcessRequest(
+        HeliosPipelineProcessingIntrinsics* pIntrinsics,
+        Helios_CHeliosHttpStoredContext* pHttpStoredContext,
+        IIS_IHttpContext3* pHttpContext,
+        IIS_IHttpRequest3* pHttpRequest,
+        IIS_IHttpResponse2* pHttpResponse,
+        IIS_IHttpServer2* pHttpServer,
+        HTTP_REQUEST_V2* pNativeHttpRequest,
+        HTTP_RESPONSE_V2* pNativeHttpResponse,
+        HTTP_CACHE_POLICY* pHttpCachePolicy,
+        Guid* pTraceActivityId,
+        WindowsPrincipal windowsPrincipal,
+        Boolean isWebSocketRequest)
+    {
+        var context = new HeliosHttpContext(_interopFunctions, this, pIntrinsics, pHttpStoredContext, pHttpContext,
+            pHttpRequest, pHttpResponse, pHttpServer, pNativeHttpRequest, pNativeHttpResponse, pHttpCachePolicy,
+            pTraceActivityId, windowsPrincipal, isWebSocketRequest);
+
+        // The host finds the context again through this handle when an asynchronous operation completes.
+        pIntrinsics->pOpaqueManagedData = GCUtil.Alloc(context);
+        RunRequestAsync(context);
+        return REQUEST_NOTIFICATION_STATUS.RQ_NOTIFICATION_PENDING;
+    }
+
+    internal unsafe void OnAsyncCompletion(HeliosPipelineProcessingIntrinsics* pIntrinsics, Int32 hr, UInt32 cbBytes)
+    {
+        ((HeliosHttpContext)GCUtil.GetTarget(pIntrinsics->pOpaqueManagedData)).OnAsyncCompletion(hr, cbBytes);
+    }
+
+    internal unsafe void OnClientDisconnected(HeliosPipelineProcessingIntrinsics* pIntrinsics)
+    {
+        ((CancellationTokenSource)GCUtil.GetTarget(pIntrinsics->pClientDisconnectedTokenCancellationTokenSource)).Cancel();
+    }
+
+    private async void RunRequestAsync(HeliosHttpContext context)
+    {
+        try
+        {
+            await Task.Run(() => _processRequest(context));
+        }
+        catch (Exception)
+        {
+            // A failure before anything was sent still gets a proper answer.
+            if (!context._responseHeadersWritten)
+            {
+                context.ClearResponseBuffer();
+                ((IHttpResponse)context).StatusCode = 500;
+            }
+        }
+
+        try
+        {
+            if (context.RequiresFinalFlush)
+            {
+                await ((IHttpResponse)context).FlushAsync(true);
+            }
+            else
+            {
+                context.EnsureHeadersWritten();
+            }
+        }
+        catch (Exception)
+        {
+            // The client is gone or the response can't be sent; the request still has to end.
+        }
+
+        EndRequest(context);
+    }
+
+    private unsafe void EndRequest(HeliosHttpContext context)
+    {
+        HeliosPipelineProcessingIntrinsics* pIntrinsics = context._pIntrinsics;
+        context.Dispose();
+        pIntrinsics->dwAsyncCompletionStatus = context.IsHandlerExecuteSuppressed
+            ? REQUEST_NOTIFICATION_STATUS.RQ_NOTIFICATION_FINISH_REQUEST
+            : REQUEST_NOTIFICATION_STATUS.RQ_NOTIFICATION_CONTINUE;
+        pIntrinsics->MarkRequestProcessingCompleted();
+        _interopFunctions.IHttpContext_PostCompletion(context._pHttpContext, 0);
+    }
+}

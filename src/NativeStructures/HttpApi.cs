@@ -1,0 +1,239 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace Microsoft.AspNet.Loader.IIS.NativeStructures;
+
+// The Windows HTTP Server API types (http.h) that the module reads and writes, with that header's layouts.
+// C# structs are laid out sequentially, as the header's are.
+
+internal enum HTTP_VERB
+{
+    HttpVerbUnparsed, HttpVerbUnknown, HttpVerbInvalid, HttpVerbOPTIONS, HttpVerbGET, HttpVerbHEAD, HttpVerbPOST,
+    HttpVerbPUT, HttpVerbDELETE, HttpVerbTRACE, HttpVerbCONNECT, HttpVerbTRACK, HttpVerbMOVE, HttpVerbCOPY,
+    HttpVerbPROPFIND, HttpVerbPROPPATCH, HttpVerbMKCOL, HttpVerbLOCK, HttpVerbUNLOCK, HttpVerbSEARCH, HttpVerbMaximum
+}
+
+internal enum HTTP_DATA_CHUNK_TYPE
+{
+    HttpDataChunkFromMemory, HttpDataChunkFromFileHandle, HttpDataChunkFromFragmentCache, HttpDataChunkFromFragmentCacheEx
+}
+
+internal enum HTTP_CACHE_POLICY_TYPE
+{
+    HttpCachePolicyNocache, HttpCachePolicyUserInvalidates, HttpCachePolicyTimeToLive
+}
+
+internal enum HTTP_REQUEST_INFO_TYPE
+{
+    HttpRequestInfoTypeAuth, HttpRequestInfoTypeChannelBind, HttpRequestInfoTypeSslProtocol,
+    HttpRequestInfoTypeSslTokenBindingDraft, HttpRequestInfoTypeSslTokenBinding
+}
+
+internal struct HTTP_VERSION
+{
+    internal UInt16 MajorVersion;
+    internal UInt16 MinorVersion;
+}
+
+internal unsafe struct HTTP_COOKED_URL
+{
+    // The lengths are in bytes; the strings are UTF-16.
+    internal UInt16 FullUrlLength;
+    internal UInt16 HostLength;
+    internal UInt16 AbsPathLength;
+    internal UInt16 QueryStringLength;
+    internal Char* pFullUrl;
+    internal Char* pHost;
+    internal Char* pAbsPath;
+    internal Char* pQueryString;
+
+    internal String GetAbsolutePath()
+    {
+        return new String(pAbsPath, 0, AbsPathLength / 2);
+    }
+
+    internal String GetQueryString()
+    {
+        // The native query string starts with its '?'.
+        return (QueryStringLength == 0) ? String.Empty : new String(pQueryString, 1, QueryStringLength / 2 - 1);
+    }
+}
+
+internal unsafe struct SOCKADDR
+{
+    internal UInt16 sa_family;
+    internal fixed Byte sa_data[14];
+}
+
+internal unsafe struct HTTP_TRANSPORT_ADDRESS
+{
+    internal SOCKADDR* pRemoteAddress;
+    internal SOCKADDR* pLocalAddress;
+}
+
+internal unsafe struct HTTP_KNOWN_HEADER
+{
+    internal UInt16 RawValueLength;
+    internal SByte* pRawValue;
+}
+
+internal unsafe struct HTTP_UNKNOWN_HEADER
+{
+    internal UInt16 NameLength;
+    internal UInt16 RawValueLength;
+    internal SByte* pName;
+    internal SByte* pRawValue;
+}
+
+[InlineArray(41 /* HttpHeaderRequestMaximum */)]
+internal struct HTTP_REQUEST_KNOWN_HEADERS
+{
+    private HTTP_KNOWN_HEADER _element0;
+}
+
+[InlineArray(30 /* HttpHeaderResponseMaximum */)]
+internal struct HTTP_RESPONSE_KNOWN_HEADERS
+{
+    private HTTP_KNOWN_HEADER _element0;
+}
+
+internal unsafe struct HTTP_REQUEST_HEADERS
+{
+    internal UInt16 UnknownHeaderCount;
+    internal HTTP_UNKNOWN_HEADER* pUnknownHeaders;
+    internal UInt16 TrailerCount;
+    internal HTTP_UNKNOWN_HEADER* pTrailers;
+    internal HTTP_REQUEST_KNOWN_HEADERS KnownHeaders;
+}
+
+internal unsafe struct HTTP_RESPONSE_HEADERS
+{
+    internal UInt16 UnknownHeaderCount;
+    internal HTTP_UNKNOWN_HEADER* pUnknownHeaders;
+    internal UInt16 TrailerCount;
+    internal HTTP_UNKNOWN_HEADER* pTrailers;
+    internal HTTP_RESPONSE_KNOWN_HEADERS KnownHeaders;
+}
+
+internal struct HTTP_BYTE_RANGE
+{
+    internal UInt64 StartingOffset;
+    internal UInt64 Length;
+}
+
+internal struct HTTP_DATA_CHUNK_FROM_MEMORY
+{
+    internal IntPtr pBuffer;
+    internal UInt32 BufferLength;
+}
+
+internal struct HTTP_DATA_CHUNK_FROM_FILE_HANDLE
+{
+    internal HTTP_BYTE_RANGE ByteRange;
+    internal IntPtr FileHandle;
+}
+
+[StructLayout(LayoutKind.Explicit)]
+internal struct HTTP_DATA_CHUNK_UNION
+{
+    [FieldOffset(0)] internal HTTP_DATA_CHUNK_FROM_MEMORY FromMemory;
+    [FieldOffset(0)] internal HTTP_DATA_CHUNK_FROM_FILE_HANDLE FromFileHandle;
+}
+
+internal struct HTTP_DATA_CHUNK
+{
+    internal HTTP_DATA_CHUNK_TYPE DataChunkType;
+    internal HTTP_DATA_CHUNK_UNION Union;
+}
+
+internal unsafe struct HTTP_SSL_CLIENT_CERT_INFO
+{
+    internal UInt32 CertFlags;
+    internal UInt32 CertEncodedSize;
+    internal Byte* pCertEncoded;
+    internal IntPtr Token;
+    internal Byte CertDeniedByMapper;
+}
+
+internal unsafe struct HTTP_SSL_INFO
+{
+    internal UInt16 ServerCertKeySize;
+    internal UInt16 ConnectionKeySize;
+    internal UInt32 ServerCertIssuerSize;
+    internal UInt32 ServerCertSubjectSize;
+    internal SByte* pServerCertIssuer;
+    internal SByte* pServerCertSubject;
+    internal HTTP_SSL_CLIENT_CERT_INFO* pClientCertInfo;
+    internal UInt32 SslClientCertNegotiated;
+}
+
+internal unsafe struct HTTP_REQUEST_INFO
+{
+    internal HTTP_REQUEST_INFO_TYPE InfoType;
+    internal UInt32 InfoLength;
+    internal void* pInfo;
+}
+
+internal unsafe struct HTTP_REQUEST_TOKEN_BINDING_INFO
+{
+    internal Byte* TokenBinding;
+    internal UInt32 TokenBindingSize;
+    internal Byte* EKM;
+    internal UInt32 EKMSize;
+    internal Byte KeyType;
+}
+
+internal unsafe struct HTTP_REQUEST_V1
+{
+    internal UInt32 Flags;
+    internal UInt64 ConnectionId;
+    internal UInt64 RequestId;
+    internal UInt64 UrlContext;
+    internal HTTP_VERSION Version;
+    internal HTTP_VERB Verb;
+    internal UInt16 UnknownVerbLength;
+    internal UInt16 RawUrlLength;
+    internal SByte* pUnknownVerb;
+    internal SByte* pRawUrl;
+    internal HTTP_COOKED_URL CookedUrl;
+    internal HTTP_TRANSPORT_ADDRESS Address;
+    internal HTTP_REQUEST_HEADERS Headers;
+    internal UInt64 BytesReceived;
+    internal UInt16 EntityChunkCount;
+    internal HTTP_DATA_CHUNK* pEntityChunks;
+    internal UInt64 RawConnectionId;
+    internal HTTP_SSL_INFO* pSslInfo;
+}
+
+internal unsafe struct HTTP_REQUEST_V2
+{
+    internal HTTP_REQUEST_V1 RequestV1;
+    internal UInt16 RequestInfoCount;
+    internal HTTP_REQUEST_INFO* pRequestInfo;
+}
+
+internal unsafe struct HTTP_RESPONSE_V1
+{
+    internal UInt32 Flags;
+    internal HTTP_VERSION Version;
+    internal UInt16 StatusCode;
+    internal UInt16 ReasonLength;
+    internal SByte* pReason;
+    internal HTTP_RESPONSE_HEADERS Headers;
+    internal UInt16 EntityChunkCount;
+    internal HTTP_DATA_CHUNK* pEntityChunks;
+}
+
+internal unsafe struct HTTP_RESPONSE_V2
+{
+    internal HTTP_RESPONSE_V1 ResponseV1;
+    internal UInt16 ResponseInfoCount;
+    internal void* pResponseInfo;
+}
+
+internal struct HTTP_CACHE_POLICY
+{
+    internal HTTP_CACHE_POLICY_TYPE Policy;
+    internal UInt32 SecondsToLive;
+}

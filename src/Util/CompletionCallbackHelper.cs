@@ -1,0 +1,78 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using Microsoft.AspNet.Loader.IIS.Infrastructure;
+
+namespace Microsoft.AspNet.Loader.IIS.Util;
+
+/// <summary>
+/// Completes the task of one native I/O operation, synchronously or from the host's completion call, and
+/// holds what native code uses (a pinned buffer, the response writer, a file handle) until then.
+/// </summary>
+internal sealed class CompletionCallbackHelper
+{
+    // HRESULT_FROM_WIN32(ERROR_HANDLE_EOF): a read at the end of the request body.
+    internal const Int32 HResultEndOfFile = unchecked((Int32)0x80070026);
+
+    private readonly HeliosHttpContext _context;
+    private readonly IDisposable _state;
+    private readonly CompletionCallbackFailFlags _failFlags;
+    private readonly TaskCompletionSource<Int32> _taskCompletionSource = new TaskCompletionSource<Int32>();
+
+    private CompletionCallbackHelper(HeliosHttpContext context, IDisposable state, CompletionCallbackFailFlags failFlags)
+    {
+        _context = context;
+        _state = state;
+        _failFlags = failFlags;
+    }
+
+    internal Task<Int32> Task
+    {
+        get { return _taskCompletionSource.Task; }
+    }
+
+    internal static CompletionCallbackHelper Create(HeliosHttpContext context, CompletionCallbackFailFlags failFlags)
+    {
+        return new CompletionCallbackHelper(context, null, failFlags);
+    }
+
+    internal static CompletionCallbackHelper Create(HeliosHttpContext context, IDisposable state, CompletionCallbackFailFlags failFlags)
+    {
+        return new CompletionCallbackHelper(context, state, failFlags);
+    }
+
+    internal void CompleteAsynchronously(Int32 hr, UInt32 completionBytes)
+    {
+        Complete(hr, (Int32)completionBytes);
+    }
+
+    internal void CompleteSynchronously(Int32 hr, Int32 completionBytes)
+    {
+        Complete(hr, completionBytes);
+    }
+
+    private void Complete(Int32 hr, Int32 completionBytes)
+    {
+        // The state is released and the I/O slot freed before the task completes, so that a continuation
+        // can start the next operation at once.
+        if (_state != null)
+        {
+            _state.Dispose();
+        }
+
+        _context.ReleaseCompletionCallbackHelper();
+
+        if (hr >= 0)
+        {
+            _taskCompletionSource.SetResult(completionBytes);
+        }
+        else if (hr == HResultEndOfFile && _failFlags == CompletionCallbackFailFlags.ExceptOnEof)
+        {
+            _taskCompletionSource.SetResult(0);
+        }
+        else
+        {
+            _taskCompletionSource.SetException(Marshal.GetExceptionForHR(hr));
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Microsoft.AspNet.Loader.IIS.Util;
+
+/// <summary>
+/// The messages of the exceptions that the module throws.
+/// </summary>
+internal static class Res
+{
+    internal const String HttpContext_NotAWebSocketRequest = "The request is not a WebSocket request.";
+    internal const String HttpContext_ResponseAlreadySent = "The response headers have already been sent.";
+}

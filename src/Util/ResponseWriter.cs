@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using Microsoft.AspNet.Loader.IIS.NativeStructures;
+
+namespace Microsoft.AspNet.Loader.IIS.Util;
+
+/// <summary>
+/// Buffers the response body until it is flushed. A flush hands the bytes to the native response as one
+/// entity chunk in native memory, which stays valid until the flush completes and the writer is disposed.
+/// A disposed writer holds nothing and can buffer again.
+/// </summary>
+internal sealed unsafe class ResponseWriter : IDisposable
+{
+    // Past this many buffered bytes, a write flushes instead of letting the buffer grow.
+    private const Int32 FlushThreshold = 64 * 1024;
+
+    private readonly HTTP_RESPONSE_V2* _pNativeHttpResponse;
+    private readonly MemoryStream _buffer = new MemoryStream();
+    private HTTP_DATA_CHUNK* _pFlushedChunk;
+
+    internal ResponseWriter(HTTP_RESPONSE_V2* pNativeHttpResponse)
+    {
+        _pNativeHttpResponse = pNativeHttpResponse;
+    }
+
+    internal Boolean HasData
+    {
+        get { return _buffer.Length > 0; }
+    }
+
+    internal Boolean ShouldFlushToResponse
+    {
+        get { return _buffer.Length >= FlushThreshold; }
+    }
+
+    internal void Append(Byte[] buffer, Int32 offset, Int32 count)
+    {
+        _buffer.Write(buffer, offset, count);
+    }
+
+    internal Int64 PrepareToFlushToResponse()
+    {
+        FreeFlushedChunk();
+        Int32 length = (Int32)_buffer.Length;
+        _pFlushedChunk = (HTTP_DATA_CHUNK*)NativeMemory.Alloc((UIntPtr)(sizeof(HTTP_DATA_CHUNK) + length));
+        *_pFlushedChunk = default(HTTP_DATA_CHUNK);
+        _pFlushedChunk->DataChunkType = HTTP_DATA_CHUNK_TYPE.HttpDataChunkFromMemory;
+        _pFlushedChunk->Union.FromMemory.pBuffer = (IntPtr)(_pFlushedChunk + 1);
+        _pFlushedChunk->Union.FromMemory.BufferLength = (UInt32)length;
+        _buffer.GetBuffer().AsSpan(0, length).CopyTo(new Span<Byte>(_pFlushedChunk + 1, length));
+        _buffer.SetLength(0);
+
+        _pNativeHttpResponse->ResponseV1.pEntityChunks = _pFlushedChunk;
+        _pNativeHttpResponse->ResponseV1.EntityChunkCount = 1;
+        return length;
+    }
+
+    void IDisposable.Dispose()
+    {
+        FreeFlushedChunk();
+        _buffer.SetLength(0);
+    }
+
+    private void FreeFlushedChunk()
+    {
+        NativeMemory.Free(_pFlushedChunk);
+        _pFlushedChunk = null;
+    }
+}

@@ -1,0 +1,474 @@
+// Stands in for IIS and the module's native half: a small HTTP/1.1 server on loopback. For each connection it
+// reads one request, lays out the native structures in unmanaged memory, calls HeliosHttpApplication and
+// carries out the interop calls of the managed side.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
+using Microsoft.AspNet.Http;
+using Microsoft.AspNet.Loader.IIS.Infrastructure;
+using Microsoft.AspNet.Loader.IIS.NativeStructures;
+using Microsoft.AspNet.Loader.IIS.Util;
+using Microsoft.Win32.SafeHandles;
+
+namespace IisStandIn;
+
+public sealed class IisServer
+{
+    internal readonly HeliosHttpApplication Application;
+    internal readonly InteropFunctions InteropFunctions;
+    internal readonly String PhysicalPath;
+    internal readonly X509Certificate2 Certificate;
+    internal readonly TextWriter Log;
+    private TcpListener _listener;
+
+    public unsafe IisServer(String physicalPath, Func<IHttpContext, Task> handler, X509Certificate2 certificate, TextWriter log)
+    {
+        PhysicalPath = Path.GetFullPath(physicalPath);
+        Certificate = certificate;
+        Log = TextWriter.Synchronized(log);
+        InteropFunctions = new InteropFunctions
+        {
+            IHttpRequest_ReadEntityBody = Exchange.ReadEntityBody,
+            IHttpRequest_NegotiateClientCertificate = Exchange.NegotiateClientCertificate,
+            IHttpRequest_GetClientCertificate = Exchange.GetClientCertificate,
+            IHttpResponse_Flush = Exchange.Flush,
+            IHttpResponse_WriteEntityChunks = Exchange.WriteEntityChunks,
+            // Writes go out as they come, so there is no buffering to turn off.
+            IHttpResponse_DisableBuffering = pHttpResponse => { },
+            IHttpResponse_ResetConnection = pHttpResponse => Exchange.Of(pHttpResponse).Reset(),
+            IHttpResponse_SetNeedDisconnect = pHttpResponse => Exchange.Of(pHttpResponse).NeedDisconnect = true,
+            IHttpResponse_SuppressHeaders = pHttpResponse => Exchange.Of(pHttpResponse).SuppressHeaders = true,
+            IHttpContext_AllocateRequestMemory = (pHttpContext, cbAllocation) => (IntPtr)Exchange.Of(pHttpContext).Allocate(cbAllocation),
+            IHttpContext_GetServerVariable = Exchange.GetServerVariable,
+            IHttpContext_PostCompletion = (pHttpContext, cbBytes) => Exchange.Of(pHttpContext).PostCompletion(),
+            Helios_DisableDynamicCompression = pHttpContext => Exchange.Of(pHttpContext).DisableDynamicCompression(),
+            CHeliosHttpStoredContext_InitializeClientDisconnectedListener = (pHttpStoredContext, pHttpContext) => Exchange.Of(pHttpContext).WatchForDisconnect()
+        };
+        Application = new HeliosHttpApplication(InteropFunctions, PhysicalPath, handler);
+    }
+
+    // Listens on 127.0.0.1; port 0 picks a free port. Returns the port.
+    public Int32 Start(Int32 port)
+    {
+        _listener = new TcpListener(IPAddress.Loopback, port);
+        _listener.Start();
+        AcceptConnectionsAsync();
+        return ((IPEndPoint)_listener.LocalEndpoint).Port;
+    }
+
+    public void Stop() => _listener.Stop();
+
+    private async void AcceptConnectionsAsync()
+    {
+        try
+        {
+            while (true)
+            {
+                TcpClient client = await _listener.AcceptTcpClientAsync();
+                _ = Task.Run(() => new Exchange(this, client).Run());
+            }
+        }
+        catch (Exception)
+        {
+            // Stop closed the listener.
+        }
+    }
+}
+
+// One connection and its one request. All the opaque IIS objects of the request are one block that holds a GC
+// handle to the exchange, which is how an interop call finds it.
+internal sealed unsafe class Exchange
+{
+    private readonly IisServer _server;
+    private readonly TcpClient _client;
+    private readonly List<IntPtr> _allocations = new List<IntPtr>();
+    private readonly List<KeyValuePair<String, String>> _headers = new List<KeyValuePair<String, String>>();
+    private readonly TaskCompletionSource _completed = new TaskCompletionSource();
+    private Task _disconnectWatcher = Task.CompletedTask;
+    private Stream _stream;
+    private String[] _requestLine;
+    private String _path;
+    private String _queryString;
+    private Int64 _bodyRemaining;
+    private Boolean _isWebSocketRequest, _upgraded, _headersSent, _finished, _reset, _compressionOff;
+    internal Boolean NeedDisconnect, SuppressHeaders;
+    private void* _pObject;
+    private HeliosPipelineProcessingIntrinsics* _pIntrinsics;
+    private HTTP_REQUEST_V2* _pRequest;
+    private HTTP_RESPONSE_V2* _pResponse;
+    private HTTP_CACHE_POLICY* _pCachePolicy;
+    private Guid* _pTraceActivityId;
+
+    internal Exchange(IisServer server, TcpClient client)
+    {
+        _server = server;
+        _client = client;
+    }
+
+    internal static Exchange Of(void* pObject) => (Exchange)GCUtil.GetTarget(*(IntPtr*)pObject);
+
+    private T* Allocate<T>() where T : unmanaged => (T*)Allocate((UInt32)sizeof(T));
+
+    internal void* Allocate(UInt32 size)
+    {
+        void* pMemory = NativeMemory.AllocZeroed(size);
+
+        lock (_allocations)
+        {
+            _allocations.Add((IntPtr)pMemory);
+        }
+
+        return pMemory;
+    }
+
+    internal void Run()
+    {
+        _pObject = Allocate<IntPtr>();
+        *(IntPtr*)_pObject = GCUtil.Alloc(this);
+
+        try
+        {
+            _stream = _client.GetStream();
+
+            if (_server.Certificate != null)
+            {
+                // Any client certificate is accepted; judging it is the application's part.
+                var sslStream = new SslStream(_stream, false, (sender, certificate, chain, errors) => true);
+                sslStream.AuthenticateAsServer(new SslServerAuthenticationOptions { ServerCertificate = _server.Certificate, ClientCertificateRequired = true });
+                _stream = sslStream;
+            }
+
+            LayOutRequest();
+            _server.Application.ProcessRequest(_pIntrinsics, (Helios_CHeliosHttpStoredContext*)_pObject,
+                (IIS_IHttpContext3*)_pObject, (IIS_IHttpRequest3*)_pObject, (IIS_IHttpResponse2*)_pObject,
+                (IIS_IHttpServer2*)_pObject, _pRequest, _pResponse, _pCachePolicy, _pTraceActivityId, null, _isWebSocketRequest);
+            _completed.Task.Wait();
+            _disconnectWatcher.Wait();
+            GCUtil.Free(_pIntrinsics->pClientDisconnectedTokenCancellationTokenSource);
+        }
+        catch (Exception e)
+        {
+            _server.Log.WriteLine("connection failed: " + e.Message);
+        }
+        finally
+        {
+            _client.Dispose();
+            GCUtil.Free(*(IntPtr*)_pObject);
+            _allocations.ForEach(pMemory => NativeMemory.Free((void*)pMemory));
+        }
+    }
+
+    private String GetHeader(String name) => _headers.FirstOrDefault(header => header.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
+
+    private void LayOutRequest()
+    {
+        var head = new StringBuilder();
+
+        while (!head.ToString().EndsWith("\r\n\r\n"))
+        {
+            Int32 value = _stream.ReadByte();
+            head.Append(value < 0 ? throw new EndOfStreamException() : (Char)value);
+        }
+
+        String[] lines = head.ToString().Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+        _requestLine = lines[0].Split(' ');
+        Int32 queryStart = (_requestLine[1] + "?").IndexOf('?');
+        _path = Uri.UnescapeDataString(_requestLine[1].Substring(0, queryStart));
+        _queryString = _requestLine[1].Substring(queryStart);
+        _headers.AddRange(lines.Skip(1).Select(line => line.Split(':', 2)).Select(parts => KeyValuePair.Create(parts[0].Trim(), parts[1].Trim())));
+        _bodyRemaining = Int64.Parse(GetHeader("Content-Length") ?? "0");
+        _isWebSocketRequest = "websocket".Equals(GetHeader("Upgrade"), StringComparison.OrdinalIgnoreCase);
+
+        _pIntrinsics = Allocate<HeliosPipelineProcessingIntrinsics>();
+        _pCachePolicy = Allocate<HTTP_CACHE_POLICY>();
+        _pTraceActivityId = Allocate<Guid>();
+        *_pTraceActivityId = Guid.NewGuid();
+        _pRequest = Allocate<HTTP_REQUEST_V2>();
+        HTTP_REQUEST_V1* pRequest = &_pRequest->RequestV1;
+        pRequest->Version.MajorVersion = (UInt16)(_requestLine[2][5] - '0');
+        pRequest->Version.MinorVersion = (UInt16)(_requestLine[2][7] - '0');
+        HTTP_VERB verb;
+        pRequest->Verb = (Enum.TryParse("HttpVerb" + _requestLine[0], out verb) && verb > HTTP_VERB.HttpVerbInvalid) ? verb : HTTP_VERB.HttpVerbUnknown;
+        pRequest->pUnknownVerb = CopyString(_requestLine[0], out pRequest->UnknownVerbLength);
+        pRequest->pRawUrl = CopyString(_requestLine[1], out pRequest->RawUrlLength);
+        String host = GetHeader("Host") ?? "localhost";
+        pRequest->CookedUrl.pFullUrl = CopyUtf16((_server.Certificate != null ? "https://" : "http://") + host + _path + _queryString, out pRequest->CookedUrl.FullUrlLength);
+        pRequest->CookedUrl.pHost = CopyUtf16(host, out pRequest->CookedUrl.HostLength);
+        pRequest->CookedUrl.pAbsPath = CopyUtf16(_path, out pRequest->CookedUrl.AbsPathLength);
+        pRequest->CookedUrl.pQueryString = CopyUtf16(_queryString, out pRequest->CookedUrl.QueryStringLength);
+        // The framework lays out an IPv4 address as Windows does: family 2, the port in network order, the address.
+        pRequest->Address.pLocalAddress = (SOCKADDR*)CopyBytes(_client.Client.LocalEndPoint.Serialize().Buffer.ToArray());
+        pRequest->Address.pRemoteAddress = (SOCKADDR*)CopyBytes(_client.Client.RemoteEndPoint.Serialize().Buffer.ToArray());
+
+        // A name sent again, or one without a known slot, goes into the unknown headers, so every value is kept.
+        var pKnownHeaders = (HTTP_KNOWN_HEADER*)&pRequest->Headers.KnownHeaders;
+        pRequest->Headers.pUnknownHeaders = (HTTP_UNKNOWN_HEADER*)Allocate((UInt32)(_headers.Count * sizeof(HTTP_UNKNOWN_HEADER)));
+
+        foreach (KeyValuePair<String, String> header in _headers)
+        {
+            Int32 index = Array.FindIndex(HeaderUtil.RequestHeaderNames, name => name.Equals(header.Key, StringComparison.OrdinalIgnoreCase));
+
+            if (index >= 0 && pKnownHeaders[index].pRawValue == null)
+            {
+                pKnownHeaders[index].pRawValue = CopyString(header.Value, out pKnownHeaders[index].RawValueLength);
+                continue;
+            }
+
+            HTTP_UNKNOWN_HEADER* pHeader = &pRequest->Headers.pUnknownHeaders[pRequest->Headers.UnknownHeaderCount++];
+            pHeader->pName = CopyString(header.Key, out pHeader->NameLength);
+            pHeader->pRawValue = CopyString(header.Value, out pHeader->RawValueLength);
+        }
+
+        if (_stream is SslStream sslStream)
+        {
+            pRequest->pSslInfo = Allocate<HTTP_SSL_INFO>();
+
+            if (sslStream.RemoteCertificate != null)
+            {
+                Byte[] encodedCertificate = sslStream.RemoteCertificate.GetRawCertData();
+                pRequest->pSslInfo->pClientCertInfo = Allocate<HTTP_SSL_CLIENT_CERT_INFO>();
+                pRequest->pSslInfo->pClientCertInfo->pCertEncoded = CopyBytes(encodedCertificate);
+                pRequest->pSslInfo->pClientCertInfo->CertEncodedSize = (UInt32)encodedCertificate.Length;
+                pRequest->pSslInfo->SslClientCertNegotiated = 1;
+            }
+
+            // The message is handed on as sent: checking its signatures is the TLS layer's part.
+            if (GetHeader("Sec-Token-Binding") != null)
+            {
+                Byte[] message = System.Buffers.Text.Base64Url.DecodeFromChars(GetHeader("Sec-Token-Binding"));
+                var pTokenBindingInfo = Allocate<HTTP_REQUEST_TOKEN_BINDING_INFO>();
+                pTokenBindingInfo->TokenBinding = CopyBytes(message);
+                pTokenBindingInfo->TokenBindingSize = (UInt32)message.Length;
+                _pRequest->pRequestInfo = Allocate<HTTP_REQUEST_INFO>();
+                _pRequest->pRequestInfo->InfoType = HTTP_REQUEST_INFO_TYPE.HttpRequestInfoTypeSslTokenBinding;
+                _pRequest->pRequestInfo->pInfo = pTokenBindingInfo;
+                _pRequest->RequestInfoCount = 1;
+            }
+        }
+
+        _pResponse = Allocate<HTTP_RESPONSE_V2>();
+        _pResponse->ResponseV1.StatusCode = 200;
+        _pResponse->ResponseV1.pReason = CopyString("OK", out _pResponse->ResponseV1.ReasonLength);
+    }
+
+    private SByte* CopyString(String value, out UInt16 length) => HeaderUtil.CopyToRequestMemory(_server.InteropFunctions, (IIS_IHttpContext3*)_pObject, value, out length);
+
+    private Char* CopyUtf16(String value, out UInt16 byteLength)
+    {
+        byteLength = (UInt16)(value.Length * 2);
+        return (Char*)CopyBytes(Encoding.Unicode.GetBytes(value));
+    }
+
+    private Byte* CopyBytes(Byte[] value)
+    {
+        var pValue = (Byte*)Allocate((UInt32)value.Length);
+        value.CopyTo(new Span<Byte>(pValue, value.Length));
+        return pValue;
+    }
+
+    // Sends the chunks, the first time after the status line and the headers of the native response.
+    private Int32 Send(HTTP_DATA_CHUNK* pChunks, Int32 chunkCount, Boolean moreData)
+    {
+        try
+        {
+            if (!_headersSent && !SuppressHeaders)
+            {
+                HTTP_RESPONSE_V1* pResponse = &_pResponse->ResponseV1;
+                String head = "HTTP/1.1 " + pResponse->StatusCode + " " + NativeStructuresUtil.GetString(pResponse->pReason, pResponse->ReasonLength) + "\r\n"
+                    + String.Concat(NativeStructuresUtil.GetHeaders(_pResponse).Select(header => header.Key + ": " + header.Value + "\r\n"));
+                // RFC 6455: the accept value is the SHA-1 of the client's key and the protocol's GUID.
+                _upgraded = _isWebSocketRequest && pResponse->StatusCode == 101;
+                head += _upgraded
+                    ? "Upgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(GetHeader("Sec-WebSocket-Key") + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"))) + "\r\n\r\n"
+                    : "Connection: close\r\n\r\n";
+                _stream.Write(Encoding.Latin1.GetBytes(head));
+            }
+
+            _headersSent = true;
+
+            for (Int32 i = 0; i < chunkCount; i++)
+            {
+                HTTP_DATA_CHUNK_FROM_FILE_HANDLE* pFile = &pChunks[i].Union.FromFileHandle;
+
+                if (pChunks[i].DataChunkType == HTTP_DATA_CHUNK_TYPE.HttpDataChunkFromFileHandle)
+                {
+                    var data = new Byte[pFile->ByteRange.Length];
+                    _stream.Write(data, 0, RandomAccess.Read(new SafeFileHandle(pFile->FileHandle, false), data, (Int64)pFile->ByteRange.StartingOffset));
+                }
+                else
+                {
+                    _stream.Write(new ReadOnlySpan<Byte>((Byte*)pChunks[i].Union.FromMemory.pBuffer, (Int32)pChunks[i].Union.FromMemory.BufferLength));
+                }
+            }
+
+            // The last data of the response ends the body: the client sees the end of the stream.
+            if (!moreData && !_finished)
+            {
+                _finished = true;
+                (_stream as SslStream)?.ShutdownAsync().Wait();
+                _client.Client.Shutdown(SocketShutdown.Send);
+            }
+
+            return 0;
+        }
+        catch (Exception e)
+        {
+            return e.HResult;
+        }
+    }
+
+    internal void Reset()
+    {
+        _reset = _finished = true;
+        _client.Client.LingerState = new LingerOption(true, 0);
+        _client.Client.Close();
+    }
+
+    internal Int32 DisableDynamicCompression()
+    {
+        _compressionOff = true;
+        return 0;
+    }
+
+    internal Int32 WatchForDisconnect()
+    {
+        _disconnectWatcher = Task.Run(() =>
+        {
+            try
+            {
+                // A socket that is ready to read with nothing to read has been closed by the client.
+                while (!_completed.Task.IsCompleted && !(_client.Client.Poll(100000, SelectMode.SelectRead) && _client.Client.Available == 0))
+                {
+                }
+
+                if (!_completed.Task.IsCompleted)
+                {
+                    _server.Application.OnClientDisconnected(_pIntrinsics);
+                }
+            }
+            catch (ObjectDisposedException)
+            {
+                // A reset closed the connection here.
+            }
+        });
+        return 0;
+    }
+
+    private String GetServerVariable(String name)
+    {
+        var localEndPoint = (IPEndPoint)_client.Client.LocalEndPoint;
+        var remoteEndPoint = (IPEndPoint)_client.Client.RemoteEndPoint;
+
+        switch (name)
+        {
+            case "APPL_PHYSICAL_PATH": return _server.PhysicalPath;
+            case "AUTH_TYPE": return String.Empty;
+            case "CONTENT_LENGTH": return GetHeader("Content-Length") ?? "0";
+            case "CONTENT_TYPE": return GetHeader("Content-Type") ?? String.Empty;
+            case "HTTPS": return (_server.Certificate != null) ? "on" : "off";
+            case "IIS_EnableDynamicCompression": return _compressionOff ? "0" : "1";
+            case "LOCAL_ADDR": return localEndPoint.Address.ToString();
+            case "QUERY_STRING": return _queryString.TrimStart('?');
+            case "REMOTE_ADDR": return remoteEndPoint.Address.ToString();
+            case "REMOTE_PORT": return remoteEndPoint.Port.ToString();
+            case "REQUEST_METHOD": return _requestLine[0];
+            case "SERVER_NAME": return (GetHeader("Host") ?? "localhost").Split(':')[0];
+            case "SERVER_PORT": return localEndPoint.Port.ToString();
+            case "SERVER_PROTOCOL": return _requestLine[2];
+            case "URL": return _path;
+            default: return null;
+        }
+    }
+
+    internal Int32 PostCompletion()
+    {
+        _server.Log.WriteLine("{0} {1} {2} {3} cache={4}/{5}s compression={6} needDisconnect={7} reset={8} {9}", *_pTraceActivityId,
+            _requestLine[0], _path, _pResponse->ResponseV1.StatusCode, _pCachePolicy->Policy, _pCachePolicy->SecondsToLive,
+            _compressionOff ? "off" : "on", NeedDisconnect, _reset, _pIntrinsics->dwAsyncCompletionStatus);
+
+        if (!_finished)
+        {
+            Send(null, 0, false);
+        }
+
+        _completed.SetResult();
+        return 0;
+    }
+
+    internal static Int32 ReadEntityBody(IIS_IHttpRequest3* pHttpRequest, Byte* pvBuffer, UInt32 cbBuffer, Boolean fAsync, out UInt32 pcbBytesReceived, out Boolean pfCompletionPending)
+    {
+        Exchange exchange = Of(pHttpRequest);
+        var pBuffer = (IntPtr)pvBuffer;
+        Task.Run(() =>
+        {
+            Int32 hr = 0;
+            Int32 bytesRead = 0;
+
+            try
+            {
+                // Before an upgrade only the declared body is read; after it the bytes pass as they come.
+                Int32 wanted = (Int32)(exchange._upgraded ? cbBuffer : Math.Min(cbBuffer, exchange._bodyRemaining));
+                bytesRead = (wanted == 0) ? 0 : exchange._stream.Read(new Span<Byte>((Byte*)pBuffer, wanted));
+                exchange._bodyRemaining -= bytesRead;
+                hr = (bytesRead == 0) ? CompletionCallbackHelper.HResultEndOfFile : 0;
+            }
+            catch (Exception e)
+            {
+                hr = e.HResult;
+            }
+
+            exchange._server.Application.OnAsyncCompletion(exchange._pIntrinsics, hr, (UInt32)bytesRead);
+        });
+        pcbBytesReceived = 0;
+        pfCompletionPending = true;
+        return 0;
+    }
+
+    // The TLS handshake has already asked for the certificate.
+    internal static Int32 NegotiateClientCertificate(IIS_IHttpRequest3* pHttpRequest, Boolean fAsync, out Boolean pfCompletionPending)
+    {
+        pfCompletionPending = false;
+        return 0;
+    }
+
+    internal static Int32 GetClientCertificate(IIS_IHttpRequest3* pHttpRequest, out HTTP_SSL_CLIENT_CERT_INFO* ppClientCertInfo, out Boolean pfClientCertNegotiated)
+    {
+        HTTP_SSL_INFO* pSslInfo = Of(pHttpRequest)._pRequest->RequestV1.pSslInfo;
+        ppClientCertInfo = (pSslInfo == null) ? null : pSslInfo->pClientCertInfo;
+        pfClientCertNegotiated = ppClientCertInfo != null;
+        return 0;
+    }
+
+    internal static Int32 Flush(IIS_IHttpResponse2* pHttpResponse, Boolean fAsync, Boolean fMoreData, out UInt32 pcbSent, out Boolean pfCompletionExpected)
+    {
+        HTTP_RESPONSE_V1* pResponse = &Of(pHttpResponse)._pResponse->ResponseV1;
+        Int32 hr = WriteEntityChunks(pHttpResponse, pResponse->pEntityChunks, pResponse->EntityChunkCount, fAsync, fMoreData, out pcbSent, out pfCompletionExpected);
+        pResponse->EntityChunkCount = 0;
+        return hr;
+    }
+
+    internal static Int32 WriteEntityChunks(IIS_IHttpResponse2* pHttpResponse, HTTP_DATA_CHUNK* pDataChunks, UInt16 nChunks, Boolean fAsync, Boolean fMoreData, out UInt32 pcbSent, out Boolean pfCompletionExpected)
+    {
+        pcbSent = 0;
+        pfCompletionExpected = false;
+        return Of(pHttpResponse).Send(pDataChunks, nChunks, fMoreData);
+    }
+
+    internal static Int32 GetServerVariable(IIS_IHttpContext3* pHttpContext, String pszVariableName, out Char* ppszValue, out UInt32 pcchValueLength)
+    {
+        String value = Of(pHttpContext).GetServerVariable(pszVariableName);
+        ppszValue = Of(pHttpContext).CopyUtf16(value ?? String.Empty, out _);
+        pcchValueLength = (UInt32)(value ?? String.Empty).Length;
+        // HRESULT_FROM_WIN32(ERROR_INVALID_INDEX) for a name that isn't known.
+        return (value == null) ? unchecked((Int32)0x80070585) : 0;
+    }
+}
