@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using IisStandIn;
@@ -13,13 +15,24 @@ namespace Tests;
 // Each test runs a handler through the IIS stand-in and talks to it over loopback.
 public class RequestTests
 {
-    internal static async Task<String> Send(Func<IHttpContext, Task> handler, String request, TextWriter log = null, Func<Stream, Task> afterRequest = null)
+    internal static async Task<String> Send(Func<IHttpContext, Task> handler, String request, TextWriter log = null,
+        Func<Stream, Task> afterRequest = null, X509Certificate2 serverCertificate = null, X509Certificate2 clientCertificate = null)
     {
-        var server = new IisServer(Path.GetTempPath(), handler, null, log ?? new StringWriter());
+        var server = new IisServer(Path.GetTempPath(), handler, serverCertificate, log ?? new StringWriter());
         using var client = new TcpClient("127.0.0.1", server.Start(0));
-        await client.GetStream().WriteAsync(Encoding.Latin1.GetBytes(request));
-        await (afterRequest ?? (stream => Task.CompletedTask))(client.GetStream());
-        String response = await new StreamReader(client.GetStream(), Encoding.Latin1).ReadToEndAsync();
+        Stream stream = client.GetStream();
+
+        if (serverCertificate != null)
+        {
+            var sslStream = new SslStream(stream, false, (sender, certificate, chain, errors) => true, (sender, host, certificates, remote, issuers) => clientCertificate);
+            await sslStream.AuthenticateAsClientAsync("localhost");
+            stream = sslStream;
+        }
+
+        await stream.WriteAsync(Encoding.Latin1.GetBytes(request));
+        await (afterRequest ?? (_ => Task.CompletedTask))(stream);
+        // A job that never ends its response fails here instead of hanging the run.
+        String response = await new StreamReader(stream, Encoding.Latin1).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(20));
         server.Stop();
         return response;
     }
