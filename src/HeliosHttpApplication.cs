@@ -9,10 +9,8 @@ using Microsoft.AspNet.Loader.IIS.Util;
 
 namespace Microsoft.AspNet.Loader.IIS.Infrastructure;
 
-/// <summary>
-/// The managed entry points that the host calls: one request at a time is wrapped in a HeliosHttpContext
-/// and handed to the web application's handler.
-/// </summary>
+// The managed entry points that the host calls: each request is wrapped in a HeliosHttpContext and handed to
+// the web application's handler.
 internal sealed class HeliosHttpApplication
 {
     private readonly InteropFunctions _interopFunctions;
@@ -26,44 +24,29 @@ internal sealed class HeliosHttpApplication
         _processRequest = processRequest;
     }
 
-    internal String MapPath(String relativePath)
-    {
-        return Path.Combine(_applicationPhysicalPath, relativePath);
-    }
+    internal String MapPath(String relativePath) => Path.Combine(_applicationPhysicalPath, relativePath);
 
-    internal unsafe REQUEST_NOTIFICATION_STATUS ProcessRequest(
-        HeliosPipelineProcessingIntrinsics* pIntrinsics,
-        Helios_CHeliosHttpStoredContext* pHttpStoredContext,
-        IIS_IHttpContext3* pHttpContext,
-        IIS_IHttpRequest3* pHttpRequest,
-        IIS_IHttpResponse2* pHttpResponse,
-        IIS_IHttpServer2* pHttpServer,
-        HTTP_REQUEST_V2* pNativeHttpRequest,
-        HTTP_RESPONSE_V2* pNativeHttpResponse,
-        HTTP_CACHE_POLICY* pHttpCachePolicy,
-        Guid* pTraceActivityId,
-        WindowsPrincipal windowsPrincipal,
-        Boolean isWebSocketRequest)
+    internal unsafe REQUEST_NOTIFICATION_STATUS ProcessRequest(HeliosPipelineProcessingIntrinsics* pIntrinsics,
+        Helios_CHeliosHttpStoredContext* pHttpStoredContext, IIS_IHttpContext3* pHttpContext, IIS_IHttpRequest3* pHttpRequest,
+        IIS_IHttpResponse2* pHttpResponse, IIS_IHttpServer2* pHttpServer, HTTP_REQUEST_V2* pNativeHttpRequest,
+        HTTP_RESPONSE_V2* pNativeHttpResponse, HTTP_CACHE_POLICY* pHttpCachePolicy, Guid* pTraceActivityId,
+        WindowsPrincipal windowsPrincipal, Boolean isWebSocketRequest)
     {
         var context = new HeliosHttpContext(_interopFunctions, this, pIntrinsics, pHttpStoredContext, pHttpContext,
             pHttpRequest, pHttpResponse, pHttpServer, pNativeHttpRequest, pNativeHttpResponse, pHttpCachePolicy,
             pTraceActivityId, windowsPrincipal, isWebSocketRequest);
 
-        // The host finds the context again through this handle when an asynchronous operation completes.
+        // The host finds the context through this handle when an asynchronous operation completes.
         pIntrinsics->pOpaqueManagedData = GCUtil.Alloc(context);
         RunRequestAsync(context);
         return REQUEST_NOTIFICATION_STATUS.RQ_NOTIFICATION_PENDING;
     }
 
-    internal unsafe void OnAsyncCompletion(HeliosPipelineProcessingIntrinsics* pIntrinsics, Int32 hr, UInt32 cbBytes)
-    {
+    internal unsafe void OnAsyncCompletion(HeliosPipelineProcessingIntrinsics* pIntrinsics, Int32 hr, UInt32 cbBytes) =>
         ((HeliosHttpContext)GCUtil.GetTarget(pIntrinsics->pOpaqueManagedData)).OnAsyncCompletion(hr, cbBytes);
-    }
 
-    internal unsafe void OnClientDisconnected(HeliosPipelineProcessingIntrinsics* pIntrinsics)
-    {
+    internal unsafe void OnClientDisconnected(HeliosPipelineProcessingIntrinsics* pIntrinsics) =>
         ((CancellationTokenSource)GCUtil.GetTarget(pIntrinsics->pClientDisconnectedTokenCancellationTokenSource)).Cancel();
-    }
 
     private async void RunRequestAsync(HeliosHttpContext context)
     {
@@ -71,14 +54,15 @@ internal sealed class HeliosHttpApplication
         {
             await Task.Run(() => _processRequest(context));
         }
+        catch (Exception) when (!context._responseHeadersWritten)
+        {
+            // A failure before anything was sent still gets an answer.
+            context.ClearResponseBuffer();
+            ((IHttpResponse)context).StatusCode = 500;
+        }
         catch (Exception)
         {
-            // A failure before anything was sent still gets a proper answer.
-            if (!context._responseHeadersWritten)
-            {
-                context.ClearResponseBuffer();
-                ((IHttpResponse)context).StatusCode = 500;
-            }
+            // The headers are out; the response ends as it is.
         }
 
         try
@@ -87,14 +71,12 @@ internal sealed class HeliosHttpApplication
             {
                 await ((IHttpResponse)context).FlushAsync(true);
             }
-            else
-            {
-                context.EnsureHeadersWritten();
-            }
+
+            context.EnsureHeadersWritten();
         }
         catch (Exception)
         {
-            // The client is gone or the response can't be sent; the request still has to end.
+            // The client is gone or the response can't be sent; the request ends all the same.
         }
 
         EndRequest(context);
@@ -102,12 +84,11 @@ internal sealed class HeliosHttpApplication
 
     private unsafe void EndRequest(HeliosHttpContext context)
     {
-        HeliosPipelineProcessingIntrinsics* pIntrinsics = context._pIntrinsics;
         context.Dispose();
-        pIntrinsics->dwAsyncCompletionStatus = context.IsHandlerExecuteSuppressed
+        context._pIntrinsics->dwAsyncCompletionStatus = context.IsHandlerExecuteSuppressed
             ? REQUEST_NOTIFICATION_STATUS.RQ_NOTIFICATION_FINISH_REQUEST
             : REQUEST_NOTIFICATION_STATUS.RQ_NOTIFICATION_CONTINUE;
-        pIntrinsics->MarkRequestProcessingCompleted();
+        context._pIntrinsics->MarkRequestProcessingCompleted();
         _interopFunctions.IHttpContext_PostCompletion(context._pHttpContext, 0);
     }
 }

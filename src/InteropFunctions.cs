@@ -3,10 +3,7 @@ using Microsoft.AspNet.Loader.IIS.NativeStructures;
 
 namespace Microsoft.AspNet.Loader.IIS.Infrastructure;
 
-/// <summary>
-/// The native exports that the managed side calls, one delegate each. The host fills them; HRESULTs are
-/// returned as Int32.
-/// </summary>
+// The native exports that the managed side calls, filled in by the host. HRESULTs are Int32.
 internal sealed unsafe class InteropFunctions
 {
     internal delegate Int32 ReadEntityBodyFunction(IIS_IHttpRequest3* pHttpRequest, Byte* pvBuffer, UInt32 cbBuffer, Boolean fAsync, out UInt32 pcbBytesReceived, out Boolean pfCompletionPending);
@@ -19,20 +16,17 @@ internal sealed unsafe class InteropFunctions
     internal delegate Int32 GetServerVariableFunction(IIS_IHttpContext3* pHttpContext, String pszVariableName, out Char* ppszValue, out UInt32 pcchValueLength);
     internal delegate Int32 PostCompletionFunction(IIS_IHttpContext3* pHttpContext, UInt32 cbBytes);
     internal delegate Int32 ContextFunction(IIS_IHttpContext3* pHttpContext);
-    internal delegate Int32 InitializeClientDisconnectedListenerFunction(Helios_CHeliosHttpStoredContext* pHttpStoredContext, IIS_IHttpContext3* pHttpContext);
+    internal delegate Int32 StoredContextFunction(Helios_CHeliosHttpStoredContext* pHttpStoredContext, IIS_IHttpContext3* pHttpContext);
 
     internal ReadEntityBodyFunction IHttpRequest_ReadEntityBody;
     internal NegotiateClientCertificateFunction IHttpRequest_NegotiateClientCertificate;
     internal GetClientCertificateFunction IHttpRequest_GetClientCertificate;
     internal FlushFunction IHttpResponse_Flush;
     internal WriteEntityChunksFunction IHttpResponse_WriteEntityChunks;
-    internal ResponseAction IHttpResponse_DisableBuffering;
-    internal ResponseAction IHttpResponse_ResetConnection;
-    internal ResponseAction IHttpResponse_SetNeedDisconnect;
-    internal ResponseAction IHttpResponse_SuppressHeaders;
+    internal ResponseAction IHttpResponse_DisableBuffering, IHttpResponse_ResetConnection, IHttpResponse_SetNeedDisconnect, IHttpResponse_SuppressHeaders;
     internal AllocateRequestMemoryFunction IHttpContext_AllocateRequestMemory;
     internal GetServerVariableFunction IHttpContext_GetServerVariable;
     internal PostCompletionFunction IHttpContext_PostCompletion;
     internal ContextFunction Helios_DisableDynamicCompression;
-    internal InitializeClientDisconnectedListenerFunction CHeliosHttpStoredContext_InitializeClientDisconnectedListener;
+    internal StoredContextFunction CHeliosHttpStoredContext_InitializeClientDisconnectedListener;
 }

@@ -4,8 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.AspNet.Loader.IIS.NativeStructures;
 
-// The Windows HTTP Server API types (http.h) that the module reads and writes, with that header's layouts.
-// C# structs are laid out sequentially, as the header's are.
+// The Windows HTTP Server API types (http.h) that the module uses, laid out sequentially as in that header.
 
 internal enum HTTP_VERB
 {
@@ -48,16 +47,10 @@ internal unsafe struct HTTP_COOKED_URL
     internal Char* pAbsPath;
     internal Char* pQueryString;
 
-    internal String GetAbsolutePath()
-    {
-        return new String(pAbsPath, 0, AbsPathLength / 2);
-    }
+    internal String GetAbsolutePath() => new String(pAbsPath, 0, AbsPathLength / 2);
 
-    internal String GetQueryString()
-    {
-        // The native query string starts with its '?'.
-        return (QueryStringLength == 0) ? String.Empty : new String(pQueryString, 1, QueryStringLength / 2 - 1);
-    }
+    // The native query string starts with its '?'.
+    internal String GetQueryString() => (QueryStringLength == 0) ? String.Empty : new String(pQueryString, 1, QueryStringLength / 2 - 1);
 }
 
 internal unsafe struct SOCKADDR

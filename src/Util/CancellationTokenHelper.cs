@@ -2,10 +2,8 @@ using System.Threading;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-/// <summary>
-/// The source of a request's client-disconnected token. It is its own type so that the context's
-/// helper field can tell an initialized token from none.
-/// </summary>
+// The source of a request's client-disconnected token, a type of its own so that the context's helper field
+// tells an initialized token from none.
 internal sealed class CancellationTokenHelper : CancellationTokenSource
 {
 }

@@ -7,21 +7,17 @@ namespace Microsoft.AspNet.Loader.IIS.Util;
 
 internal static unsafe class ClientDisconnectedTokenUtil
 {
-    /// <summary>
-    /// Creates the token's source, hands a handle to it to the native side and asks the host to listen
-    /// for the client going away; HeliosHttpApplication.OnClientDisconnected then cancels it.
-    /// </summary>
+    // The native side gets a handle to the token's source and listens for the client going away;
+    // HeliosHttpApplication.OnClientDisconnected then cancels it.
     internal static CancellationToken CreateClientDisconnectedToken(ref Object helperField, HeliosHttpContext context)
     {
         var helper = new CancellationTokenHelper();
 
-        // When another thread stored its helper first, its token is the one that everybody shares.
-        Object existingHelper = Interlocked.CompareExchange(ref helperField, helper, null);
-
-        if (existingHelper != null)
+        // When another thread stored its helper first, everybody shares that one's token.
+        if (Interlocked.CompareExchange(ref helperField, helper, null) is CancellationTokenHelper existingHelper)
         {
             helper.Dispose();
-            return ((CancellationTokenHelper)existingHelper).Token;
+            return existingHelper.Token;
         }
 
         context._pIntrinsics->pClientDisconnectedTokenCancellationTokenSource = GCUtil.Alloc(helper);

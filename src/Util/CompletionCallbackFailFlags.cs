@@ -1,11 +1,8 @@
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-/// <summary>
-/// Which failed HRESULTs fault an operation's task.
-/// </summary>
+// Which failed HRESULTs fault an operation: all, or all but the end of the request body.
 internal enum CompletionCallbackFailFlags
 {
     OnAllFailures,
-    // The end of the request body completes a read with 0 bytes instead.
     ExceptOnEof
 }

@@ -5,10 +5,8 @@ using Microsoft.AspNet.Loader.IIS.Infrastructure;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-/// <summary>
-/// Completes the task of one native I/O operation, synchronously or from the host's completion call, and
-/// holds what native code uses (a pinned buffer, the response writer, a file handle) until then.
-/// </summary>
+// Completes the task of one native I/O operation and until then holds what native code uses: a pinned buffer,
+// the response writer or a file handle.
 internal sealed class CompletionCallbackHelper
 {
     // HRESULT_FROM_WIN32(ERROR_HANDLE_EOF): a read at the end of the request body.
@@ -26,49 +24,23 @@ internal sealed class CompletionCallbackHelper
         _failFlags = failFlags;
     }
 
-    internal Task<Int32> Task
-    {
-        get { return _taskCompletionSource.Task; }
-    }
+    internal Task<Int32> Task => _taskCompletionSource.Task;
 
-    internal static CompletionCallbackHelper Create(HeliosHttpContext context, CompletionCallbackFailFlags failFlags)
-    {
-        return new CompletionCallbackHelper(context, null, failFlags);
-    }
+    internal static CompletionCallbackHelper Create(HeliosHttpContext context, CompletionCallbackFailFlags failFlags) => new CompletionCallbackHelper(context, null, failFlags);
 
-    internal static CompletionCallbackHelper Create(HeliosHttpContext context, IDisposable state, CompletionCallbackFailFlags failFlags)
-    {
-        return new CompletionCallbackHelper(context, state, failFlags);
-    }
+    internal static CompletionCallbackHelper Create(HeliosHttpContext context, IDisposable state, CompletionCallbackFailFlags failFlags) => new CompletionCallbackHelper(context, state, failFlags);
 
-    internal void CompleteAsynchronously(Int32 hr, UInt32 completionBytes)
-    {
-        Complete(hr, (Int32)completionBytes);
-    }
+    internal void CompleteAsynchronously(Int32 hr, UInt32 completionBytes) => CompleteSynchronously(hr, (Int32)completionBytes);
 
     internal void CompleteSynchronously(Int32 hr, Int32 completionBytes)
     {
-        Complete(hr, completionBytes);
-    }
-
-    private void Complete(Int32 hr, Int32 completionBytes)
-    {
-        // The state is released and the I/O slot freed before the task completes, so that a continuation
-        // can start the next operation at once.
-        if (_state != null)
-        {
-            _state.Dispose();
-        }
-
+        // The I/O slot is freed before the task completes, so a continuation can start the next operation.
+        _state?.Dispose();
         _context.ReleaseCompletionCallbackHelper();
 
-        if (hr >= 0)
+        if (hr >= 0 || (hr == HResultEndOfFile && _failFlags == CompletionCallbackFailFlags.ExceptOnEof))
         {
-            _taskCompletionSource.SetResult(completionBytes);
-        }
-        else if (hr == HResultEndOfFile && _failFlags == CompletionCallbackFailFlags.ExceptOnEof)
-        {
-            _taskCompletionSource.SetResult(0);
+            _taskCompletionSource.SetResult((hr >= 0) ? completionBytes : 0);
         }
         else
         {

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-/// <summary>
-/// The response headers, case-insensitive by name. Once they are sent, every change through the
-/// interfaces throws, since it could no longer reach the client.
-/// </summary>
+// The response headers, case-insensitive. Once they are sent, a change through the interface throws, since
+// it could no longer reach the client.
 internal sealed class HeaderCollection : Dictionary<String, String[]>, IDictionary<String, String[]>
 {
     internal Boolean Sent;
@@ -18,50 +16,13 @@ internal sealed class HeaderCollection : Dictionary<String, String[]>, IDictiona
 
     String[] IDictionary<String, String[]>.this[String key]
     {
-        get { return this[key]; }
-        set
-        {
-            EnsureNotSent();
-            this[key] = value;
-        }
+        get => this[key];
+        set => this[EnsureNotSent(key)] = value;
     }
 
-    void IDictionary<String, String[]>.Add(String key, String[] value)
-    {
-        EnsureNotSent();
-        Add(key, value);
-    }
+    void IDictionary<String, String[]>.Add(String key, String[] value) => Add(EnsureNotSent(key), value);
 
-    Boolean IDictionary<String, String[]>.Remove(String key)
-    {
-        EnsureNotSent();
-        return Remove(key);
-    }
+    Boolean IDictionary<String, String[]>.Remove(String key) => Remove(EnsureNotSent(key));
 
-    void ICollection<KeyValuePair<String, String[]>>.Add(KeyValuePair<String, String[]> item)
-    {
-        EnsureNotSent();
-        Add(item.Key, item.Value);
-    }
-
-    void ICollection<KeyValuePair<String, String[]>>.Clear()
-    {
-        EnsureNotSent();
-        Clear();
-    }
-
-    Boolean ICollection<KeyValuePair<String, String[]>>.Remove(KeyValuePair<String, String[]> item)
-    {
-        EnsureNotSent();
-        String[] value;
-        return TryGetValue(item.Key, out value) && value == item.Value && Remove(item.Key);
-    }
-
-    private void EnsureNotSent()
-    {
-        if (Sent)
-        {
-            throw new InvalidOperationException(Res.HttpContext_ResponseAlreadySent);
-        }
-    }
+    private String EnsureNotSent(String key) => Sent ? throw new InvalidOperationException(Res.HttpContext_ResponseAlreadySent) : key;
 }

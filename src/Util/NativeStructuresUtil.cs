@@ -7,47 +7,34 @@ namespace Microsoft.AspNet.Loader.IIS.Util;
 
 internal static unsafe class NativeStructuresUtil
 {
-    internal static Version GetHttpVersion(HTTP_VERSION version)
-    {
-        return new Version(version.MajorVersion, version.MinorVersion);
-    }
+    internal static Version GetHttpVersion(HTTP_VERSION version) => new Version(version.MajorVersion, version.MinorVersion);
 
-    internal static List<KeyValuePair<String, String>> GetHeaders(HTTP_REQUEST_V2* pRequest)
-    {
-        HTTP_REQUEST_HEADERS* pHeaders = &pRequest->RequestV1.Headers;
-        return GetHeaders(HeaderUtil.RequestHeaderNames, (HTTP_KNOWN_HEADER*)&pHeaders->KnownHeaders, pHeaders->pUnknownHeaders, pHeaders->UnknownHeaderCount);
-    }
+    internal static List<KeyValuePair<String, String>> GetHeaders(HTTP_REQUEST_V2* pRequest) =>
+        GetHeaders(HeaderUtil.RequestHeaderNames, &pRequest->RequestV1.Headers.KnownHeaders, pRequest->RequestV1.Headers.pUnknownHeaders, pRequest->RequestV1.Headers.UnknownHeaderCount);
 
-    internal static List<KeyValuePair<String, String>> GetHeaders(HTTP_RESPONSE_V2* pResponse)
-    {
-        HTTP_RESPONSE_HEADERS* pHeaders = &pResponse->ResponseV1.Headers;
-        return GetHeaders(HeaderUtil.ResponseHeaderNames, (HTTP_KNOWN_HEADER*)&pHeaders->KnownHeaders, pHeaders->pUnknownHeaders, pHeaders->UnknownHeaderCount);
-    }
+    internal static List<KeyValuePair<String, String>> GetHeaders(HTTP_RESPONSE_V2* pResponse) =>
+        GetHeaders(HeaderUtil.ResponseHeaderNames, &pResponse->ResponseV1.Headers.KnownHeaders, pResponse->ResponseV1.Headers.pUnknownHeaders, pResponse->ResponseV1.Headers.UnknownHeaderCount);
 
-    /// <summary>
-    /// Header bytes are read as Latin-1, so every byte value survives as one character.
-    /// </summary>
-    internal static String GetString(SByte* pValue, Int32 length)
-    {
-        return new String(pValue, 0, length, Encoding.Latin1);
-    }
+    // Header bytes are read as Latin-1, so that every byte value survives as one character.
+    internal static String GetString(SByte* pValue, Int32 length) => new String(pValue, 0, length, Encoding.Latin1);
 
-    private static List<KeyValuePair<String, String>> GetHeaders(String[] knownNames, HTTP_KNOWN_HEADER* pKnownHeaders, HTTP_UNKNOWN_HEADER* pUnknownHeaders, Int32 unknownCount)
+    private static List<KeyValuePair<String, String>> GetHeaders(String[] knownNames, void* pKnownHeaders, HTTP_UNKNOWN_HEADER* pUnknownHeaders, Int32 unknownCount)
     {
         var headers = new List<KeyValuePair<String, String>>();
 
         for (Int32 i = 0; i < knownNames.Length; i++)
         {
-            if (pKnownHeaders[i].pRawValue != null)
+            HTTP_KNOWN_HEADER* pHeader = (HTTP_KNOWN_HEADER*)pKnownHeaders + i;
+
+            if (pHeader->pRawValue != null)
             {
-                headers.Add(new KeyValuePair<String, String>(knownNames[i], GetString(pKnownHeaders[i].pRawValue, pKnownHeaders[i].RawValueLength)));
+                headers.Add(KeyValuePair.Create(knownNames[i], GetString(pHeader->pRawValue, pHeader->RawValueLength)));
             }
         }
 
-        for (Int32 i = 0; i < unknownCount; i++)
+        for (HTTP_UNKNOWN_HEADER* pHeader = pUnknownHeaders; pHeader < pUnknownHeaders + unknownCount; pHeader++)
         {
-            HTTP_UNKNOWN_HEADER* pHeader = &pUnknownHeaders[i];
-            headers.Add(new KeyValuePair<String, String>(GetString(pHeader->pName, pHeader->NameLength), GetString(pHeader->pRawValue, pHeader->RawValueLength)));
+            headers.Add(KeyValuePair.Create(GetString(pHeader->pName, pHeader->NameLength), GetString(pHeader->pRawValue, pHeader->RawValueLength)));
         }
 
         return headers;

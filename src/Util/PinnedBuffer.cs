@@ -3,9 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-/// <summary>
-/// Keeps a managed buffer at a fixed address while native code reads or writes it.
-/// </summary>
+// Keeps a managed buffer at one address while native code reads or writes it.
 internal sealed unsafe class PinnedBuffer : IDisposable
 {
     private GCHandle _handle;
@@ -23,16 +21,8 @@ internal sealed unsafe class PinnedBuffer : IDisposable
     internal static void ValidateBufferOffsets(Byte[] buffer, Int32 offset, Int32 count)
     {
         ArgumentNullException.ThrowIfNull(buffer);
-
-        if (offset < 0 || offset > buffer.Length)
-        {
-            throw new ArgumentOutOfRangeException("offset");
-        }
-
-        if (count < 0 || count > buffer.Length - offset)
-        {
-            throw new ArgumentOutOfRangeException("count");
-        }
+        ArgumentOutOfRangeException.ThrowIfGreaterThan((UInt32)offset, (UInt32)buffer.Length, nameof(offset));
+        ArgumentOutOfRangeException.ThrowIfGreaterThan((UInt32)count, (UInt32)(buffer.Length - offset), nameof(count));
     }
 
     public void Dispose()

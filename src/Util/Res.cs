@@ -2,9 +2,7 @@ using System;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-/// <summary>
-/// The messages of the exceptions that the module throws.
-/// </summary>
+// The messages of the module's exceptions.
 internal static class Res
 {
     internal const String HttpContext_NotAWebSocketRequest = "The request is not a WebSocket request.";

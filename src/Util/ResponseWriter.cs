@@ -5,14 +5,11 @@ using Microsoft.AspNet.Loader.IIS.NativeStructures;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-/// <summary>
-/// Buffers the response body until it is flushed. A flush hands the bytes to the native response as one
-/// entity chunk in native memory, which stays valid until the flush completes and the writer is disposed.
-/// A disposed writer holds nothing and can buffer again.
-/// </summary>
+// Buffers the response body. A flush hands the bytes to the native response as one entity chunk in native
+// memory, which stays valid until the flush completes and the writer is disposed; the writer then buffers anew.
 internal sealed unsafe class ResponseWriter : IDisposable
 {
-    // Past this many buffered bytes, a write flushes instead of letting the buffer grow.
+    // Past this many buffered bytes a write flushes rather than let the buffer grow.
     private const Int32 FlushThreshold = 64 * 1024;
 
     private readonly HTTP_RESPONSE_V2* _pNativeHttpResponse;
@@ -24,33 +21,21 @@ internal sealed unsafe class ResponseWriter : IDisposable
         _pNativeHttpResponse = pNativeHttpResponse;
     }
 
-    internal Boolean HasData
-    {
-        get { return _buffer.Length > 0; }
-    }
+    internal Boolean HasData => _buffer.Length > 0;
 
-    internal Boolean ShouldFlushToResponse
-    {
-        get { return _buffer.Length >= FlushThreshold; }
-    }
+    internal Boolean ShouldFlushToResponse => _buffer.Length >= FlushThreshold;
 
-    internal void Append(Byte[] buffer, Int32 offset, Int32 count)
-    {
-        _buffer.Write(buffer, offset, count);
-    }
+    internal void Append(Byte[] buffer, Int32 offset, Int32 count) => _buffer.Write(buffer, offset, count);
 
     internal Int64 PrepareToFlushToResponse()
     {
-        FreeFlushedChunk();
-        Int32 length = (Int32)_buffer.Length;
-        _pFlushedChunk = (HTTP_DATA_CHUNK*)NativeMemory.Alloc((UIntPtr)(sizeof(HTTP_DATA_CHUNK) + length));
-        *_pFlushedChunk = default(HTTP_DATA_CHUNK);
-        _pFlushedChunk->DataChunkType = HTTP_DATA_CHUNK_TYPE.HttpDataChunkFromMemory;
+        var length = (Int32)_buffer.Length;
+        NativeMemory.Free(_pFlushedChunk);
+        _pFlushedChunk = (HTTP_DATA_CHUNK*)NativeMemory.AllocZeroed((UIntPtr)(sizeof(HTTP_DATA_CHUNK) + length));
         _pFlushedChunk->Union.FromMemory.pBuffer = (IntPtr)(_pFlushedChunk + 1);
         _pFlushedChunk->Union.FromMemory.BufferLength = (UInt32)length;
         _buffer.GetBuffer().AsSpan(0, length).CopyTo(new Span<Byte>(_pFlushedChunk + 1, length));
         _buffer.SetLength(0);
-
         _pNativeHttpResponse->ResponseV1.pEntityChunks = _pFlushedChunk;
         _pNativeHttpResponse->ResponseV1.EntityChunkCount = 1;
         return length;
@@ -58,13 +43,8 @@ internal sealed unsafe class ResponseWriter : IDisposable
 
     void IDisposable.Dispose()
     {
-        FreeFlushedChunk();
-        _buffer.SetLength(0);
-    }
-
-    private void FreeFlushedChunk()
-    {
         NativeMemory.Free(_pFlushedChunk);
         _pFlushedChunk = null;
+        _buffer.SetLength(0);
     }
 }

@@ -2,11 +2,8 @@ using System;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-/// <summary>
-/// Reads a token binding message (RFC 8471): a list of TokenBindings, each a type, a TokenBindingID
-/// (the key parameters byte and the length-prefixed key), a signature and extensions. Lengths are
-/// two bytes, big-endian.
-/// </summary>
+// Reads a token binding message (RFC 8471): TokenBindings, each a type, a TokenBindingID (the key parameters
+// byte and the key), a signature and extensions, each of the last three behind a two-byte big-endian length.
 internal static unsafe class TokenBindingUtil
 {
     private const Byte ProvidedTokenBinding = 0;
@@ -14,40 +11,34 @@ internal static unsafe class TokenBindingUtil
 
     internal static void GetTokenBindingIds(Byte* pMessage, UInt32 messageSize, out Byte[] providedTokenBindingId, out Byte[] referredTokenBindingId)
     {
-        providedTokenBindingId = null;
-        referredTokenBindingId = null;
+        providedTokenBindingId = referredTokenBindingId = null;
         var message = new ReadOnlySpan<Byte>(pMessage, checked((Int32)messageSize));
         ReadOnlySpan<Byte> tokenBindings = TakeVector(ref message);
 
         while (!tokenBindings.IsEmpty)
         {
             Byte tokenBindingType = Take(ref tokenBindings, 1)[0];
-            ReadOnlySpan<Byte> tokenBindingIdStart = tokenBindings;
+            ReadOnlySpan<Byte> tokenBindingId = tokenBindings;
             Take(ref tokenBindings, 1);
             TakeVector(ref tokenBindings);
-            Byte[] tokenBindingId = tokenBindingIdStart.Slice(0, tokenBindingIdStart.Length - tokenBindings.Length).ToArray();
+            tokenBindingId = tokenBindingId.Slice(0, tokenBindingId.Length - tokenBindings.Length);
             TakeVector(ref tokenBindings); // signature
             TakeVector(ref tokenBindings); // extensions
 
             if (tokenBindingType == ProvidedTokenBinding)
             {
-                providedTokenBindingId = tokenBindingId;
+                providedTokenBindingId = tokenBindingId.ToArray();
             }
             else if (tokenBindingType == ReferredTokenBinding)
             {
-                referredTokenBindingId = tokenBindingId;
+                referredTokenBindingId = tokenBindingId.ToArray();
             }
         }
     }
 
     private static ReadOnlySpan<Byte> Take(ref ReadOnlySpan<Byte> data, Int32 length)
     {
-        if (length > data.Length)
-        {
-            throw new FormatException("The token binding message is cut short.");
-        }
-
-        ReadOnlySpan<Byte> taken = data.Slice(0, length);
+        ReadOnlySpan<Byte> taken = (length <= data.Length) ? data.Slice(0, length) : throw new FormatException("The token binding message is cut short.");
         data = data.Slice(length);
         return taken;
     }

@@ -65,7 +65,10 @@ public sealed class IisServer
         return ((IPEndPoint)_listener.LocalEndpoint).Port;
     }
 
-    public void Stop() => _listener.Stop();
+    public void Stop()
+    {
+        _listener.Stop();
+    }
 
     private async void AcceptConnectionsAsync()
     {
@@ -91,10 +94,10 @@ internal sealed unsafe class Exchange
     private readonly IisServer _server;
     private readonly TcpClient _client;
     private readonly List<IntPtr> _allocations = new List<IntPtr>();
-    private readonly List<KeyValuePair<String, String>> _headers = new List<KeyValuePair<String, String>>();
     private readonly TaskCompletionSource _completed = new TaskCompletionSource();
     private Task _disconnectWatcher = Task.CompletedTask;
     private Stream _stream;
+    private List<KeyValuePair<String, String>> _headers;
     private String[] _requestLine;
     private String _path;
     private String _queryString;
@@ -114,9 +117,10 @@ internal sealed unsafe class Exchange
         _client = client;
     }
 
-    internal static Exchange Of(void* pObject) => (Exchange)GCUtil.GetTarget(*(IntPtr*)pObject);
-
-    private T* Allocate<T>() where T : unmanaged => (T*)Allocate((UInt32)sizeof(T));
+    internal static Exchange Of(void* pObject)
+    {
+        return (Exchange)GCUtil.GetTarget(*(IntPtr*)pObject);
+    }
 
     internal void* Allocate(UInt32 size)
     {
@@ -128,6 +132,34 @@ internal sealed unsafe class Exchange
         }
 
         return pMemory;
+    }
+
+    private T* Allocate<T>() where T : unmanaged
+    {
+        return (T*)Allocate((UInt32)sizeof(T));
+    }
+
+    private Byte* Copy(Byte[] value)
+    {
+        var pValue = (Byte*)Allocate((UInt32)value.Length);
+        value.CopyTo(new Span<Byte>(pValue, value.Length));
+        return pValue;
+    }
+
+    private SByte* Copy(String value, out UInt16 length)
+    {
+        return HeaderUtil.CopyToRequestMemory(_server.InteropFunctions, (IIS_IHttpContext3*)_pObject, value, out length);
+    }
+
+    private Char* CopyUtf16(String value, out UInt16 byteLength)
+    {
+        byteLength = (UInt16)(value.Length * 2);
+        return (Char*)Copy(Encoding.Unicode.GetBytes(value));
+    }
+
+    private String GetHeader(String name)
+    {
+        return _headers.FirstOrDefault(header => header.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
     }
 
     internal void Run()
@@ -167,8 +199,6 @@ internal sealed unsafe class Exchange
         }
     }
 
-    private String GetHeader(String name) => _headers.FirstOrDefault(header => header.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
-
     private void LayOutRequest()
     {
         var head = new StringBuilder();
@@ -184,7 +214,7 @@ internal sealed unsafe class Exchange
         Int32 queryStart = (_requestLine[1] + "?").IndexOf('?');
         _path = Uri.UnescapeDataString(_requestLine[1].Substring(0, queryStart));
         _queryString = _requestLine[1].Substring(queryStart);
-        _headers.AddRange(lines.Skip(1).Select(line => line.Split(':', 2)).Select(parts => KeyValuePair.Create(parts[0].Trim(), parts[1].Trim())));
+        _headers = lines.Skip(1).Select(line => line.Split(':', 2)).Select(parts => KeyValuePair.Create(parts[0].Trim(), parts[1].Trim())).ToList();
         _bodyRemaining = Int64.Parse(GetHeader("Content-Length") ?? "0");
         _isWebSocketRequest = "websocket".Equals(GetHeader("Upgrade"), StringComparison.OrdinalIgnoreCase);
 
@@ -192,22 +222,25 @@ internal sealed unsafe class Exchange
         _pCachePolicy = Allocate<HTTP_CACHE_POLICY>();
         _pTraceActivityId = Allocate<Guid>();
         *_pTraceActivityId = Guid.NewGuid();
+        _pResponse = Allocate<HTTP_RESPONSE_V2>();
+        _pResponse->ResponseV1.StatusCode = 200;
+        _pResponse->ResponseV1.pReason = Copy("OK", out _pResponse->ResponseV1.ReasonLength);
         _pRequest = Allocate<HTTP_REQUEST_V2>();
         HTTP_REQUEST_V1* pRequest = &_pRequest->RequestV1;
         pRequest->Version.MajorVersion = (UInt16)(_requestLine[2][5] - '0');
         pRequest->Version.MinorVersion = (UInt16)(_requestLine[2][7] - '0');
         HTTP_VERB verb;
         pRequest->Verb = (Enum.TryParse("HttpVerb" + _requestLine[0], out verb) && verb > HTTP_VERB.HttpVerbInvalid) ? verb : HTTP_VERB.HttpVerbUnknown;
-        pRequest->pUnknownVerb = CopyString(_requestLine[0], out pRequest->UnknownVerbLength);
-        pRequest->pRawUrl = CopyString(_requestLine[1], out pRequest->RawUrlLength);
+        pRequest->pUnknownVerb = Copy(_requestLine[0], out pRequest->UnknownVerbLength);
+        pRequest->pRawUrl = Copy(_requestLine[1], out pRequest->RawUrlLength);
         String host = GetHeader("Host") ?? "localhost";
         pRequest->CookedUrl.pFullUrl = CopyUtf16((_server.Certificate != null ? "https://" : "http://") + host + _path + _queryString, out pRequest->CookedUrl.FullUrlLength);
         pRequest->CookedUrl.pHost = CopyUtf16(host, out pRequest->CookedUrl.HostLength);
         pRequest->CookedUrl.pAbsPath = CopyUtf16(_path, out pRequest->CookedUrl.AbsPathLength);
         pRequest->CookedUrl.pQueryString = CopyUtf16(_queryString, out pRequest->CookedUrl.QueryStringLength);
         // The framework lays out an IPv4 address as Windows does: family 2, the port in network order, the address.
-        pRequest->Address.pLocalAddress = (SOCKADDR*)CopyBytes(_client.Client.LocalEndPoint.Serialize().Buffer.ToArray());
-        pRequest->Address.pRemoteAddress = (SOCKADDR*)CopyBytes(_client.Client.RemoteEndPoint.Serialize().Buffer.ToArray());
+        pRequest->Address.pLocalAddress = (SOCKADDR*)Copy(_client.Client.LocalEndPoint.Serialize().Buffer.ToArray());
+        pRequest->Address.pRemoteAddress = (SOCKADDR*)Copy(_client.Client.RemoteEndPoint.Serialize().Buffer.ToArray());
 
         // A name sent again, or one without a known slot, goes into the unknown headers, so every value is kept.
         var pKnownHeaders = (HTTP_KNOWN_HEADER*)&pRequest->Headers.KnownHeaders;
@@ -215,17 +248,17 @@ internal sealed unsafe class Exchange
 
         foreach (KeyValuePair<String, String> header in _headers)
         {
-            Int32 index = Array.FindIndex(HeaderUtil.RequestHeaderNames, name => name.Equals(header.Key, StringComparison.OrdinalIgnoreCase));
+            HTTP_KNOWN_HEADER* pKnownHeader = &pKnownHeaders[Array.FindIndex(HeaderUtil.RequestHeaderNames, name => name.Equals(header.Key, StringComparison.OrdinalIgnoreCase))];
 
-            if (index >= 0 && pKnownHeaders[index].pRawValue == null)
+            if (pKnownHeader >= pKnownHeaders && pKnownHeader->pRawValue == null)
             {
-                pKnownHeaders[index].pRawValue = CopyString(header.Value, out pKnownHeaders[index].RawValueLength);
+                pKnownHeader->pRawValue = Copy(header.Value, out pKnownHeader->RawValueLength);
                 continue;
             }
 
             HTTP_UNKNOWN_HEADER* pHeader = &pRequest->Headers.pUnknownHeaders[pRequest->Headers.UnknownHeaderCount++];
-            pHeader->pName = CopyString(header.Key, out pHeader->NameLength);
-            pHeader->pRawValue = CopyString(header.Value, out pHeader->RawValueLength);
+            pHeader->pName = Copy(header.Key, out pHeader->NameLength);
+            pHeader->pRawValue = Copy(header.Value, out pHeader->RawValueLength);
         }
 
         if (_stream is SslStream sslStream)
@@ -235,9 +268,9 @@ internal sealed unsafe class Exchange
             if (sslStream.RemoteCertificate != null)
             {
                 Byte[] encodedCertificate = sslStream.RemoteCertificate.GetRawCertData();
-                pRequest->pSslInfo->pClientCertInfo = Allocate<HTTP_SSL_CLIENT_CERT_INFO>();
-                pRequest->pSslInfo->pClientCertInfo->pCertEncoded = CopyBytes(encodedCertificate);
-                pRequest->pSslInfo->pClientCertInfo->CertEncodedSize = (UInt32)encodedCertificate.Length;
+                HTTP_SSL_CLIENT_CERT_INFO* pClientCertInfo = pRequest->pSslInfo->pClientCertInfo = Allocate<HTTP_SSL_CLIENT_CERT_INFO>();
+                pClientCertInfo->pCertEncoded = Copy(encodedCertificate);
+                pClientCertInfo->CertEncodedSize = (UInt32)encodedCertificate.Length;
                 pRequest->pSslInfo->SslClientCertNegotiated = 1;
             }
 
@@ -246,7 +279,7 @@ internal sealed unsafe class Exchange
             {
                 Byte[] message = System.Buffers.Text.Base64Url.DecodeFromChars(GetHeader("Sec-Token-Binding"));
                 var pTokenBindingInfo = Allocate<HTTP_REQUEST_TOKEN_BINDING_INFO>();
-                pTokenBindingInfo->TokenBinding = CopyBytes(message);
+                pTokenBindingInfo->TokenBinding = Copy(message);
                 pTokenBindingInfo->TokenBindingSize = (UInt32)message.Length;
                 _pRequest->pRequestInfo = Allocate<HTTP_REQUEST_INFO>();
                 _pRequest->pRequestInfo->InfoType = HTTP_REQUEST_INFO_TYPE.HttpRequestInfoTypeSslTokenBinding;
@@ -254,25 +287,6 @@ internal sealed unsafe class Exchange
                 _pRequest->RequestInfoCount = 1;
             }
         }
-
-        _pResponse = Allocate<HTTP_RESPONSE_V2>();
-        _pResponse->ResponseV1.StatusCode = 200;
-        _pResponse->ResponseV1.pReason = CopyString("OK", out _pResponse->ResponseV1.ReasonLength);
-    }
-
-    private SByte* CopyString(String value, out UInt16 length) => HeaderUtil.CopyToRequestMemory(_server.InteropFunctions, (IIS_IHttpContext3*)_pObject, value, out length);
-
-    private Char* CopyUtf16(String value, out UInt16 byteLength)
-    {
-        byteLength = (UInt16)(value.Length * 2);
-        return (Char*)CopyBytes(Encoding.Unicode.GetBytes(value));
-    }
-
-    private Byte* CopyBytes(Byte[] value)
-    {
-        var pValue = (Byte*)Allocate((UInt32)value.Length);
-        value.CopyTo(new Span<Byte>(pValue, value.Length));
-        return pValue;
     }
 
     // Sends the chunks, the first time after the status line and the headers of the native response.
@@ -283,31 +297,31 @@ internal sealed unsafe class Exchange
             if (!_headersSent && !SuppressHeaders)
             {
                 HTTP_RESPONSE_V1* pResponse = &_pResponse->ResponseV1;
-                String head = "HTTP/1.1 " + pResponse->StatusCode + " " + NativeStructuresUtil.GetString(pResponse->pReason, pResponse->ReasonLength) + "\r\n"
-                    + String.Concat(NativeStructuresUtil.GetHeaders(_pResponse).Select(header => header.Key + ": " + header.Value + "\r\n"));
                 // RFC 6455: the accept value is the SHA-1 of the client's key and the protocol's GUID.
                 _upgraded = _isWebSocketRequest && pResponse->StatusCode == 101;
-                head += _upgraded
-                    ? "Upgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(GetHeader("Sec-WebSocket-Key") + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"))) + "\r\n\r\n"
-                    : "Connection: close\r\n\r\n";
-                _stream.Write(Encoding.Latin1.GetBytes(head));
+                String head = "HTTP/1.1 " + pResponse->StatusCode + " " + NativeStructuresUtil.GetString(pResponse->pReason, pResponse->ReasonLength) + "\r\n"
+                    + String.Concat(NativeStructuresUtil.GetHeaders(_pResponse).Select(header => header.Key + ": " + header.Value + "\r\n"))
+                    + (_upgraded ? "Upgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(GetHeader("Sec-WebSocket-Key") + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"))) : "Connection: close");
+                _stream.Write(Encoding.Latin1.GetBytes(head + "\r\n\r\n"));
             }
 
             _headersSent = true;
 
-            for (Int32 i = 0; i < chunkCount; i++)
+            for (HTTP_DATA_CHUNK* pChunk = pChunks; pChunk < pChunks + chunkCount; pChunk++)
             {
-                HTTP_DATA_CHUNK_FROM_FILE_HANDLE* pFile = &pChunks[i].Union.FromFileHandle;
+                HTTP_DATA_CHUNK_FROM_FILE_HANDLE* pFile = &pChunk->Union.FromFileHandle;
+                var data = new Byte[(pChunk->DataChunkType == HTTP_DATA_CHUNK_TYPE.HttpDataChunkFromFileHandle) ? pFile->ByteRange.Length : pChunk->Union.FromMemory.BufferLength];
 
-                if (pChunks[i].DataChunkType == HTTP_DATA_CHUNK_TYPE.HttpDataChunkFromFileHandle)
+                if (pChunk->DataChunkType == HTTP_DATA_CHUNK_TYPE.HttpDataChunkFromFileHandle)
                 {
-                    var data = new Byte[pFile->ByteRange.Length];
-                    _stream.Write(data, 0, RandomAccess.Read(new SafeFileHandle(pFile->FileHandle, false), data, (Int64)pFile->ByteRange.StartingOffset));
+                    Array.Resize(ref data, RandomAccess.Read(new SafeFileHandle(pFile->FileHandle, false), data, (Int64)pFile->ByteRange.StartingOffset));
                 }
                 else
                 {
-                    _stream.Write(new ReadOnlySpan<Byte>((Byte*)pChunks[i].Union.FromMemory.pBuffer, (Int32)pChunks[i].Union.FromMemory.BufferLength));
+                    Marshal.Copy(pChunk->Union.FromMemory.pBuffer, data, 0, data.Length);
                 }
+
+                _stream.Write(data);
             }
 
             // The last data of the response ends the body: the client sees the end of the stream.
@@ -363,32 +377,6 @@ internal sealed unsafe class Exchange
         return 0;
     }
 
-    private String GetServerVariable(String name)
-    {
-        var localEndPoint = (IPEndPoint)_client.Client.LocalEndPoint;
-        var remoteEndPoint = (IPEndPoint)_client.Client.RemoteEndPoint;
-
-        switch (name)
-        {
-            case "APPL_PHYSICAL_PATH": return _server.PhysicalPath;
-            case "AUTH_TYPE": return String.Empty;
-            case "CONTENT_LENGTH": return GetHeader("Content-Length") ?? "0";
-            case "CONTENT_TYPE": return GetHeader("Content-Type") ?? String.Empty;
-            case "HTTPS": return (_server.Certificate != null) ? "on" : "off";
-            case "IIS_EnableDynamicCompression": return _compressionOff ? "0" : "1";
-            case "LOCAL_ADDR": return localEndPoint.Address.ToString();
-            case "QUERY_STRING": return _queryString.TrimStart('?');
-            case "REMOTE_ADDR": return remoteEndPoint.Address.ToString();
-            case "REMOTE_PORT": return remoteEndPoint.Port.ToString();
-            case "REQUEST_METHOD": return _requestLine[0];
-            case "SERVER_NAME": return (GetHeader("Host") ?? "localhost").Split(':')[0];
-            case "SERVER_PORT": return localEndPoint.Port.ToString();
-            case "SERVER_PROTOCOL": return _requestLine[2];
-            case "URL": return _path;
-            default: return null;
-        }
-    }
-
     internal Int32 PostCompletion()
     {
         _server.Log.WriteLine("{0} {1} {2} {3} cache={4}/{5}s compression={6} needDisconnect={7} reset={8} {9}", *_pTraceActivityId,
@@ -410,7 +398,7 @@ internal sealed unsafe class Exchange
         var pBuffer = (IntPtr)pvBuffer;
         Task.Run(() =>
         {
-            Int32 hr = 0;
+            Int32 hr = CompletionCallbackHelper.HResultEndOfFile;
             Int32 bytesRead = 0;
 
             try
@@ -419,7 +407,7 @@ internal sealed unsafe class Exchange
                 Int32 wanted = (Int32)(exchange._upgraded ? cbBuffer : Math.Min(cbBuffer, exchange._bodyRemaining));
                 bytesRead = (wanted == 0) ? 0 : exchange._stream.Read(new Span<Byte>((Byte*)pBuffer, wanted));
                 exchange._bodyRemaining -= bytesRead;
-                hr = (bytesRead == 0) ? CompletionCallbackHelper.HResultEndOfFile : 0;
+                hr = (bytesRead == 0) ? hr : 0;
             }
             catch (Exception e)
             {
@@ -465,9 +453,30 @@ internal sealed unsafe class Exchange
 
     internal static Int32 GetServerVariable(IIS_IHttpContext3* pHttpContext, String pszVariableName, out Char* ppszValue, out UInt32 pcchValueLength)
     {
-        String value = Of(pHttpContext).GetServerVariable(pszVariableName);
-        ppszValue = Of(pHttpContext).CopyUtf16(value ?? String.Empty, out _);
-        pcchValueLength = (UInt32)(value ?? String.Empty).Length;
+        Exchange exchange = Of(pHttpContext);
+        var localEndPoint = (IPEndPoint)exchange._client.Client.LocalEndPoint;
+        var remoteEndPoint = (IPEndPoint)exchange._client.Client.RemoteEndPoint;
+        String value = pszVariableName switch
+        {
+            "APPL_PHYSICAL_PATH" => exchange._server.PhysicalPath,
+            "AUTH_TYPE" => "",
+            "CONTENT_LENGTH" => exchange.GetHeader("Content-Length") ?? "0",
+            "CONTENT_TYPE" => exchange.GetHeader("Content-Type") ?? "",
+            "HTTPS" => (exchange._server.Certificate != null) ? "on" : "off",
+            "IIS_EnableDynamicCompression" => exchange._compressionOff ? "0" : "1",
+            "LOCAL_ADDR" => localEndPoint.Address.ToString(),
+            "QUERY_STRING" => exchange._queryString.TrimStart('?'),
+            "REMOTE_ADDR" => remoteEndPoint.Address.ToString(),
+            "REMOTE_PORT" => remoteEndPoint.Port.ToString(),
+            "REQUEST_METHOD" => exchange._requestLine[0],
+            "SERVER_NAME" => (exchange.GetHeader("Host") ?? "localhost").Split(':')[0],
+            "SERVER_PORT" => localEndPoint.Port.ToString(),
+            "SERVER_PROTOCOL" => exchange._requestLine[2],
+            "URL" => exchange._path,
+            _ => null
+        };
+        ppszValue = exchange.CopyUtf16(value ?? "", out _);
+        pcchValueLength = (UInt32)(value ?? "").Length;
         // HRESULT_FROM_WIN32(ERROR_INVALID_INDEX) for a name that isn't known.
         return (value == null) ? unchecked((Int32)0x80070585) : 0;
     }

@@ -1,0 +1,433 @@
+using System;
+using System.Buffers.Text;
+using System.IO;
+using System.Linq;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using IisStandIn;
+using Microsoft.AspNet.Http;
+using Microsoft.AspNet.Loader.IIS.Util;
+using Xunit;
+
+namespace Tests;
+
+// Each test runs a handler through the IIS stand-in over loopback; the stand-in's log shows what reached IIS.
+public class JobTests
+{
+    private const String Get = "GET / HTTP/1.1\r\n\r\n";
+    private readonly StringWriter _log = new StringWriter();
+    private readonly X509Certificate2 _serverCertificate = CreateCertificate("CN=localhost");
+
+    private async Task<String> Send(Func<IHttpContext, Task> handler, String request = Get, Func<Stream, Task> afterRequest = null, Boolean tls = false, X509Certificate2 clientCertificate = null)
+    {
+        var server = new IisServer(Path.GetTempPath(), handler, tls ? _serverCertificate : null, _log);
+        using var client = new TcpClient("127.0.0.1", server.Start(0));
+        Stream stream = client.GetStream();
+
+        if (tls)
+        {
+            stream = new SslStream(stream, false, (sender, certificate, chain, errors) => true, (sender, host, certificates, remote, issuers) => clientCertificate);
+            await ((SslStream)stream).AuthenticateAsClientAsync("localhost");
+        }
+
+        await stream.WriteAsync(Encoding.Latin1.GetBytes(request));
+        await (afterRequest ?? (_ => Task.CompletedTask))(stream);
+        // A job that never ends its response fails here instead of hanging the run.
+        String response = await new StreamReader(stream, Encoding.Latin1).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(20));
+        server.Stop();
+        return response;
+    }
+
+    private Task<String> Run(Action<IHttpContext> handler) => Send(context =>
+    {
+        handler(context);
+        return Task.CompletedTask;
+    });
+
+    private static Task Write(IHttpContext context, Object text)
+    {
+        Byte[] bytes = Encoding.UTF8.GetBytes(text.ToString());
+        return context.Response.WriteEntityBodyAsync(bytes, 0, bytes.Length);
+    }
+
+    private static X509Certificate2 CreateCertificate(String subject) =>
+        new CertificateRequest(subject, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+
+    [Fact]
+    public async Task RequestLine()
+    {
+        Func<IHttpContext, Task> handler = context => Write(context, String.Join("|", context.Request.HttpMethod, context.Request.Path, context.Request.QueryString,
+            context.Request.HttpVersion, context.Request.IsHttps, context.Request.LocalEndPoint, context.Request.RemoteEndPoint.Address));
+
+        Assert.Matches("\r\n\r\nPURGE\\|/a b\\|x=1&y\\|1.1\\|False\\|127.0.0.1:[1-9][0-9]*\\|127.0.0.1$", await Send(handler, "PURGE /a%20b?x=1&y HTTP/1.1\r\n\r\n"));
+        Assert.Matches("\r\n\r\nGET\\|/\\|\\|1.0\\|", await Send(handler, "GET / HTTP/1.0\r\n\r\n"));
+    }
+
+    [Fact]
+    public async Task RequestHeadersKeepEveryValue()
+    {
+        String response = await Send(context => Write(context, String.Join("|", new[] { "Accept", "x-custom", "X-Twice" }.Select(name => String.Join(",", context.Request.Headers[name])))),
+            "GET / HTTP/1.1\r\nAccept: text/plain\r\nX-Custom: a b\r\nX-Twice: 1\r\nAccept: */*\r\nX-Twice: 2\r\n\r\n");
+
+        Assert.EndsWith("\r\n\r\ntext/plain,*/*|a b|1,2", response);
+    }
+
+    [Fact]
+    public async Task RequestBodyIsReadWhole()
+    {
+        String response = await Send(async context =>
+        {
+            // Bad bounds throw before the I/O slot is taken, so later reads still work.
+            Assert.Throws<ArgumentOutOfRangeException>(() => { context.Request.ReadEntityBodyAsync(new Byte[4], 3, 2); });
+            Assert.Throws<ArgumentOutOfRangeException>(() => { context.Request.ReadEntityBodyAsync(new Byte[4], -1, 1); });
+            var body = new MemoryStream();
+            var buffer = new Byte[3];
+            Int32 read;
+
+            while ((read = await context.Request.ReadEntityBodyAsync(buffer, 0, 3)) > 0)
+            {
+                body.Write(buffer, 0, read);
+            }
+
+            await Write(context, Encoding.UTF8.GetString(body.ToArray()) + "|" + await context.Request.ReadEntityBodyAsync(buffer, 0, 3));
+        }, "POST / HTTP/1.1\r\nContent-Length: 11\r\n\r\nhello world");
+
+        Assert.EndsWith("\r\n\r\nhello world|0", response);
+    }
+
+    [Fact]
+    public async Task SecondReadWhileOneIsPendingThrows()
+    {
+        var secondReadFailed = new TaskCompletionSource();
+        String response = await Send(async context =>
+        {
+            Task<Int32> pending = context.Request.ReadEntityBodyAsync(new Byte[5], 0, 5);
+            Assert.Throws<InvalidOperationException>(() => { context.Request.ReadEntityBodyAsync(new Byte[5], 0, 5); });
+            secondReadFailed.SetResult();
+            await Write(context, await pending);
+        }, "POST / HTTP/1.1\r\nContent-Length: 5\r\n\r\n", async stream =>
+        {
+            await secondReadFailed.Task;
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("12345"));
+        });
+
+        Assert.EndsWith("\r\n\r\n5", response);
+    }
+
+    [Fact]
+    public async Task StatusCodeIsSentWithItsPhrase()
+    {
+        String response = await Send(async context =>
+        {
+            Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 100);
+            Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 600);
+            context.Response.StatusCode = 404;
+            await context.Response.FlushAsync(false);
+            Assert.Throws<InvalidOperationException>(() => context.Response.StatusCode = 200);
+            await Write(context, "checked");
+        });
+
+        Assert.StartsWith("HTTP/1.1 404 Not Found\r\n", response);
+        Assert.EndsWith("checked", response);
+    }
+
+    [Fact]
+    public async Task ResponseHeadersAndDeclaredLengthArrive()
+    {
+        String response = await Send(async context =>
+        {
+            context.Response.Headers["X-Custom"] = new[] { "a", "b" };
+            context.Response.Headers["Content-Type"] = new[] { "text/plain" };
+            context.Response.Headers.Add("Content-Length", new[] { "11" });
+            await Write(context, "hello ");
+            await context.Response.FlushAsync(false);
+            Assert.Throws<InvalidOperationException>(() => context.Response.Headers["X-Late"] = new[] { "c" });
+            await Write(context, "world");
+        });
+
+        Assert.All(new[] { "Content-Type: text/plain", "Content-Length: 11", "X-Custom: a\r\nX-Custom: b" }, header => Assert.Contains("\r\n" + header + "\r\n", response));
+        Assert.EndsWith("\r\n\r\nhello world", response);
+    }
+
+    [Fact]
+    public async Task BufferedWritesArriveInOrder()
+    {
+        String response = await Send(async context =>
+        {
+            await Write(context, "one ");
+            await Write(context, "two ");
+            await context.Response.FlushAsync(false);
+            await Write(context, "three");
+        });
+
+        Assert.EndsWith("\r\n\r\none two three", response);
+    }
+
+    [Fact]
+    public async Task UnbufferedWritesGoOutAtOnce()
+    {
+        var firstSeen = new TaskCompletionSource();
+        var endSeen = new TaskCompletionSource();
+        String received = "";
+        await Send(async context =>
+        {
+            context.Response.DisableBuffering();
+            await Write(context, "first");
+            await firstSeen.Task;
+            await Write(context, "last");
+            await context.Response.FlushAsync(true);
+            await endSeen.Task;
+        }, Get, async stream =>
+        {
+            var reader = new StreamReader(stream, Encoding.Latin1);
+
+            while (!received.EndsWith("first"))
+            {
+                received += (Char)reader.Read();
+            }
+
+            firstSeen.SetResult();
+            received += await reader.ReadToEndAsync();
+            endSeen.SetResult();
+        });
+
+        Assert.EndsWith("\r\n\r\nfirstlast", received);
+    }
+
+    [Fact]
+    public async Task FailureBeforeSendingGives500AndEndedContextIsDisposed()
+    {
+        IHttpContext ended = null;
+        String response = await Send(async context =>
+        {
+            ended = context;
+            await Write(context, "dropped");
+            throw new InvalidOperationException();
+        });
+
+        Assert.StartsWith("HTTP/1.1 500 Internal Server Error\r\n", response);
+        Assert.EndsWith("\r\n\r\n", response);
+        Assert.Throws<ObjectDisposedException>(() => ended.Response.SetNeedDisconnect());
+    }
+
+    [Fact]
+    public async Task FileIsTransmittedAfterWhatWasWritten()
+    {
+        String fileName = Guid.NewGuid() + ".txt";
+        File.WriteAllText(Path.Combine(Path.GetTempPath(), fileName), "0123456789abcdefghij");
+
+        String response = await Send(async context =>
+        {
+            await Write(context, "before|");
+            await context.Response.TransmitFileAsync(fileName, 10, 5);
+            await context.Response.TransmitFileAsync(Path.Combine(Path.GetTempPath(), fileName), 0, null);
+        });
+
+        Assert.EndsWith("\r\n\r\nbefore|abcde0123456789abcdefghij", response);
+    }
+
+    [Fact]
+    public async Task MissingFileEndsIn500()
+    {
+        Exception seen = null;
+        String response = await Send(async context => throw seen = await Record.ExceptionAsync(() => context.Response.TransmitFileAsync("missing.txt", 0, null)));
+
+        Assert.IsType<FileNotFoundException>(seen);
+        Assert.StartsWith("HTTP/1.1 500 ", response);
+    }
+
+    [Fact]
+    public async Task ClientCertificateReachesHandler()
+    {
+        Func<IHttpContext, Task> handler = async context =>
+        {
+            Task<X509Certificate2> certificate = context.Request.GetClientCertificateAsync();
+            Assert.Same(certificate, context.Request.GetClientCertificateAsync());
+            await Write(context, context.Request.IsHttps + "|" + (await certificate)?.Subject);
+        };
+
+        Assert.EndsWith("\r\n\r\nTrue|CN=client", await Send(handler, tls: true, clientCertificate: CreateCertificate("CN=client")));
+        Assert.EndsWith("\r\n\r\nTrue|", await Send(handler, tls: true));
+    }
+
+    [Fact]
+    public async Task TokenBindingIdsAreRead()
+    {
+        // A TokenBinding (RFC 8471): type, TokenBindingID (key parameters, the key behind its length), a 64-byte
+        // signature, no extensions; the message is their list behind its length.
+        Func<Byte, Byte, Byte[]> tokenBinding = (type, key) => new Byte[] { type, 2, 0, 3, key, key, key, 0, 64 }.Concat(new Byte[66]).ToArray();
+        Func<Byte[], Task<String>> send = list => Send(context =>
+        {
+            var info = context.Request.TlsTokenBindingInfo;
+            return Write(context, (info == null) ? "none" : Convert.ToHexString(info.GetProvidedTokenBindingId()) + "|" + Convert.ToHexString(info.GetReferredTokenBindingId() ?? new Byte[0]));
+        }, "GET / HTTP/1.1\r\n" + ((list == null) ? "" : "Sec-Token-Binding: " + Base64Url.EncodeToString(new[] { (Byte)0, (Byte)list.Length }.Concat(list).ToArray()) + "\r\n") + "\r\n", tls: true);
+
+        Assert.EndsWith("\r\n\r\n020003AAAAAA|020003BBBBBB", await send(tokenBinding(0, 0xAA).Concat(tokenBinding(1, 0xBB)).ToArray()));
+        Assert.EndsWith("\r\n\r\n020003AAAAAA|", await send(tokenBinding(0, 0xAA)));
+        Assert.EndsWith("\r\n\r\nnone", await send(null));
+        // A message cut short fails the request instead of being read past its end.
+        Assert.StartsWith("HTTP/1.1 500 ", await send(tokenBinding(0, 0xAA).Take(40).ToArray()));
+    }
+
+    [Fact]
+    public async Task WebSocketEchoesAndCloses()
+    {
+        var serverState = new TaskCompletionSource<WebSocketState>();
+        var server = new IisServer(Path.GetTempPath(), async context =>
+        {
+            WebSocket webSocket = await context.AcceptWebSocketAsync();
+            var buffer = new Byte[100];
+            WebSocketReceiveResult received;
+
+            while ((received = await webSocket.ReceiveAsync(buffer, CancellationToken.None)).CloseStatus == null)
+            {
+                await webSocket.SendAsync(new ArraySegment<Byte>(buffer, 0, received.Count), received.MessageType, true, CancellationToken.None);
+            }
+
+            await webSocket.CloseAsync(received.CloseStatus.Value, received.CloseStatusDescription, CancellationToken.None);
+            serverState.SetResult(webSocket.State);
+        }, null, _log);
+        using var client = new ClientWebSocket();
+        await client.ConnectAsync(new Uri("ws://127.0.0.1:" + server.Start(0) + "/"), CancellationToken.None);
+
+        foreach (WebSocketMessageType type in new[] { WebSocketMessageType.Text, WebSocketMessageType.Binary })
+        {
+            await client.SendAsync(new Byte[] { 104, 105, (Byte)type }, type, true, CancellationToken.None);
+            var buffer = new Byte[100];
+            WebSocketReceiveResult received = await client.ReceiveAsync(buffer, CancellationToken.None);
+            Assert.Equal(type, received.MessageType);
+            Assert.Equal(new Byte[] { 104, 105, (Byte)type }, buffer.Take(received.Count));
+        }
+
+        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
+        Assert.Equal("NormalClosure bye Closed", client.CloseStatus + " " + client.CloseStatusDescription + " " + client.State);
+        Assert.Equal(WebSocketState.Closed, await serverState.Task.WaitAsync(TimeSpan.FromSeconds(20)));
+        server.Stop();
+    }
+
+    [Fact]
+    public async Task PlainRequestIsNoWebSocket()
+    {
+        String response = await Send(async context => await Write(context, (await Assert.ThrowsAsync<InvalidOperationException>(context.AcceptWebSocketAsync)).Message));
+
+        Assert.EndsWith("\r\n\r\n" + Res.HttpContext_NotAWebSocketRequest, response);
+    }
+
+    [Fact]
+    public async Task ServerVariablesComeFromTheRequest()
+    {
+        String response = await Send(context =>
+        {
+            String before = String.Join("|", new[] { "REQUEST_METHOD", "URL", "QUERY_STRING", "REMOTE_ADDR", "HTTPS", "CONTENT_LENGTH", "IIS_EnableDynamicCompression" }.Select(name => context.ServerVariables[name]));
+            context.Response.DisableDynamicCompression();
+            return Write(context, before + "|" + context.ServerVariables["IIS_EnableDynamicCompression"]);
+        }, "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n");
+
+        Assert.EndsWith("\r\n\r\nPOST|/a|b=1|127.0.0.1|off|0|1|0", response);
+        Assert.EndsWith("\r\n\r\n0", await Send(context =>
+        {
+            context.Response.DisableDynamicCompression();
+            return Write(context, context.ServerVariables["IIS_EnableDynamicCompression"]);
+        }));
+        Assert.Contains("compression=off", _log.ToString());
+    }
+
+    [Fact]
+    public async Task ClientDisconnectCancelsTheToken()
+    {
+        var waiting = new TaskCompletionSource();
+        var cancelled = new TaskCompletionSource<Boolean>();
+        IHttpContext ended = null;
+        var server = new IisServer(Path.GetTempPath(), async context =>
+        {
+            ended = context;
+            CancellationToken token = context.ClientDisconnectedToken;
+            Assert.Equal(token, context.ClientDisconnectedToken);
+            waiting.SetResult();
+            cancelled.SetResult(await Task.Delay(20000, token).ContinueWith(delay => delay.IsCanceled));
+        }, null, _log);
+
+        using (var client = new TcpClient("127.0.0.1", server.Start(0)))
+        {
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(Get));
+            await waiting.Task;
+        }
+
+        Assert.True(await cancelled.Task);
+
+        while (_log.ToString() == "")
+        {
+            await Task.Delay(10);
+        }
+
+        Assert.Equal(CancellationToken.None, ended.ClientDisconnectedToken);
+        server.Stop();
+    }
+
+    [Fact]
+    public async Task ConnectionControlsReachTheHost()
+    {
+        await Assert.ThrowsAnyAsync<IOException>(() => Run(context => context.Response.ResetConnection()));
+        Assert.Contains("reset=True", _log.ToString());
+        Assert.Equal("body", await Send(context =>
+        {
+            context.Response.SuppressHeaders();
+            return Write(context, "body");
+        }));
+        await Run(context => context.Response.SetNeedDisconnect());
+        Assert.Contains("needDisconnect=True", _log.ToString());
+    }
+
+    [Fact]
+    public async Task KernelCachingOnlyForSuccess()
+    {
+        foreach (var (secondsToLive, statusCode) in new[] { (60, 200), (60, 404), (-5, 200) })
+        {
+            await Run(context =>
+            {
+                context.Response.SetKernelCacheTimeToLive(secondsToLive);
+                context.Response.StatusCode = (UInt16)statusCode;
+            });
+        }
+
+        Assert.Matches(" 200 cache=HttpCachePolicyTimeToLive/60s .*\n.* 404 cache=HttpCachePolicyNocache/0s .*\n.* 200 cache=HttpCachePolicyNocache/0s ", _log.ToString());
+    }
+
+    [Fact]
+    public async Task RequestMemoryIsUsable()
+    {
+        String response = await Send(context =>
+        {
+            IntPtr memory = context.AllocateRequestMemory(4);
+            Marshal.WriteInt32(memory, 1234);
+            Assert.Throws<OverflowException>(() => context.AllocateRequestMemory(-1));
+            return Write(context, Marshal.ReadInt32(memory));
+        });
+
+        Assert.EndsWith("\r\n\r\n1234", response);
+    }
+
+    [Fact]
+    public async Task SuppressHandlerExecuteDecidesTheCompletionStatus()
+    {
+        await Run(context => { });
+        await Run(context => context.SuppressHandlerExecute = false);
+
+        Assert.Matches("RQ_NOTIFICATION_FINISH_REQUEST\r?\n.*RQ_NOTIFICATION_CONTINUE", _log.ToString());
+    }
+
+    [Fact]
+    public async Task TraceActivityIdAndUserComeFromTheHost()
+    {
+        String response = await Send(context => Write(context, context.TraceActivityId + "|" + (context.User == null)));
+
+        Assert.EndsWith("\r\n\r\n" + _log.ToString().Split(' ')[0] + "|True", response);
+    }
+}
