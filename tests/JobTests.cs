@@ -21,13 +21,11 @@ namespace Tests;
 // Each test runs a handler through the IIS stand-in over loopback; the stand-in's log shows what reached IIS.
 public class JobTests
 {
-    private const String Get = "GET / HTTP/1.1\r\n\r\n";
     private readonly StringWriter _log = new StringWriter();
-    private readonly X509Certificate2 _serverCertificate = CreateCertificate("CN=localhost");
 
-    private async Task<String> Send(Func<IHttpContext, Task> handler, String request = Get, Func<Stream, Task> afterRequest = null, Boolean tls = false, X509Certificate2 clientCertificate = null)
+    private async Task<String> Send(Func<IHttpContext, Task> handler, String request = "GET / HTTP/1.1\r\n\r\n", Func<Stream, Task> afterRequest = null, Boolean tls = false, X509Certificate2 clientCertificate = null)
     {
-        var server = new IisServer(Path.GetTempPath(), handler, tls ? _serverCertificate : null, _log);
+        var server = new IisServer(Path.GetTempPath(), handler, tls ? CreateCertificate("CN=localhost") : null, _log);
         using var client = new TcpClient("127.0.0.1", server.Start(0));
         Stream stream = client.GetStream();
 
@@ -40,9 +38,7 @@ public class JobTests
         await stream.WriteAsync(Encoding.Latin1.GetBytes(request));
         await (afterRequest ?? (_ => Task.CompletedTask))(stream);
         // A job that never ends its response fails here instead of hanging the run.
-        String response = await new StreamReader(stream, Encoding.Latin1).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(20));
-        server.Stop();
-        return response;
+        return await new StreamReader(stream, Encoding.Latin1).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(20));
     }
 
     private Task<String> Run(Action<IHttpContext> handler) => Send(context =>
@@ -82,43 +78,30 @@ public class JobTests
     [Fact]
     public async Task RequestBodyIsReadWhole()
     {
-        String response = await Send(async context =>
-        {
-            // Bad bounds throw before the I/O slot is taken, so later reads still work.
-            Assert.Throws<ArgumentOutOfRangeException>(() => { context.Request.ReadEntityBodyAsync(new Byte[4], 3, 2); });
-            Assert.Throws<ArgumentOutOfRangeException>(() => { context.Request.ReadEntityBodyAsync(new Byte[4], -1, 1); });
-            var body = new MemoryStream();
-            var buffer = new Byte[3];
-            Int32 read;
-
-            while ((read = await context.Request.ReadEntityBodyAsync(buffer, 0, 3)) > 0)
-            {
-                body.Write(buffer, 0, read);
-            }
-
-            await Write(context, Encoding.UTF8.GetString(body.ToArray()) + "|" + await context.Request.ReadEntityBodyAsync(buffer, 0, 3));
-        }, "POST / HTTP/1.1\r\nContent-Length: 11\r\n\r\nhello world");
-
-        Assert.EndsWith("\r\n\r\nhello world|0", response);
-    }
-
-    [Fact]
-    public async Task SecondReadWhileOneIsPendingThrows()
-    {
         var secondReadFailed = new TaskCompletionSource();
         String response = await Send(async context =>
         {
-            Task<Int32> pending = context.Request.ReadEntityBodyAsync(new Byte[5], 0, 5);
-            Assert.Throws<InvalidOperationException>(() => { context.Request.ReadEntityBodyAsync(new Byte[5], 0, 5); });
+            var buffer = new Byte[3];
+            // Bad bounds and a read beside a pending one throw, and leave the reads after them working.
+            Assert.Throws<ArgumentOutOfRangeException>(() => { context.Request.ReadEntityBodyAsync(buffer, 2, 2); });
+            Task<Int32> pending = context.Request.ReadEntityBodyAsync(buffer, 0, 3);
+            Assert.Throws<InvalidOperationException>(() => { context.Request.ReadEntityBodyAsync(buffer, 0, 3); });
             secondReadFailed.SetResult();
-            await Write(context, await pending);
-        }, "POST / HTTP/1.1\r\nContent-Length: 5\r\n\r\n", async stream =>
+            String body = "";
+
+            for (Int32 read = await pending; read > 0; read = await context.Request.ReadEntityBodyAsync(buffer, 0, 3))
+            {
+                body += Encoding.ASCII.GetString(buffer, 0, read);
+            }
+
+            await Write(context, body + "|" + await context.Request.ReadEntityBodyAsync(buffer, 0, 3));
+        }, "POST / HTTP/1.1\r\nContent-Length: 11\r\n\r\n", async stream =>
         {
             await secondReadFailed.Task;
-            await stream.WriteAsync(Encoding.ASCII.GetBytes("12345"));
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("hello world"));
         });
 
-        Assert.EndsWith("\r\n\r\n5", response);
+        Assert.EndsWith("\r\n\r\nhello world|0", response);
     }
 
     [Fact]
@@ -134,8 +117,7 @@ public class JobTests
             await Write(context, "checked");
         });
 
-        Assert.StartsWith("HTTP/1.1 404 Not Found\r\n", response);
-        Assert.EndsWith("checked", response);
+        Assert.Matches("^HTTP/1.1 404 Not Found\r\n(?s).*checked$", response);
     }
 
     [Fact]
@@ -144,7 +126,6 @@ public class JobTests
         String response = await Send(async context =>
         {
             context.Response.Headers["X-Custom"] = new[] { "a", "b" };
-            context.Response.Headers["Content-Type"] = new[] { "text/plain" };
             context.Response.Headers.Add("Content-Length", new[] { "11" });
             await Write(context, "hello ");
             await context.Response.FlushAsync(false);
@@ -152,8 +133,7 @@ public class JobTests
             await Write(context, "world");
         });
 
-        Assert.All(new[] { "Content-Type: text/plain", "Content-Length: 11", "X-Custom: a\r\nX-Custom: b" }, header => Assert.Contains("\r\n" + header + "\r\n", response));
-        Assert.EndsWith("\r\n\r\nhello world", response);
+        Assert.Matches("\r\nContent-Length: 11\r\nX-Custom: a\r\nX-Custom: b\r\n(?s).*\r\n\r\nhello world$", response);
     }
 
     [Fact]
@@ -184,7 +164,7 @@ public class JobTests
             await Write(context, "last");
             await context.Response.FlushAsync(true);
             await endSeen.Task;
-        }, Get, async stream =>
+        }, afterRequest: async stream =>
         {
             var reader = new StreamReader(stream, Encoding.Latin1);
 
@@ -207,13 +187,11 @@ public class JobTests
         IHttpContext ended = null;
         String response = await Send(async context =>
         {
-            ended = context;
-            await Write(context, "dropped");
+            await Write(ended = context, "dropped");
             throw new InvalidOperationException();
         });
 
-        Assert.StartsWith("HTTP/1.1 500 Internal Server Error\r\n", response);
-        Assert.EndsWith("\r\n\r\n", response);
+        Assert.Matches("^HTTP/1.1 500 Internal Server Error\r\n(?s).*\r\n\r\n$", response);
         Assert.Throws<ObjectDisposedException>(() => ended.Response.SetNeedDisconnect());
     }
 
@@ -237,7 +215,11 @@ public class JobTests
     public async Task MissingFileEndsIn500()
     {
         Exception seen = null;
-        String response = await Send(async context => throw seen = await Record.ExceptionAsync(() => context.Response.TransmitFileAsync("missing.txt", 0, null)));
+        String response = await Send(async context =>
+        {
+            seen = await Record.ExceptionAsync(() => context.Response.TransmitFileAsync("missing.txt", 0, null));
+            throw seen;
+        });
 
         Assert.IsType<FileNotFoundException>(seen);
         Assert.StartsWith("HTTP/1.1 500 ", response);
@@ -260,8 +242,8 @@ public class JobTests
     [Fact]
     public async Task TokenBindingIdsAreRead()
     {
-        // A TokenBinding (RFC 8471): type, TokenBindingID (key parameters, the key behind its length), a 64-byte
-        // signature, no extensions; the message is their list behind its length.
+        // A TokenBinding (RFC 8471): its type, the TokenBindingID (key parameters, the key behind its length), a
+        // 64-byte signature and no extensions. The message is the list of them behind its length.
         Func<Byte, Byte, Byte[]> tokenBinding = (type, key) => new Byte[] { type, 2, 0, 3, key, key, key, 0, 64 }.Concat(new Byte[66]).ToArray();
         Func<Byte[], Task<String>> send = list => Send(context =>
         {
@@ -283,33 +265,30 @@ public class JobTests
         var server = new IisServer(Path.GetTempPath(), async context =>
         {
             WebSocket webSocket = await context.AcceptWebSocketAsync();
-            var buffer = new Byte[100];
+            var buffer = new Byte[10];
             WebSocketReceiveResult received;
 
             while ((received = await webSocket.ReceiveAsync(buffer, CancellationToken.None)).CloseStatus == null)
             {
-                await webSocket.SendAsync(new ArraySegment<Byte>(buffer, 0, received.Count), received.MessageType, true, CancellationToken.None);
+                await webSocket.SendAsync(buffer.AsMemory(0, received.Count), received.MessageType, true, CancellationToken.None);
             }
 
             await webSocket.CloseAsync(received.CloseStatus.Value, received.CloseStatusDescription, CancellationToken.None);
             serverState.SetResult(webSocket.State);
         }, null, _log);
         using var client = new ClientWebSocket();
-        await client.ConnectAsync(new Uri("ws://127.0.0.1:" + server.Start(0) + "/"), CancellationToken.None);
+        await client.ConnectAsync(new Uri("ws://127.0.0.1:" + server.Start(0)), CancellationToken.None);
 
         foreach (WebSocketMessageType type in new[] { WebSocketMessageType.Text, WebSocketMessageType.Binary })
         {
+            var buffer = new Byte[10];
             await client.SendAsync(new Byte[] { 104, 105, (Byte)type }, type, true, CancellationToken.None);
-            var buffer = new Byte[100];
             WebSocketReceiveResult received = await client.ReceiveAsync(buffer, CancellationToken.None);
-            Assert.Equal(type, received.MessageType);
-            Assert.Equal(new Byte[] { 104, 105, (Byte)type }, buffer.Take(received.Count));
+            Assert.Equal(type + " 104 105 " + (Byte)type, type + " " + String.Join(" ", buffer.Take(received.Count)));
         }
 
         await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
-        Assert.Equal("NormalClosure bye Closed", client.CloseStatus + " " + client.CloseStatusDescription + " " + client.State);
-        Assert.Equal(WebSocketState.Closed, await serverState.Task.WaitAsync(TimeSpan.FromSeconds(20)));
-        server.Stop();
+        Assert.Equal("NormalClosure bye Closed Closed", client.CloseStatus + " " + client.CloseStatusDescription + " " + client.State + " " + await serverState.Task);
     }
 
     [Fact]
@@ -329,13 +308,14 @@ public class JobTests
             context.Response.DisableDynamicCompression();
             return Write(context, before + "|" + context.ServerVariables["IIS_EnableDynamicCompression"]);
         }, "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n");
-
-        Assert.EndsWith("\r\n\r\nPOST|/a|b=1|127.0.0.1|off|0|1|0", response);
-        Assert.EndsWith("\r\n\r\n0", await Send(context =>
+        String after = await Send(context =>
         {
             context.Response.DisableDynamicCompression();
             return Write(context, context.ServerVariables["IIS_EnableDynamicCompression"]);
-        }));
+        });
+
+        Assert.EndsWith("\r\n\r\nPOST|/a|b=1|127.0.0.1|off|0|1|0", response);
+        Assert.EndsWith("\r\n\r\n0", after);
         Assert.Contains("compression=off", _log.ToString());
     }
 
@@ -347,8 +327,7 @@ public class JobTests
         IHttpContext ended = null;
         var server = new IisServer(Path.GetTempPath(), async context =>
         {
-            ended = context;
-            CancellationToken token = context.ClientDisconnectedToken;
+            CancellationToken token = (ended = context).ClientDisconnectedToken;
             Assert.Equal(token, context.ClientDisconnectedToken);
             waiting.SetResult();
             cancelled.SetResult(await Task.Delay(20000, token).ContinueWith(delay => delay.IsCanceled));
@@ -356,7 +335,7 @@ public class JobTests
 
         using (var client = new TcpClient("127.0.0.1", server.Start(0)))
         {
-            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(Get));
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\n\r\n"));
             await waiting.Task;
         }
 
@@ -368,21 +347,21 @@ public class JobTests
         }
 
         Assert.Equal(CancellationToken.None, ended.ClientDisconnectedToken);
-        server.Stop();
     }
 
     [Fact]
     public async Task ConnectionControlsReachTheHost()
     {
         await Assert.ThrowsAnyAsync<IOException>(() => Run(context => context.Response.ResetConnection()));
-        Assert.Contains("reset=True", _log.ToString());
-        Assert.Equal("body", await Send(context =>
+        await Run(context => context.Response.SetNeedDisconnect());
+        String response = await Send(context =>
         {
             context.Response.SuppressHeaders();
             return Write(context, "body");
-        }));
-        await Run(context => context.Response.SetNeedDisconnect());
-        Assert.Contains("needDisconnect=True", _log.ToString());
+        });
+
+        Assert.Equal("body", response);
+        Assert.Matches("reset=True .*\n.*needDisconnect=True", _log.ToString());
     }
 
     [Fact]

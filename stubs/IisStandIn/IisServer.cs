@@ -35,22 +35,60 @@ public sealed class IisServer
         PhysicalPath = Path.GetFullPath(physicalPath);
         Certificate = certificate;
         Log = TextWriter.Synchronized(log);
+        // Reads complete later through OnAsyncCompletion; everything else completes at once.
         InteropFunctions = new InteropFunctions
         {
-            IHttpRequest_ReadEntityBody = Exchange.ReadEntityBody,
-            IHttpRequest_NegotiateClientCertificate = Exchange.NegotiateClientCertificate,
-            IHttpRequest_GetClientCertificate = Exchange.GetClientCertificate,
-            IHttpResponse_Flush = Exchange.Flush,
-            IHttpResponse_WriteEntityChunks = Exchange.WriteEntityChunks,
+            IHttpRequest_ReadEntityBody = (pHttpRequest, pvBuffer, cbBuffer, fAsync, out pcbBytesReceived, out pfCompletionPending) =>
+            {
+                pcbBytesReceived = 0;
+                pfCompletionPending = true;
+                return Exchange.Of(pHttpRequest).StartRead((IntPtr)pvBuffer, cbBuffer);
+            },
+            // The TLS handshake has already asked for the certificate.
+            IHttpRequest_NegotiateClientCertificate = (pHttpRequest, fAsync, out pfCompletionPending) =>
+            {
+                pfCompletionPending = false;
+                return 0;
+            },
+            IHttpRequest_GetClientCertificate = (pHttpRequest, out ppClientCertInfo, out pfClientCertNegotiated) =>
+            {
+                HTTP_SSL_INFO* pSslInfo = Exchange.Of(pHttpRequest).Request->RequestV1.pSslInfo;
+                ppClientCertInfo = (pSslInfo == null) ? null : pSslInfo->pClientCertInfo;
+                pfClientCertNegotiated = ppClientCertInfo != null;
+                return 0;
+            },
+            IHttpResponse_Flush = (pHttpResponse, fAsync, fMoreData, out pcbSent, out pfCompletionExpected) =>
+            {
+                pcbSent = 0;
+                pfCompletionExpected = false;
+                return Exchange.Of(pHttpResponse).Send(null, 0, fMoreData);
+            },
+            IHttpResponse_WriteEntityChunks = (pHttpResponse, pDataChunks, nChunks, fAsync, fMoreData, out pcbSent, out pfCompletionExpected) =>
+            {
+                pcbSent = 0;
+                pfCompletionExpected = false;
+                return Exchange.Of(pHttpResponse).Send(pDataChunks, nChunks, fMoreData);
+            },
             // Writes go out as they come, so there is no buffering to turn off.
             IHttpResponse_DisableBuffering = pHttpResponse => { },
             IHttpResponse_ResetConnection = pHttpResponse => Exchange.Of(pHttpResponse).Reset(),
             IHttpResponse_SetNeedDisconnect = pHttpResponse => Exchange.Of(pHttpResponse).NeedDisconnect = true,
             IHttpResponse_SuppressHeaders = pHttpResponse => Exchange.Of(pHttpResponse).SuppressHeaders = true,
             IHttpContext_AllocateRequestMemory = (pHttpContext, cbAllocation) => (IntPtr)Exchange.Of(pHttpContext).Allocate(cbAllocation),
-            IHttpContext_GetServerVariable = Exchange.GetServerVariable,
+            IHttpContext_GetServerVariable = (pHttpContext, pszVariableName, out ppszValue, out pcchValueLength) =>
+            {
+                String value = Exchange.Of(pHttpContext).GetServerVariable(pszVariableName);
+                ppszValue = Exchange.Of(pHttpContext).CopyUtf16(value ?? "", out _);
+                pcchValueLength = (UInt32)(value ?? "").Length;
+                // HRESULT_FROM_WIN32(ERROR_INVALID_INDEX) for a name that isn't known.
+                return (value == null) ? unchecked((Int32)0x80070585) : 0;
+            },
             IHttpContext_PostCompletion = (pHttpContext, cbBytes) => Exchange.Of(pHttpContext).PostCompletion(),
-            Helios_DisableDynamicCompression = pHttpContext => Exchange.Of(pHttpContext).DisableDynamicCompression(),
+            Helios_DisableDynamicCompression = pHttpContext =>
+            {
+                Exchange.Of(pHttpContext).CompressionOff = true;
+                return 0;
+            },
             CHeliosHttpStoredContext_InitializeClientDisconnectedListener = (pHttpStoredContext, pHttpContext) => Exchange.Of(pHttpContext).WatchForDisconnect()
         };
         Application = new HeliosHttpApplication(InteropFunctions, PhysicalPath, handler);
@@ -102,11 +140,11 @@ internal sealed unsafe class Exchange
     private String _path;
     private String _queryString;
     private Int64 _bodyRemaining;
-    private Boolean _isWebSocketRequest, _upgraded, _headersSent, _finished, _reset, _compressionOff;
-    internal Boolean NeedDisconnect, SuppressHeaders;
+    private Boolean _isWebSocketRequest, _upgraded, _headersSent, _finished, _reset;
+    internal Boolean NeedDisconnect, SuppressHeaders, CompressionOff;
     private void* _pObject;
     private HeliosPipelineProcessingIntrinsics* _pIntrinsics;
-    private HTTP_REQUEST_V2* _pRequest;
+    internal HTTP_REQUEST_V2* Request;
     private HTTP_RESPONSE_V2* _pResponse;
     private HTTP_CACHE_POLICY* _pCachePolicy;
     private Guid* _pTraceActivityId;
@@ -117,10 +155,7 @@ internal sealed unsafe class Exchange
         _client = client;
     }
 
-    internal static Exchange Of(void* pObject)
-    {
-        return (Exchange)GCUtil.GetTarget(*(IntPtr*)pObject);
-    }
+    internal static Exchange Of(void* pObject) => (Exchange)GCUtil.GetTarget(*(IntPtr*)pObject);
 
     internal void* Allocate(UInt32 size)
     {
@@ -134,10 +169,7 @@ internal sealed unsafe class Exchange
         return pMemory;
     }
 
-    private T* Allocate<T>() where T : unmanaged
-    {
-        return (T*)Allocate((UInt32)sizeof(T));
-    }
+    private T* Allocate<T>() where T : unmanaged => (T*)Allocate((UInt32)sizeof(T));
 
     private Byte* Copy(Byte[] value)
     {
@@ -146,21 +178,15 @@ internal sealed unsafe class Exchange
         return pValue;
     }
 
-    private SByte* Copy(String value, out UInt16 length)
-    {
-        return HeaderUtil.CopyToRequestMemory(_server.InteropFunctions, (IIS_IHttpContext3*)_pObject, value, out length);
-    }
+    private SByte* Copy(String value, out UInt16 length) => HeaderUtil.CopyToRequestMemory(_server.InteropFunctions, (IIS_IHttpContext3*)_pObject, value, out length);
 
-    private Char* CopyUtf16(String value, out UInt16 byteLength)
+    internal Char* CopyUtf16(String value, out UInt16 byteLength)
     {
         byteLength = (UInt16)(value.Length * 2);
         return (Char*)Copy(Encoding.Unicode.GetBytes(value));
     }
 
-    private String GetHeader(String name)
-    {
-        return _headers.FirstOrDefault(header => header.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
-    }
+    private String GetHeader(String name) => _headers.FirstOrDefault(header => header.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
 
     internal void Run()
     {
@@ -182,7 +208,7 @@ internal sealed unsafe class Exchange
             LayOutRequest();
             _server.Application.ProcessRequest(_pIntrinsics, (Helios_CHeliosHttpStoredContext*)_pObject,
                 (IIS_IHttpContext3*)_pObject, (IIS_IHttpRequest3*)_pObject, (IIS_IHttpResponse2*)_pObject,
-                (IIS_IHttpServer2*)_pObject, _pRequest, _pResponse, _pCachePolicy, _pTraceActivityId, null, _isWebSocketRequest);
+                (IIS_IHttpServer2*)_pObject, Request, _pResponse, _pCachePolicy, _pTraceActivityId, null, _isWebSocketRequest);
             _completed.Task.Wait();
             _disconnectWatcher.Wait();
             GCUtil.Free(_pIntrinsics->pClientDisconnectedTokenCancellationTokenSource);
@@ -225,17 +251,14 @@ internal sealed unsafe class Exchange
         _pResponse = Allocate<HTTP_RESPONSE_V2>();
         _pResponse->ResponseV1.StatusCode = 200;
         _pResponse->ResponseV1.pReason = Copy("OK", out _pResponse->ResponseV1.ReasonLength);
-        _pRequest = Allocate<HTTP_REQUEST_V2>();
-        HTTP_REQUEST_V1* pRequest = &_pRequest->RequestV1;
+        Request = Allocate<HTTP_REQUEST_V2>();
+        HTTP_REQUEST_V1* pRequest = &Request->RequestV1;
         pRequest->Version.MajorVersion = (UInt16)(_requestLine[2][5] - '0');
         pRequest->Version.MinorVersion = (UInt16)(_requestLine[2][7] - '0');
         HTTP_VERB verb;
         pRequest->Verb = (Enum.TryParse("HttpVerb" + _requestLine[0], out verb) && verb > HTTP_VERB.HttpVerbInvalid) ? verb : HTTP_VERB.HttpVerbUnknown;
         pRequest->pUnknownVerb = Copy(_requestLine[0], out pRequest->UnknownVerbLength);
         pRequest->pRawUrl = Copy(_requestLine[1], out pRequest->RawUrlLength);
-        String host = GetHeader("Host") ?? "localhost";
-        pRequest->CookedUrl.pFullUrl = CopyUtf16((_server.Certificate != null ? "https://" : "http://") + host + _path + _queryString, out pRequest->CookedUrl.FullUrlLength);
-        pRequest->CookedUrl.pHost = CopyUtf16(host, out pRequest->CookedUrl.HostLength);
         pRequest->CookedUrl.pAbsPath = CopyUtf16(_path, out pRequest->CookedUrl.AbsPathLength);
         pRequest->CookedUrl.pQueryString = CopyUtf16(_queryString, out pRequest->CookedUrl.QueryStringLength);
         // The framework lays out an IPv4 address as Windows does: family 2, the port in network order, the address.
@@ -281,22 +304,24 @@ internal sealed unsafe class Exchange
                 var pTokenBindingInfo = Allocate<HTTP_REQUEST_TOKEN_BINDING_INFO>();
                 pTokenBindingInfo->TokenBinding = Copy(message);
                 pTokenBindingInfo->TokenBindingSize = (UInt32)message.Length;
-                _pRequest->pRequestInfo = Allocate<HTTP_REQUEST_INFO>();
-                _pRequest->pRequestInfo->InfoType = HTTP_REQUEST_INFO_TYPE.HttpRequestInfoTypeSslTokenBinding;
-                _pRequest->pRequestInfo->pInfo = pTokenBindingInfo;
-                _pRequest->RequestInfoCount = 1;
+                Request->pRequestInfo = Allocate<HTTP_REQUEST_INFO>();
+                Request->pRequestInfo->InfoType = HTTP_REQUEST_INFO_TYPE.HttpRequestInfoTypeSslTokenBinding;
+                Request->pRequestInfo->pInfo = pTokenBindingInfo;
+                Request->RequestInfoCount = 1;
             }
         }
     }
 
-    // Sends the chunks, the first time after the status line and the headers of the native response.
-    private Int32 Send(HTTP_DATA_CHUNK* pChunks, Int32 chunkCount, Boolean moreData)
+    // Sends the chunks (none given: those of the native response), the first time after the status line and the
+    // headers of the native response.
+    internal Int32 Send(HTTP_DATA_CHUNK* pChunks, Int32 chunkCount, Boolean moreData)
     {
         try
         {
+            HTTP_RESPONSE_V1* pResponse = &_pResponse->ResponseV1;
+
             if (!_headersSent && !SuppressHeaders)
             {
-                HTTP_RESPONSE_V1* pResponse = &_pResponse->ResponseV1;
                 // RFC 6455: the accept value is the SHA-1 of the client's key and the protocol's GUID.
                 _upgraded = _isWebSocketRequest && pResponse->StatusCode == 101;
                 String head = "HTTP/1.1 " + pResponse->StatusCode + " " + NativeStructuresUtil.GetString(pResponse->pReason, pResponse->ReasonLength) + "\r\n"
@@ -307,21 +332,26 @@ internal sealed unsafe class Exchange
 
             _headersSent = true;
 
+            if (pChunks == null)
+            {
+                pChunks = pResponse->pEntityChunks;
+                chunkCount = pResponse->EntityChunkCount;
+                pResponse->EntityChunkCount = 0;
+            }
+
             for (HTTP_DATA_CHUNK* pChunk = pChunks; pChunk < pChunks + chunkCount; pChunk++)
             {
                 HTTP_DATA_CHUNK_FROM_FILE_HANDLE* pFile = &pChunk->Union.FromFileHandle;
-                var data = new Byte[(pChunk->DataChunkType == HTTP_DATA_CHUNK_TYPE.HttpDataChunkFromFileHandle) ? pFile->ByteRange.Length : pChunk->Union.FromMemory.BufferLength];
 
                 if (pChunk->DataChunkType == HTTP_DATA_CHUNK_TYPE.HttpDataChunkFromFileHandle)
                 {
-                    Array.Resize(ref data, RandomAccess.Read(new SafeFileHandle(pFile->FileHandle, false), data, (Int64)pFile->ByteRange.StartingOffset));
+                    var data = new Byte[pFile->ByteRange.Length];
+                    _stream.Write(data, 0, RandomAccess.Read(new SafeFileHandle(pFile->FileHandle, false), data, (Int64)pFile->ByteRange.StartingOffset));
                 }
                 else
                 {
-                    Marshal.Copy(pChunk->Union.FromMemory.pBuffer, data, 0, data.Length);
+                    _stream.Write(new ReadOnlySpan<Byte>((Byte*)pChunk->Union.FromMemory.pBuffer, (Int32)pChunk->Union.FromMemory.BufferLength));
                 }
-
-                _stream.Write(data);
             }
 
             // The last data of the response ends the body: the client sees the end of the stream.
@@ -340,17 +370,36 @@ internal sealed unsafe class Exchange
         }
     }
 
+    internal Int32 StartRead(IntPtr pBuffer, UInt32 size)
+    {
+        Task.Run(() =>
+        {
+            Int32 bytesRead = 0;
+            Int32 hr = CompletionCallbackHelper.HResultEndOfFile;
+
+            try
+            {
+                // Before an upgrade only the declared body is read; after it the bytes pass as they come.
+                var wanted = (Int32)(_upgraded ? size : Math.Min(size, _bodyRemaining));
+                bytesRead = (wanted == 0) ? 0 : _stream.Read(new Span<Byte>((Byte*)pBuffer, wanted));
+                _bodyRemaining -= bytesRead;
+                hr = (bytesRead == 0) ? hr : 0;
+            }
+            catch (Exception e)
+            {
+                hr = e.HResult;
+            }
+
+            _server.Application.OnAsyncCompletion(_pIntrinsics, hr, (UInt32)bytesRead);
+        });
+        return 0;
+    }
+
     internal void Reset()
     {
         _reset = _finished = true;
         _client.Client.LingerState = new LingerOption(true, 0);
         _client.Client.Close();
-    }
-
-    internal Int32 DisableDynamicCompression()
-    {
-        _compressionOff = true;
-        return 0;
     }
 
     internal Int32 WatchForDisconnect()
@@ -377,11 +426,36 @@ internal sealed unsafe class Exchange
         return 0;
     }
 
+    internal String GetServerVariable(String name)
+    {
+        var localEndPoint = (IPEndPoint)_client.Client.LocalEndPoint;
+        var remoteEndPoint = (IPEndPoint)_client.Client.RemoteEndPoint;
+        return name switch
+        {
+            "APPL_PHYSICAL_PATH" => _server.PhysicalPath,
+            "AUTH_TYPE" => "",
+            "CONTENT_LENGTH" => GetHeader("Content-Length") ?? "0",
+            "CONTENT_TYPE" => GetHeader("Content-Type") ?? "",
+            "HTTPS" => (_server.Certificate != null) ? "on" : "off",
+            "IIS_EnableDynamicCompression" => CompressionOff ? "0" : "1",
+            "LOCAL_ADDR" => localEndPoint.Address.ToString(),
+            "QUERY_STRING" => _queryString.TrimStart('?'),
+            "REMOTE_ADDR" => remoteEndPoint.Address.ToString(),
+            "REMOTE_PORT" => remoteEndPoint.Port.ToString(),
+            "REQUEST_METHOD" => _requestLine[0],
+            "SERVER_NAME" => (GetHeader("Host") ?? "localhost").Split(':')[0],
+            "SERVER_PORT" => localEndPoint.Port.ToString(),
+            "SERVER_PROTOCOL" => _requestLine[2],
+            "URL" => _path,
+            _ => null
+        };
+    }
+
     internal Int32 PostCompletion()
     {
         _server.Log.WriteLine("{0} {1} {2} {3} cache={4}/{5}s compression={6} needDisconnect={7} reset={8} {9}", *_pTraceActivityId,
             _requestLine[0], _path, _pResponse->ResponseV1.StatusCode, _pCachePolicy->Policy, _pCachePolicy->SecondsToLive,
-            _compressionOff ? "off" : "on", NeedDisconnect, _reset, _pIntrinsics->dwAsyncCompletionStatus);
+            CompressionOff ? "off" : "on", NeedDisconnect, _reset, _pIntrinsics->dwAsyncCompletionStatus);
 
         if (!_finished)
         {
@@ -390,94 +464,5 @@ internal sealed unsafe class Exchange
 
         _completed.SetResult();
         return 0;
-    }
-
-    internal static Int32 ReadEntityBody(IIS_IHttpRequest3* pHttpRequest, Byte* pvBuffer, UInt32 cbBuffer, Boolean fAsync, out UInt32 pcbBytesReceived, out Boolean pfCompletionPending)
-    {
-        Exchange exchange = Of(pHttpRequest);
-        var pBuffer = (IntPtr)pvBuffer;
-        Task.Run(() =>
-        {
-            Int32 hr = CompletionCallbackHelper.HResultEndOfFile;
-            Int32 bytesRead = 0;
-
-            try
-            {
-                // Before an upgrade only the declared body is read; after it the bytes pass as they come.
-                Int32 wanted = (Int32)(exchange._upgraded ? cbBuffer : Math.Min(cbBuffer, exchange._bodyRemaining));
-                bytesRead = (wanted == 0) ? 0 : exchange._stream.Read(new Span<Byte>((Byte*)pBuffer, wanted));
-                exchange._bodyRemaining -= bytesRead;
-                hr = (bytesRead == 0) ? hr : 0;
-            }
-            catch (Exception e)
-            {
-                hr = e.HResult;
-            }
-
-            exchange._server.Application.OnAsyncCompletion(exchange._pIntrinsics, hr, (UInt32)bytesRead);
-        });
-        pcbBytesReceived = 0;
-        pfCompletionPending = true;
-        return 0;
-    }
-
-    // The TLS handshake has already asked for the certificate.
-    internal static Int32 NegotiateClientCertificate(IIS_IHttpRequest3* pHttpRequest, Boolean fAsync, out Boolean pfCompletionPending)
-    {
-        pfCompletionPending = false;
-        return 0;
-    }
-
-    internal static Int32 GetClientCertificate(IIS_IHttpRequest3* pHttpRequest, out HTTP_SSL_CLIENT_CERT_INFO* ppClientCertInfo, out Boolean pfClientCertNegotiated)
-    {
-        HTTP_SSL_INFO* pSslInfo = Of(pHttpRequest)._pRequest->RequestV1.pSslInfo;
-        ppClientCertInfo = (pSslInfo == null) ? null : pSslInfo->pClientCertInfo;
-        pfClientCertNegotiated = ppClientCertInfo != null;
-        return 0;
-    }
-
-    internal static Int32 Flush(IIS_IHttpResponse2* pHttpResponse, Boolean fAsync, Boolean fMoreData, out UInt32 pcbSent, out Boolean pfCompletionExpected)
-    {
-        HTTP_RESPONSE_V1* pResponse = &Of(pHttpResponse)._pResponse->ResponseV1;
-        Int32 hr = WriteEntityChunks(pHttpResponse, pResponse->pEntityChunks, pResponse->EntityChunkCount, fAsync, fMoreData, out pcbSent, out pfCompletionExpected);
-        pResponse->EntityChunkCount = 0;
-        return hr;
-    }
-
-    internal static Int32 WriteEntityChunks(IIS_IHttpResponse2* pHttpResponse, HTTP_DATA_CHUNK* pDataChunks, UInt16 nChunks, Boolean fAsync, Boolean fMoreData, out UInt32 pcbSent, out Boolean pfCompletionExpected)
-    {
-        pcbSent = 0;
-        pfCompletionExpected = false;
-        return Of(pHttpResponse).Send(pDataChunks, nChunks, fMoreData);
-    }
-
-    internal static Int32 GetServerVariable(IIS_IHttpContext3* pHttpContext, String pszVariableName, out Char* ppszValue, out UInt32 pcchValueLength)
-    {
-        Exchange exchange = Of(pHttpContext);
-        var localEndPoint = (IPEndPoint)exchange._client.Client.LocalEndPoint;
-        var remoteEndPoint = (IPEndPoint)exchange._client.Client.RemoteEndPoint;
-        String value = pszVariableName switch
-        {
-            "APPL_PHYSICAL_PATH" => exchange._server.PhysicalPath,
-            "AUTH_TYPE" => "",
-            "CONTENT_LENGTH" => exchange.GetHeader("Content-Length") ?? "0",
-            "CONTENT_TYPE" => exchange.GetHeader("Content-Type") ?? "",
-            "HTTPS" => (exchange._server.Certificate != null) ? "on" : "off",
-            "IIS_EnableDynamicCompression" => exchange._compressionOff ? "0" : "1",
-            "LOCAL_ADDR" => localEndPoint.Address.ToString(),
-            "QUERY_STRING" => exchange._queryString.TrimStart('?'),
-            "REMOTE_ADDR" => remoteEndPoint.Address.ToString(),
-            "REMOTE_PORT" => remoteEndPoint.Port.ToString(),
-            "REQUEST_METHOD" => exchange._requestLine[0],
-            "SERVER_NAME" => (exchange.GetHeader("Host") ?? "localhost").Split(':')[0],
-            "SERVER_PORT" => localEndPoint.Port.ToString(),
-            "SERVER_PROTOCOL" => exchange._requestLine[2],
-            "URL" => exchange._path,
-            _ => null
-        };
-        ppszValue = exchange.CopyUtf16(value ?? "", out _);
-        pcchValueLength = (UInt32)(value ?? "").Length;
-        // HRESULT_FROM_WIN32(ERROR_INVALID_INDEX) for a name that isn't known.
-        return (value == null) ? unchecked((Int32)0x80070585) : 0;
     }
 }
