@@ -15,7 +15,7 @@ internal enum HTTP_VERB
 
 internal enum HTTP_DATA_CHUNK_TYPE
 {
-    HttpDataChunkFromMemory, HttpDataChunkFromFileHandle, HttpDataChunkFromFragmentCache, HttpDataChunkFromFragmentCacheEx
+    HttpDataChunkFromMemory, HttpDataChunkFromFileHandle
 }
 
 internal enum HTTP_CACHE_POLICY_TYPE
@@ -31,21 +31,14 @@ internal enum HTTP_REQUEST_INFO_TYPE
 
 internal struct HTTP_VERSION
 {
-    internal UInt16 MajorVersion;
-    internal UInt16 MinorVersion;
+    internal UInt16 MajorVersion, MinorVersion;
 }
 
 internal unsafe struct HTTP_COOKED_URL
 {
     // The lengths are in bytes; the strings are UTF-16.
-    internal UInt16 FullUrlLength;
-    internal UInt16 HostLength;
-    internal UInt16 AbsPathLength;
-    internal UInt16 QueryStringLength;
-    internal Char* pFullUrl;
-    internal Char* pHost;
-    internal Char* pAbsPath;
-    internal Char* pQueryString;
+    internal UInt16 FullUrlLength, HostLength, AbsPathLength, QueryStringLength;
+    internal Char* pFullUrl, pHost, pAbsPath, pQueryString;
 
     internal String GetAbsolutePath() => new String(pAbsPath, 0, AbsPathLength / 2);
 
@@ -61,8 +54,7 @@ internal unsafe struct SOCKADDR
 
 internal unsafe struct HTTP_TRANSPORT_ADDRESS
 {
-    internal SOCKADDR* pRemoteAddress;
-    internal SOCKADDR* pLocalAddress;
+    internal SOCKADDR* pRemoteAddress, pLocalAddress;
 }
 
 internal unsafe struct HTTP_KNOWN_HEADER
@@ -73,10 +65,8 @@ internal unsafe struct HTTP_KNOWN_HEADER
 
 internal unsafe struct HTTP_UNKNOWN_HEADER
 {
-    internal UInt16 NameLength;
-    internal UInt16 RawValueLength;
-    internal SByte* pName;
-    internal SByte* pRawValue;
+    internal UInt16 NameLength, RawValueLength;
+    internal SByte* pName, pRawValue;
 }
 
 [InlineArray(41 /* HttpHeaderRequestMaximum */)]
@@ -111,8 +101,7 @@ internal unsafe struct HTTP_RESPONSE_HEADERS
 
 internal struct HTTP_BYTE_RANGE
 {
-    internal UInt64 StartingOffset;
-    internal UInt64 Length;
+    internal UInt64 StartingOffset, Length;
 }
 
 internal struct HTTP_DATA_CHUNK_FROM_MEMORY
@@ -142,8 +131,7 @@ internal struct HTTP_DATA_CHUNK
 
 internal unsafe struct HTTP_SSL_CLIENT_CERT_INFO
 {
-    internal UInt32 CertFlags;
-    internal UInt32 CertEncodedSize;
+    internal UInt32 CertFlags, CertEncodedSize;
     internal Byte* pCertEncoded;
     internal IntPtr Token;
     internal Byte CertDeniedByMapper;
@@ -151,12 +139,9 @@ internal unsafe struct HTTP_SSL_CLIENT_CERT_INFO
 
 internal unsafe struct HTTP_SSL_INFO
 {
-    internal UInt16 ServerCertKeySize;
-    internal UInt16 ConnectionKeySize;
-    internal UInt32 ServerCertIssuerSize;
-    internal UInt32 ServerCertSubjectSize;
-    internal SByte* pServerCertIssuer;
-    internal SByte* pServerCertSubject;
+    internal UInt16 ServerCertKeySize, ConnectionKeySize;
+    internal UInt32 ServerCertIssuerSize, ServerCertSubjectSize;
+    internal SByte* pServerCertIssuer, pServerCertSubject;
     internal HTTP_SSL_CLIENT_CERT_INFO* pClientCertInfo;
     internal UInt32 SslClientCertNegotiated;
 }
@@ -180,15 +165,11 @@ internal unsafe struct HTTP_REQUEST_TOKEN_BINDING_INFO
 internal unsafe struct HTTP_REQUEST_V1
 {
     internal UInt32 Flags;
-    internal UInt64 ConnectionId;
-    internal UInt64 RequestId;
-    internal UInt64 UrlContext;
+    internal UInt64 ConnectionId, RequestId, UrlContext;
     internal HTTP_VERSION Version;
     internal HTTP_VERB Verb;
-    internal UInt16 UnknownVerbLength;
-    internal UInt16 RawUrlLength;
-    internal SByte* pUnknownVerb;
-    internal SByte* pRawUrl;
+    internal UInt16 UnknownVerbLength, RawUrlLength;
+    internal SByte* pUnknownVerb, pRawUrl;
     internal HTTP_COOKED_URL CookedUrl;
     internal HTTP_TRANSPORT_ADDRESS Address;
     internal HTTP_REQUEST_HEADERS Headers;
@@ -210,8 +191,7 @@ internal unsafe struct HTTP_RESPONSE_V1
 {
     internal UInt32 Flags;
     internal HTTP_VERSION Version;
-    internal UInt16 StatusCode;
-    internal UInt16 ReasonLength;
+    internal UInt16 StatusCode, ReasonLength;
     internal SByte* pReason;
     internal HTTP_RESPONSE_HEADERS Headers;
     internal UInt16 EntityChunkCount;

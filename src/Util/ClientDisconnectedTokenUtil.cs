@@ -25,3 +25,9 @@ internal static unsafe class ClientDisconnectedTokenUtil
         return helper.Token;
     }
 }
+
+// The source of a request's client-disconnected token, a type of its own so that the context's helper field
+// tells an initialized token from none.
+internal sealed class CancellationTokenHelper : CancellationTokenSource
+{
+}

@@ -48,3 +48,10 @@ internal sealed class CompletionCallbackHelper
         }
     }
 }
+
+// Which failed HRESULTs fault an operation: all, or all but the end of the request body.
+internal enum CompletionCallbackFailFlags
+{
+    OnAllFailures,
+    ExceptOnEof
+}

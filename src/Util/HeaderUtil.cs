@@ -33,26 +33,30 @@ internal static unsafe class HeaderUtil
             .ToDictionary(group => group.Key, group => group.Select(header => header.Value).ToArray(), StringComparer.OrdinalIgnoreCase);
     }
 
-    /// <summary>
-    /// Replaces the native response headers with the collection's: a known name with one value takes its
-    /// slot, every other value is an unknown header. The strings live in request memory until the request ends.
-    /// </summary>
     internal static void SetResponseHeaders(HeaderCollection headers, InteropFunctions interopFunctions, IIS_IHttpContext3* pHttpContext, HTTP_RESPONSE_V2* pNativeHttpResponse, ref UInt64? responseBodyRemainingBytes)
     {
+        String[] contentLength;
+
+        if (headers.TryGetValue("Content-Length", out contentLength))
+        {
+            responseBodyRemainingBytes = UInt64.Parse(contentLength[0]);
+        }
+
         HTTP_RESPONSE_HEADERS* pHeaders = &pNativeHttpResponse->ResponseV1.Headers;
         *pHeaders = default(HTTP_RESPONSE_HEADERS);
-        pHeaders->pUnknownHeaders = (HTTP_UNKNOWN_HEADER*)interopFunctions.IHttpContext_AllocateRequestMemory(pHttpContext,
-            (UInt32)(headers.Values.Sum(values => values.Length) * sizeof(HTTP_UNKNOWN_HEADER)));
+        SetHeaders(headers, ResponseHeaderNames, &pHeaders->KnownHeaders, &pHeaders->UnknownHeaderCount, &pHeaders->pUnknownHeaders, interopFunctions, pHttpContext);
+    }
+
+    // A known name with one value takes its slot; every other value is an unknown header. The strings live in
+    // request memory until the request ends.
+    internal static void SetHeaders(IDictionary<String, String[]> headers, String[] knownNames, void* pKnownHeaders, UInt16* pUnknownHeaderCount, HTTP_UNKNOWN_HEADER** ppUnknownHeaders, InteropFunctions interopFunctions, IIS_IHttpContext3* pHttpContext)
+    {
+        *ppUnknownHeaders = (HTTP_UNKNOWN_HEADER*)interopFunctions.IHttpContext_AllocateRequestMemory(pHttpContext, (UInt32)(headers.Values.Sum(values => values.Length) * sizeof(HTTP_UNKNOWN_HEADER)));
 
         foreach (KeyValuePair<String, String[]> header in headers)
         {
-            if (String.Equals(header.Key, "Content-Length", StringComparison.OrdinalIgnoreCase))
-            {
-                responseBodyRemainingBytes = UInt64.Parse(header.Value[0]);
-            }
-
-            Int32 index = Array.FindIndex(ResponseHeaderNames, name => String.Equals(name, header.Key, StringComparison.OrdinalIgnoreCase));
-            HTTP_KNOWN_HEADER* pKnownHeader = &((HTTP_KNOWN_HEADER*)&pHeaders->KnownHeaders)[index];
+            Int32 index = Array.FindIndex(knownNames, name => name.Equals(header.Key, StringComparison.OrdinalIgnoreCase));
+            HTTP_KNOWN_HEADER* pKnownHeader = (HTTP_KNOWN_HEADER*)pKnownHeaders + index;
 
             if (index >= 0 && header.Value.Length == 1)
             {
@@ -62,7 +66,7 @@ internal static unsafe class HeaderUtil
 
             foreach (String value in header.Value)
             {
-                HTTP_UNKNOWN_HEADER* pUnknownHeader = &pHeaders->pUnknownHeaders[pHeaders->UnknownHeaderCount++];
+                HTTP_UNKNOWN_HEADER* pUnknownHeader = &(*ppUnknownHeaders)[(*pUnknownHeaderCount)++];
                 pUnknownHeader->pName = CopyToRequestMemory(interopFunctions, pHttpContext, header.Key, out pUnknownHeader->NameLength);
                 pUnknownHeader->pRawValue = CopyToRequestMemory(interopFunctions, pHttpContext, value, out pUnknownHeader->RawValueLength);
             }

@@ -1,51 +1,35 @@
 using System;
+using System.Buffers.Binary;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-// Reads a token binding message (RFC 8471): TokenBindings, each a type, a TokenBindingID (the key parameters
-// byte and the key), a signature and extensions, each of the last three behind a two-byte big-endian length.
 internal static unsafe class TokenBindingUtil
 {
-    private const Byte ProvidedTokenBinding = 0;
-    private const Byte ReferredTokenBinding = 1;
-
+    // A token binding message (RFC 8471) is a list of TokenBindings behind a two-byte big-endian length. Each is
+    // its type (0 provided, 1 referred), the TokenBindingID (a key parameters byte and the length-prefixed key),
+    // then the length-prefixed signature and extensions. A message cut short fails on its bounds.
     internal static void GetTokenBindingIds(Byte* pMessage, UInt32 messageSize, out Byte[] providedTokenBindingId, out Byte[] referredTokenBindingId)
     {
         providedTokenBindingId = referredTokenBindingId = null;
         var message = new ReadOnlySpan<Byte>(pMessage, checked((Int32)messageSize));
-        ReadOnlySpan<Byte> tokenBindings = TakeVector(ref message);
+        ReadOnlySpan<Byte> tokenBindings = message.Slice(2, BinaryPrimitives.ReadUInt16BigEndian(message));
 
         while (!tokenBindings.IsEmpty)
         {
-            Byte tokenBindingType = Take(ref tokenBindings, 1)[0];
-            ReadOnlySpan<Byte> tokenBindingId = tokenBindings;
-            Take(ref tokenBindings, 1);
-            TakeVector(ref tokenBindings);
-            tokenBindingId = tokenBindingId.Slice(0, tokenBindingId.Length - tokenBindings.Length);
-            TakeVector(ref tokenBindings); // signature
-            TakeVector(ref tokenBindings); // extensions
+            Int32 signatureStart = 4 + BinaryPrimitives.ReadUInt16BigEndian(tokenBindings.Slice(2));
+            Int32 extensionsStart = signatureStart + 2 + BinaryPrimitives.ReadUInt16BigEndian(tokenBindings.Slice(signatureStart));
+            Byte[] tokenBindingId = tokenBindings.Slice(1, signatureStart - 1).ToArray();
 
-            if (tokenBindingType == ProvidedTokenBinding)
+            if (tokenBindings[0] == 0)
             {
-                providedTokenBindingId = tokenBindingId.ToArray();
+                providedTokenBindingId = tokenBindingId;
             }
-            else if (tokenBindingType == ReferredTokenBinding)
+            else if (tokenBindings[0] == 1)
             {
-                referredTokenBindingId = tokenBindingId.ToArray();
+                referredTokenBindingId = tokenBindingId;
             }
+
+            tokenBindings = tokenBindings.Slice(extensionsStart + 2 + BinaryPrimitives.ReadUInt16BigEndian(tokenBindings.Slice(extensionsStart)));
         }
-    }
-
-    private static ReadOnlySpan<Byte> Take(ref ReadOnlySpan<Byte> data, Int32 length)
-    {
-        ReadOnlySpan<Byte> taken = (length <= data.Length) ? data.Slice(0, length) : throw new FormatException("The token binding message is cut short.");
-        data = data.Slice(length);
-        return taken;
-    }
-
-    private static ReadOnlySpan<Byte> TakeVector(ref ReadOnlySpan<Byte> data)
-    {
-        ReadOnlySpan<Byte> length = Take(ref data, 2);
-        return Take(ref data, length[0] << 8 | length[1]);
     }
 }

@@ -39,36 +39,15 @@ public sealed class IisServer
         InteropFunctions = new InteropFunctions
         {
             IHttpRequest_ReadEntityBody = (pHttpRequest, pvBuffer, cbBuffer, fAsync, out pcbBytesReceived, out pfCompletionPending) =>
-            {
-                pcbBytesReceived = 0;
-                pfCompletionPending = true;
-                return Exchange.Of(pHttpRequest).StartRead((IntPtr)pvBuffer, cbBuffer);
-            },
+                Exchange.Of(pHttpRequest).StartRead((IntPtr)pvBuffer, cbBuffer, out pcbBytesReceived, out pfCompletionPending),
             // The TLS handshake has already asked for the certificate.
-            IHttpRequest_NegotiateClientCertificate = (pHttpRequest, fAsync, out pfCompletionPending) =>
-            {
-                pfCompletionPending = false;
-                return 0;
-            },
+            IHttpRequest_NegotiateClientCertificate = (pHttpRequest, fAsync, out pfCompletionPending) => Exchange.Completed(0, out _, out pfCompletionPending),
             IHttpRequest_GetClientCertificate = (pHttpRequest, out ppClientCertInfo, out pfClientCertNegotiated) =>
-            {
-                HTTP_SSL_INFO* pSslInfo = Exchange.Of(pHttpRequest).Request->RequestV1.pSslInfo;
-                ppClientCertInfo = (pSslInfo == null) ? null : pSslInfo->pClientCertInfo;
-                pfClientCertNegotiated = ppClientCertInfo != null;
-                return 0;
-            },
+                Exchange.Of(pHttpRequest).GetClientCertificate(out ppClientCertInfo, out pfClientCertNegotiated),
             IHttpResponse_Flush = (pHttpResponse, fAsync, fMoreData, out pcbSent, out pfCompletionExpected) =>
-            {
-                pcbSent = 0;
-                pfCompletionExpected = false;
-                return Exchange.Of(pHttpResponse).Send(null, 0, fMoreData);
-            },
+                Exchange.Completed(Exchange.Of(pHttpResponse).Send(null, 0, fMoreData), out pcbSent, out pfCompletionExpected),
             IHttpResponse_WriteEntityChunks = (pHttpResponse, pDataChunks, nChunks, fAsync, fMoreData, out pcbSent, out pfCompletionExpected) =>
-            {
-                pcbSent = 0;
-                pfCompletionExpected = false;
-                return Exchange.Of(pHttpResponse).Send(pDataChunks, nChunks, fMoreData);
-            },
+                Exchange.Completed(Exchange.Of(pHttpResponse).Send(pDataChunks, nChunks, fMoreData), out pcbSent, out pfCompletionExpected),
             // Writes go out as they come, so there is no buffering to turn off.
             IHttpResponse_DisableBuffering = pHttpResponse => { },
             IHttpResponse_ResetConnection = pHttpResponse => Exchange.Of(pHttpResponse).Reset(),
@@ -76,19 +55,9 @@ public sealed class IisServer
             IHttpResponse_SuppressHeaders = pHttpResponse => Exchange.Of(pHttpResponse).SuppressHeaders = true,
             IHttpContext_AllocateRequestMemory = (pHttpContext, cbAllocation) => (IntPtr)Exchange.Of(pHttpContext).Allocate(cbAllocation),
             IHttpContext_GetServerVariable = (pHttpContext, pszVariableName, out ppszValue, out pcchValueLength) =>
-            {
-                String value = Exchange.Of(pHttpContext).GetServerVariable(pszVariableName);
-                ppszValue = Exchange.Of(pHttpContext).CopyUtf16(value ?? "", out _);
-                pcchValueLength = (UInt32)(value ?? "").Length;
-                // HRESULT_FROM_WIN32(ERROR_INVALID_INDEX) for a name that isn't known.
-                return (value == null) ? unchecked((Int32)0x80070585) : 0;
-            },
+                Exchange.Of(pHttpContext).GetServerVariable(pszVariableName, out ppszValue, out pcchValueLength),
             IHttpContext_PostCompletion = (pHttpContext, cbBytes) => Exchange.Of(pHttpContext).PostCompletion(),
-            Helios_DisableDynamicCompression = pHttpContext =>
-            {
-                Exchange.Of(pHttpContext).CompressionOff = true;
-                return 0;
-            },
+            Helios_DisableDynamicCompression = pHttpContext => Exchange.Of(pHttpContext).DisableDynamicCompression(),
             CHeliosHttpStoredContext_InitializeClientDisconnectedListener = (pHttpStoredContext, pHttpContext) => Exchange.Of(pHttpContext).WatchForDisconnect()
         };
         Application = new HeliosHttpApplication(InteropFunctions, PhysicalPath, handler);
@@ -140,11 +109,11 @@ internal sealed unsafe class Exchange
     private String _path;
     private String _queryString;
     private Int64 _bodyRemaining;
-    private Boolean _isWebSocketRequest, _upgraded, _headersSent, _finished, _reset;
-    internal Boolean NeedDisconnect, SuppressHeaders, CompressionOff;
+    private Boolean _isWebSocketRequest, _upgraded, _headersSent, _finished, _reset, _compressionOff;
+    internal Boolean NeedDisconnect, SuppressHeaders;
     private void* _pObject;
     private HeliosPipelineProcessingIntrinsics* _pIntrinsics;
-    internal HTTP_REQUEST_V2* Request;
+    private HTTP_REQUEST_V2* _pRequest;
     private HTTP_RESPONSE_V2* _pResponse;
     private HTTP_CACHE_POLICY* _pCachePolicy;
     private Guid* _pTraceActivityId;
@@ -180,7 +149,7 @@ internal sealed unsafe class Exchange
 
     private SByte* Copy(String value, out UInt16 length) => HeaderUtil.CopyToRequestMemory(_server.InteropFunctions, (IIS_IHttpContext3*)_pObject, value, out length);
 
-    internal Char* CopyUtf16(String value, out UInt16 byteLength)
+    private Char* CopyUtf16(String value, out UInt16 byteLength)
     {
         byteLength = (UInt16)(value.Length * 2);
         return (Char*)Copy(Encoding.Unicode.GetBytes(value));
@@ -208,7 +177,7 @@ internal sealed unsafe class Exchange
             LayOutRequest();
             _server.Application.ProcessRequest(_pIntrinsics, (Helios_CHeliosHttpStoredContext*)_pObject,
                 (IIS_IHttpContext3*)_pObject, (IIS_IHttpRequest3*)_pObject, (IIS_IHttpResponse2*)_pObject,
-                (IIS_IHttpServer2*)_pObject, Request, _pResponse, _pCachePolicy, _pTraceActivityId, null, _isWebSocketRequest);
+                (IIS_IHttpServer2*)_pObject, _pRequest, _pResponse, _pCachePolicy, _pTraceActivityId, null, _isWebSocketRequest);
             _completed.Task.Wait();
             _disconnectWatcher.Wait();
             GCUtil.Free(_pIntrinsics->pClientDisconnectedTokenCancellationTokenSource);
@@ -251,8 +220,8 @@ internal sealed unsafe class Exchange
         _pResponse = Allocate<HTTP_RESPONSE_V2>();
         _pResponse->ResponseV1.StatusCode = 200;
         _pResponse->ResponseV1.pReason = Copy("OK", out _pResponse->ResponseV1.ReasonLength);
-        Request = Allocate<HTTP_REQUEST_V2>();
-        HTTP_REQUEST_V1* pRequest = &Request->RequestV1;
+        _pRequest = Allocate<HTTP_REQUEST_V2>();
+        HTTP_REQUEST_V1* pRequest = &_pRequest->RequestV1;
         pRequest->Version.MajorVersion = (UInt16)(_requestLine[2][5] - '0');
         pRequest->Version.MinorVersion = (UInt16)(_requestLine[2][7] - '0');
         HTTP_VERB verb;
@@ -265,24 +234,8 @@ internal sealed unsafe class Exchange
         pRequest->Address.pLocalAddress = (SOCKADDR*)Copy(_client.Client.LocalEndPoint.Serialize().Buffer.ToArray());
         pRequest->Address.pRemoteAddress = (SOCKADDR*)Copy(_client.Client.RemoteEndPoint.Serialize().Buffer.ToArray());
 
-        // A name sent again, or one without a known slot, goes into the unknown headers, so every value is kept.
-        var pKnownHeaders = (HTTP_KNOWN_HEADER*)&pRequest->Headers.KnownHeaders;
-        pRequest->Headers.pUnknownHeaders = (HTTP_UNKNOWN_HEADER*)Allocate((UInt32)(_headers.Count * sizeof(HTTP_UNKNOWN_HEADER)));
-
-        foreach (KeyValuePair<String, String> header in _headers)
-        {
-            HTTP_KNOWN_HEADER* pKnownHeader = &pKnownHeaders[Array.FindIndex(HeaderUtil.RequestHeaderNames, name => name.Equals(header.Key, StringComparison.OrdinalIgnoreCase))];
-
-            if (pKnownHeader >= pKnownHeaders && pKnownHeader->pRawValue == null)
-            {
-                pKnownHeader->pRawValue = Copy(header.Value, out pKnownHeader->RawValueLength);
-                continue;
-            }
-
-            HTTP_UNKNOWN_HEADER* pHeader = &pRequest->Headers.pUnknownHeaders[pRequest->Headers.UnknownHeaderCount++];
-            pHeader->pName = Copy(header.Key, out pHeader->NameLength);
-            pHeader->pRawValue = Copy(header.Value, out pHeader->RawValueLength);
-        }
+        HeaderUtil.SetHeaders(HeaderUtil.ListToDictionary(_headers), HeaderUtil.RequestHeaderNames, &pRequest->Headers.KnownHeaders,
+            &pRequest->Headers.UnknownHeaderCount, &pRequest->Headers.pUnknownHeaders, _server.InteropFunctions, (IIS_IHttpContext3*)_pObject);
 
         if (_stream is SslStream sslStream)
         {
@@ -304,10 +257,10 @@ internal sealed unsafe class Exchange
                 var pTokenBindingInfo = Allocate<HTTP_REQUEST_TOKEN_BINDING_INFO>();
                 pTokenBindingInfo->TokenBinding = Copy(message);
                 pTokenBindingInfo->TokenBindingSize = (UInt32)message.Length;
-                Request->pRequestInfo = Allocate<HTTP_REQUEST_INFO>();
-                Request->pRequestInfo->InfoType = HTTP_REQUEST_INFO_TYPE.HttpRequestInfoTypeSslTokenBinding;
-                Request->pRequestInfo->pInfo = pTokenBindingInfo;
-                Request->RequestInfoCount = 1;
+                _pRequest->pRequestInfo = Allocate<HTTP_REQUEST_INFO>();
+                _pRequest->pRequestInfo->InfoType = HTTP_REQUEST_INFO_TYPE.HttpRequestInfoTypeSslTokenBinding;
+                _pRequest->pRequestInfo->pInfo = pTokenBindingInfo;
+                _pRequest->RequestInfoCount = 1;
             }
         }
     }
@@ -370,28 +323,50 @@ internal sealed unsafe class Exchange
         }
     }
 
-    internal Int32 StartRead(IntPtr pBuffer, UInt32 size)
+    internal static Int32 Completed(Int32 hr, out UInt32 bytes, out Boolean pending)
     {
+        bytes = 0;
+        pending = false;
+        return hr;
+    }
+
+    internal Int32 StartRead(IntPtr pBuffer, UInt32 size, out UInt32 bytesRead, out Boolean pending)
+    {
+        bytesRead = 0;
+        pending = true;
         Task.Run(() =>
         {
-            Int32 bytesRead = 0;
+            Int32 count = 0;
             Int32 hr = CompletionCallbackHelper.HResultEndOfFile;
 
             try
             {
                 // Before an upgrade only the declared body is read; after it the bytes pass as they come.
                 var wanted = (Int32)(_upgraded ? size : Math.Min(size, _bodyRemaining));
-                bytesRead = (wanted == 0) ? 0 : _stream.Read(new Span<Byte>((Byte*)pBuffer, wanted));
-                _bodyRemaining -= bytesRead;
-                hr = (bytesRead == 0) ? hr : 0;
+                count = (wanted == 0) ? 0 : _stream.Read(new Span<Byte>((Byte*)pBuffer, wanted));
+                _bodyRemaining -= count;
+                hr = (count == 0) ? hr : 0;
             }
             catch (Exception e)
             {
                 hr = e.HResult;
             }
 
-            _server.Application.OnAsyncCompletion(_pIntrinsics, hr, (UInt32)bytesRead);
+            _server.Application.OnAsyncCompletion(_pIntrinsics, hr, (UInt32)count);
         });
+        return 0;
+    }
+
+    internal Int32 GetClientCertificate(out HTTP_SSL_CLIENT_CERT_INFO* pClientCertInfo, out Boolean negotiated)
+    {
+        pClientCertInfo = (_pRequest->RequestV1.pSslInfo == null) ? null : _pRequest->RequestV1.pSslInfo->pClientCertInfo;
+        negotiated = pClientCertInfo != null;
+        return 0;
+    }
+
+    internal Int32 DisableDynamicCompression()
+    {
+        _compressionOff = true;
         return 0;
     }
 
@@ -426,18 +401,18 @@ internal sealed unsafe class Exchange
         return 0;
     }
 
-    internal String GetServerVariable(String name)
+    internal Int32 GetServerVariable(String name, out Char* pValue, out UInt32 length)
     {
         var localEndPoint = (IPEndPoint)_client.Client.LocalEndPoint;
         var remoteEndPoint = (IPEndPoint)_client.Client.RemoteEndPoint;
-        return name switch
+        String value = name switch
         {
             "APPL_PHYSICAL_PATH" => _server.PhysicalPath,
             "AUTH_TYPE" => "",
             "CONTENT_LENGTH" => GetHeader("Content-Length") ?? "0",
             "CONTENT_TYPE" => GetHeader("Content-Type") ?? "",
             "HTTPS" => (_server.Certificate != null) ? "on" : "off",
-            "IIS_EnableDynamicCompression" => CompressionOff ? "0" : "1",
+            "IIS_EnableDynamicCompression" => _compressionOff ? "0" : "1",
             "LOCAL_ADDR" => localEndPoint.Address.ToString(),
             "QUERY_STRING" => _queryString.TrimStart('?'),
             "REMOTE_ADDR" => remoteEndPoint.Address.ToString(),
@@ -449,13 +424,17 @@ internal sealed unsafe class Exchange
             "URL" => _path,
             _ => null
         };
+        pValue = CopyUtf16(value ?? "", out _);
+        length = (UInt32)(value ?? "").Length;
+        // HRESULT_FROM_WIN32(ERROR_INVALID_INDEX) for a name that isn't known.
+        return (value == null) ? unchecked((Int32)0x80070585) : 0;
     }
 
     internal Int32 PostCompletion()
     {
         _server.Log.WriteLine("{0} {1} {2} {3} cache={4}/{5}s compression={6} needDisconnect={7} reset={8} {9}", *_pTraceActivityId,
             _requestLine[0], _path, _pResponse->ResponseV1.StatusCode, _pCachePolicy->Policy, _pCachePolicy->SecondsToLive,
-            CompressionOff ? "off" : "on", NeedDisconnect, _reset, _pIntrinsics->dwAsyncCompletionStatus);
+            _compressionOff ? "off" : "on", NeedDisconnect, _reset, _pIntrinsics->dwAsyncCompletionStatus);
 
         if (!_finished)
         {
