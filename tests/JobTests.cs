@@ -25,8 +25,7 @@ public class JobTests
 
     private async Task<String> Send(Func<IHttpContext, Task> handler, String request = "GET / HTTP/1.1\r\n\r\n", Func<Stream, Task> afterRequest = null, Boolean tls = false, X509Certificate2 clientCertificate = null)
     {
-        var server = new IisServer(Path.GetTempPath(), handler, tls ? CreateCertificate("CN=localhost") : null, _log);
-        using var client = new TcpClient("127.0.0.1", server.Start(0));
+        using var client = new TcpClient("127.0.0.1", new IisServer(Path.GetTempPath(), handler, tls ? Certificate("CN=localhost") : null, _log).Start(0));
         Stream stream = client.GetStream();
 
         if (tls)
@@ -41,26 +40,17 @@ public class JobTests
         return await new StreamReader(stream, Encoding.Latin1).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(20));
     }
 
-    private Task<String> Run(Action<IHttpContext> handler) => Send(context =>
-    {
-        handler(context);
-        return Task.CompletedTask;
-    });
+    private Task<String> Run(Action<IHttpContext> handler) => Send(context => Task.Run(() => handler(context)));
 
-    private static Task Write(IHttpContext context, Object text)
-    {
-        Byte[] bytes = Encoding.UTF8.GetBytes(text.ToString());
-        return context.Response.WriteEntityBodyAsync(bytes, 0, bytes.Length);
-    }
+    private static Task Write(IHttpContext context, String text) => context.Response.WriteEntityBodyAsync(Encoding.UTF8.GetBytes(text), 0, Encoding.UTF8.GetByteCount(text));
 
-    private static X509Certificate2 CreateCertificate(String subject) =>
-        new CertificateRequest(subject, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+    private static X509Certificate2 Certificate(String subject) =>
+        new CertificateRequest(subject, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
 
     [Fact]
     public async Task RequestLine()
     {
-        Func<IHttpContext, Task> handler = context => Write(context, String.Join("|", context.Request.HttpMethod, context.Request.Path, context.Request.QueryString,
-            context.Request.HttpVersion, context.Request.IsHttps, context.Request.LocalEndPoint, context.Request.RemoteEndPoint.Address));
+        Func<IHttpContext, Task> handler = context => Write(context, $"{context.Request.HttpMethod}|{context.Request.Path}|{context.Request.QueryString}|{context.Request.HttpVersion}|{context.Request.IsHttps}|{context.Request.LocalEndPoint}|{context.Request.RemoteEndPoint.Address}");
 
         Assert.Matches("\r\n\r\nPURGE\\|/a b\\|x=1&y\\|1.1\\|False\\|127.0.0.1:[1-9][0-9]*\\|127.0.0.1$", await Send(handler, "PURGE /a%20b?x=1&y HTTP/1.1\r\n\r\n"));
         Assert.Matches("\r\n\r\nGET\\|/\\|\\|1.0\\|", await Send(handler, "GET / HTTP/1.0\r\n\r\n"));
@@ -82,26 +72,26 @@ public class JobTests
         String response = await Send(async context =>
         {
             var buffer = new Byte[3];
+            String body = "";
             // Bad bounds and a read beside a pending one throw, and leave the reads after them working.
             Assert.Throws<ArgumentOutOfRangeException>(() => { context.Request.ReadEntityBodyAsync(buffer, 2, 2); });
             Task<Int32> pending = context.Request.ReadEntityBodyAsync(buffer, 0, 3);
             Assert.Throws<InvalidOperationException>(() => { context.Request.ReadEntityBodyAsync(buffer, 0, 3); });
             secondReadFailed.SetResult();
-            String body = "";
 
             for (Int32 read = await pending; read > 0; read = await context.Request.ReadEntityBodyAsync(buffer, 0, 3))
             {
                 body += Encoding.ASCII.GetString(buffer, 0, read);
             }
 
-            await Write(context, body + "|" + await context.Request.ReadEntityBodyAsync(buffer, 0, 3));
+            await Write(context, body + await context.Request.ReadEntityBodyAsync(buffer, 0, 3));
         }, "POST / HTTP/1.1\r\nContent-Length: 11\r\n\r\n", async stream =>
         {
             await secondReadFailed.Task;
             await stream.WriteAsync(Encoding.ASCII.GetBytes("hello world"));
         });
 
-        Assert.EndsWith("\r\n\r\nhello world|0", response);
+        Assert.EndsWith("\r\n\r\nhello world0", response);
     }
 
     [Fact]
@@ -199,13 +189,13 @@ public class JobTests
     public async Task FileIsTransmittedAfterWhatWasWritten()
     {
         String fileName = Guid.NewGuid() + ".txt";
-        File.WriteAllText(Path.Combine(Path.GetTempPath(), fileName), "0123456789abcdefghij");
+        File.WriteAllText(Path.GetTempPath() + fileName, "0123456789abcdefghij");
 
         String response = await Send(async context =>
         {
             await Write(context, "before|");
             await context.Response.TransmitFileAsync(fileName, 10, 5);
-            await context.Response.TransmitFileAsync(Path.Combine(Path.GetTempPath(), fileName), 0, null);
+            await context.Response.TransmitFileAsync(Path.GetTempPath() + fileName, 0, null);
         });
 
         Assert.EndsWith("\r\n\r\nbefore|abcde0123456789abcdefghij", response);
@@ -215,11 +205,7 @@ public class JobTests
     public async Task MissingFileEndsIn500()
     {
         Exception seen = null;
-        String response = await Send(async context =>
-        {
-            seen = await Record.ExceptionAsync(() => context.Response.TransmitFileAsync("missing.txt", 0, null));
-            throw seen;
-        });
+        String response = await Send(async context => throw (seen = await Record.ExceptionAsync(() => context.Response.TransmitFileAsync("missing.txt", 0, null))));
 
         Assert.IsType<FileNotFoundException>(seen);
         Assert.StartsWith("HTTP/1.1 500 ", response);
@@ -235,7 +221,7 @@ public class JobTests
             await Write(context, context.Request.IsHttps + "|" + (await certificate)?.Subject);
         };
 
-        Assert.EndsWith("\r\n\r\nTrue|CN=client", await Send(handler, tls: true, clientCertificate: CreateCertificate("CN=client")));
+        Assert.EndsWith("\r\n\r\nTrue|CN=client", await Send(handler, tls: true, clientCertificate: Certificate("CN=client")));
         Assert.EndsWith("\r\n\r\nTrue|", await Send(handler, tls: true));
     }
 
@@ -268,26 +254,26 @@ public class JobTests
             var buffer = new Byte[10];
             WebSocketReceiveResult received;
 
-            while ((received = await webSocket.ReceiveAsync(buffer, CancellationToken.None)).CloseStatus == null)
+            while ((received = await webSocket.ReceiveAsync(buffer, default)).CloseStatus == null)
             {
-                await webSocket.SendAsync(buffer.AsMemory(0, received.Count), received.MessageType, true, CancellationToken.None);
+                await webSocket.SendAsync(buffer.AsMemory(0, received.Count), received.MessageType, true, default);
             }
 
-            await webSocket.CloseAsync(received.CloseStatus.Value, received.CloseStatusDescription, CancellationToken.None);
+            await webSocket.CloseAsync(received.CloseStatus.Value, received.CloseStatusDescription, default);
             serverState.SetResult(webSocket.State);
         }, null, _log);
         using var client = new ClientWebSocket();
-        await client.ConnectAsync(new Uri("ws://127.0.0.1:" + server.Start(0)), CancellationToken.None);
+        await client.ConnectAsync(new Uri("ws://127.0.0.1:" + server.Start(0)), default);
+        var reply = new Byte[10];
 
         foreach (WebSocketMessageType type in new[] { WebSocketMessageType.Text, WebSocketMessageType.Binary })
         {
-            var buffer = new Byte[10];
-            await client.SendAsync(new Byte[] { 104, 105, (Byte)type }, type, true, CancellationToken.None);
-            WebSocketReceiveResult received = await client.ReceiveAsync(buffer, CancellationToken.None);
-            Assert.Equal(type + " 104 105 " + (Byte)type, type + " " + String.Join(" ", buffer.Take(received.Count)));
+            await client.SendAsync(new[] { (Byte)type }, type, true, default);
+            WebSocketReceiveResult received = await client.ReceiveAsync(reply, default);
+            Assert.Equal(type + " 1 " + type, received.MessageType + " " + received.Count + " " + (WebSocketMessageType)reply[0]);
         }
 
-        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
+        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", default);
         Assert.Equal("NormalClosure bye Closed Closed", client.CloseStatus + " " + client.CloseStatusDescription + " " + client.State + " " + await serverState.Task);
     }
 
@@ -308,14 +294,14 @@ public class JobTests
             context.Response.DisableDynamicCompression();
             return Write(context, before + "|" + context.ServerVariables["IIS_EnableDynamicCompression"]);
         }, "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n");
-        String after = await Send(context =>
+        String after = await Run(context =>
         {
             context.Response.DisableDynamicCompression();
-            return Write(context, context.ServerVariables["IIS_EnableDynamicCompression"]);
+            context.Response.Headers["X-Compression"] = new[] { context.ServerVariables["IIS_EnableDynamicCompression"] };
         });
 
         Assert.EndsWith("\r\n\r\nPOST|/a|b=1|127.0.0.1|off|0|1|0", response);
-        Assert.EndsWith("\r\n\r\n0", after);
+        Assert.Contains("X-Compression: 0\r\n", after);
         Assert.Contains("compression=off", _log.ToString());
     }
 
@@ -323,7 +309,7 @@ public class JobTests
     public async Task ClientDisconnectCancelsTheToken()
     {
         var waiting = new TaskCompletionSource();
-        var cancelled = new TaskCompletionSource<Boolean>();
+        var cancelled = new TaskCompletionSource<Boolean>(TaskCreationOptions.RunContinuationsAsynchronously);
         IHttpContext ended = null;
         var server = new IisServer(Path.GetTempPath(), async context =>
         {
@@ -340,12 +326,7 @@ public class JobTests
         }
 
         Assert.True(await cancelled.Task);
-
-        while (_log.ToString() == "")
-        {
-            await Task.Delay(10);
-        }
-
+        SpinWait.SpinUntil(() => _log.ToString() != "");
         Assert.Equal(CancellationToken.None, ended.ClientDisconnectedToken);
     }
 
@@ -387,7 +368,7 @@ public class JobTests
             IntPtr memory = context.AllocateRequestMemory(4);
             Marshal.WriteInt32(memory, 1234);
             Assert.Throws<OverflowException>(() => context.AllocateRequestMemory(-1));
-            return Write(context, Marshal.ReadInt32(memory));
+            return Write(context, Marshal.ReadInt32(memory).ToString());
         });
 
         Assert.EndsWith("\r\n\r\n1234", response);
