@@ -21,9 +21,10 @@ namespace Tests;
 // Each test runs a handler through the IIS stand-in over loopback; the stand-in's log shows what reached IIS.
 public class JobTests
 {
+    private const String Get = "GET / HTTP/1.1\r\n\r\n";
     private readonly StringWriter _log = new StringWriter();
 
-    private async Task<String> Send(Func<IHttpContext, Task> handler, String request = "GET / HTTP/1.1\r\n\r\n", Func<Stream, Task> afterRequest = null, Boolean tls = false, X509Certificate2 clientCertificate = null)
+    private async Task<String> Send(Func<IHttpContext, Task> handler, String request = Get, Func<Stream, Task> afterRequest = null, Boolean tls = false, X509Certificate2 clientCertificate = null)
     {
         using var client = new TcpClient("127.0.0.1", new IisServer(Path.GetTempPath(), handler, tls ? Certificate("CN=localhost") : null, _log).Start(0));
         Stream stream = client.GetStream();
@@ -40,29 +41,96 @@ public class JobTests
         return await new StreamReader(stream, Encoding.Latin1).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(20));
     }
 
-    private Task<String> Run(Action<IHttpContext> handler) => Send(context => Task.Run(() => handler(context)));
-
-    private static Task Write(IHttpContext context, String text) => context.Response.WriteEntityBodyAsync(Encoding.UTF8.GetBytes(text), 0, Encoding.UTF8.GetByteCount(text));
+    private static Task Write(IHttpContext context, Object text) => context.Response.WriteEntityBodyAsync(Encoding.UTF8.GetBytes(text.ToString()), 0, Encoding.UTF8.GetByteCount(text.ToString()));
 
     private static X509Certificate2 Certificate(String subject) =>
         new CertificateRequest(subject, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
 
-    [Fact]
-    public async Task RequestLine()
+    // The jobs that one request shows: a handler, and a pattern for the response followed by the stand-in's log.
+    public static TheoryData<String, String, Func<IHttpContext, Task>, String> Jobs => new()
     {
-        Func<IHttpContext, Task> handler = context => Write(context, $"{context.Request.HttpMethod}|{context.Request.Path}|{context.Request.QueryString}|{context.Request.HttpVersion}|{context.Request.IsHttps}|{context.Request.LocalEndPoint}|{context.Request.RemoteEndPoint.Address}");
+        { "request line", "PURGE /a%20b?x=1&y HTTP/1.0\r\nAccept: a\r\nX-Custom: b c\r\nX-Twice: 1\r\nAccept: */*\r\nX-Twice: 2\r\n\r\n", context => Write(context,
+            $"{context.Request.HttpMethod}|{context.Request.Path}|{context.Request.QueryString}|{context.Request.HttpVersion}|{context.Request.IsHttps}|{context.Request.LocalEndPoint}|{context.Request.RemoteEndPoint.Address}|"
+            + String.Join("|", new[] { "Accept", "x-custom", "X-Twice" }.Select(name => String.Join(",", context.Request.Headers[name])))),
+            "\r\n\r\nPURGE\\|/a b\\|x=1&y\\|1.0\\|False\\|127.0.0.1:[1-9][0-9]*\\|127.0.0.1\\|a,\\*/\\*\\|b c\\|1,2[0-9a-f-]{36} PURGE " },
+        { "known verb", Get, context => Write(context, context.Request.HttpMethod + context.Request.HttpVersion), "\r\n\r\nGET1.1" },
+        { "response", Get, async context =>
+        {
+            Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 100);
+            Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 600);
+            context.Response.StatusCode = 404;
+            context.Response.Headers["X-Custom"] = new[] { "a", "b" };
+            context.Response.Headers.Add("Content-Length", new[] { "13" });
+            await Write(context, "one ");
+            await Write(context, "two ");
+            await context.Response.FlushAsync(false);
+            Assert.Throws<InvalidOperationException>(() => context.Response.StatusCode = 200);
+            Assert.Throws<InvalidOperationException>(() => context.Response.Headers["X-Late"] = new[] { "c" });
+            await Write(context, "three");
+        }, "^HTTP/1.1 404 Not Found\r\nContent-Length: 13\r\nX-Custom: a\r\nX-Custom: b\r\nConnection: close\r\n\r\none two three[^\r]*\n$" },
+        { "failure", Get, async context =>
+        {
+            await Write(context, "dropped");
+            throw new InvalidOperationException();
+        }, "^HTTP/1.1 500 Internal Server Error\r\nConnection: close\r\n\r\n[^\r]*\n$" },
+        { "file", Get, async context =>
+        {
+            File.WriteAllText(Path.GetTempPath() + "transmitted.txt", "0123456789abcdefghij");
+            await Write(context, "before|");
+            await context.Response.TransmitFileAsync("transmitted.txt", 10, 5);
+            await context.Response.TransmitFileAsync(Path.GetTempPath() + "transmitted.txt", 0, null);
+        }, "\r\n\r\nbefore\\|abcde0123456789abcdefghij[^\r]*\n$" },
+        { "missing file", Get, async context =>
+        {
+            Exception seen = await Record.ExceptionAsync(() => context.Response.TransmitFileAsync("missing.txt", 0, null));
+            context.Response.Headers["X-Seen"] = new[] { seen.GetType().Name };
+            throw seen;
+        }, "^HTTP/1.1 500 Internal Server Error\r\nX-Seen: FileNotFoundException\r\n" },
+        { "no WebSocket", Get, async context => await Write(context, (await Assert.ThrowsAsync<InvalidOperationException>(context.AcceptWebSocketAsync)).Message),
+            "\r\n\r\n" + Res.HttpContext_NotAWebSocketRequest },
+        { "server variables", "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n", context =>
+        {
+            String before = String.Join("|", new[] { "REQUEST_METHOD", "URL", "QUERY_STRING", "REMOTE_ADDR", "HTTPS", "CONTENT_LENGTH", "IIS_EnableDynamicCompression" }.Select(name => context.ServerVariables[name]));
+            context.Response.DisableDynamicCompression();
+            return Write(context, before + "|" + context.ServerVariables["IIS_EnableDynamicCompression"]);
+        }, "\r\n\r\nPOST\\|/a\\|b=1\\|127.0.0.1\\|off\\|0\\|1\\|0.* compression=off " },
+        { "compression", Get, context =>
+        {
+            context.Response.DisableDynamicCompression();
+            return Write(context, context.ServerVariables["IIS_EnableDynamicCompression"]);
+        }, "\r\n\r\n0.* compression=off " },
+        { "suppressed headers", Get, context =>
+        {
+            context.Response.SuppressHeaders();
+            return Write(context, "body");
+        }, "^body[^\r]*\n$" },
+        { "need disconnect", Get, async context => context.Response.SetNeedDisconnect(), " needDisconnect=True " },
+        { "cache", Get, async context => context.Response.SetKernelCacheTimeToLive(60), " 200 cache=HttpCachePolicyTimeToLive/60s " },
+        { "no cache on 404", Get, async context =>
+        {
+            context.Response.SetKernelCacheTimeToLive(60);
+            context.Response.StatusCode = 404;
+        }, " 404 cache=HttpCachePolicyNocache/0s " },
+        { "no cache below 0", Get, async context => context.Response.SetKernelCacheTimeToLive(-5), " 200 cache=HttpCachePolicyNocache/0s " },
+        { "request memory", Get, context =>
+        {
+            IntPtr memory = context.AllocateRequestMemory(4);
+            Marshal.WriteInt32(memory, 1234);
+            Assert.Throws<OverflowException>(() => context.AllocateRequestMemory(-1));
+            return Write(context, Marshal.ReadInt32(memory));
+        }, "\r\n\r\n1234" },
+        { "handler suppressed", Get, async context => { }, " RQ_NOTIFICATION_FINISH_REQUEST" },
+        { "handler not suppressed", Get, async context => context.SuppressHandlerExecute = false, " RQ_NOTIFICATION_CONTINUE" },
+        { "trace id and user", Get, context => Write(context, context.TraceActivityId + "|" + (context.User == null)), "\r\n\r\n([0-9a-f-]{36})\\|True\\1 " }
+    };
 
-        Assert.Matches("\r\n\r\nPURGE\\|/a b\\|x=1&y\\|1.1\\|False\\|127.0.0.1:[1-9][0-9]*\\|127.0.0.1$", await Send(handler, "PURGE /a%20b?x=1&y HTTP/1.1\r\n\r\n"));
-        Assert.Matches("\r\n\r\nGET\\|/\\|\\|1.0\\|", await Send(handler, "GET / HTTP/1.0\r\n\r\n"));
-    }
-
-    [Fact]
-    public async Task RequestHeadersKeepEveryValue()
+    [Theory]
+    [MemberData(nameof(Jobs))]
+    public async Task Job(String job, String request, Func<IHttpContext, Task> handler, String pattern)
     {
-        String response = await Send(context => Write(context, String.Join("|", new[] { "Accept", "x-custom", "X-Twice" }.Select(name => String.Join(",", context.Request.Headers[name])))),
-            "GET / HTTP/1.1\r\nAccept: text/plain\r\nX-Custom: a b\r\nX-Twice: 1\r\nAccept: */*\r\nX-Twice: 2\r\n\r\n");
+        String response = await Send(handler, request);
 
-        Assert.EndsWith("\r\n\r\ntext/plain,*/*|a b|1,2", response);
+        Assert.Matches(pattern, response + _log);
     }
 
     [Fact]
@@ -92,52 +160,6 @@ public class JobTests
         });
 
         Assert.EndsWith("\r\n\r\nhello world0", response);
-    }
-
-    [Fact]
-    public async Task StatusCodeIsSentWithItsPhrase()
-    {
-        String response = await Send(async context =>
-        {
-            Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 100);
-            Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 600);
-            context.Response.StatusCode = 404;
-            await context.Response.FlushAsync(false);
-            Assert.Throws<InvalidOperationException>(() => context.Response.StatusCode = 200);
-            await Write(context, "checked");
-        });
-
-        Assert.Matches("^HTTP/1.1 404 Not Found\r\n(?s).*checked$", response);
-    }
-
-    [Fact]
-    public async Task ResponseHeadersAndDeclaredLengthArrive()
-    {
-        String response = await Send(async context =>
-        {
-            context.Response.Headers["X-Custom"] = new[] { "a", "b" };
-            context.Response.Headers.Add("Content-Length", new[] { "11" });
-            await Write(context, "hello ");
-            await context.Response.FlushAsync(false);
-            Assert.Throws<InvalidOperationException>(() => context.Response.Headers["X-Late"] = new[] { "c" });
-            await Write(context, "world");
-        });
-
-        Assert.Matches("\r\nContent-Length: 11\r\nX-Custom: a\r\nX-Custom: b\r\n(?s).*\r\n\r\nhello world$", response);
-    }
-
-    [Fact]
-    public async Task BufferedWritesArriveInOrder()
-    {
-        String response = await Send(async context =>
-        {
-            await Write(context, "one ");
-            await Write(context, "two ");
-            await context.Response.FlushAsync(false);
-            await Write(context, "three");
-        });
-
-        Assert.EndsWith("\r\n\r\none two three", response);
     }
 
     [Fact]
@@ -172,43 +194,12 @@ public class JobTests
     }
 
     [Fact]
-    public async Task FailureBeforeSendingGives500AndEndedContextIsDisposed()
+    public async Task EndedContextIsDisposed()
     {
         IHttpContext ended = null;
-        String response = await Send(async context =>
-        {
-            await Write(ended = context, "dropped");
-            throw new InvalidOperationException();
-        });
+        await Send(async context => ended = context);
 
-        Assert.Matches("^HTTP/1.1 500 Internal Server Error\r\n(?s).*\r\n\r\n$", response);
         Assert.Throws<ObjectDisposedException>(() => ended.Response.SetNeedDisconnect());
-    }
-
-    [Fact]
-    public async Task FileIsTransmittedAfterWhatWasWritten()
-    {
-        String fileName = Guid.NewGuid() + ".txt";
-        File.WriteAllText(Path.GetTempPath() + fileName, "0123456789abcdefghij");
-
-        String response = await Send(async context =>
-        {
-            await Write(context, "before|");
-            await context.Response.TransmitFileAsync(fileName, 10, 5);
-            await context.Response.TransmitFileAsync(Path.GetTempPath() + fileName, 0, null);
-        });
-
-        Assert.EndsWith("\r\n\r\nbefore|abcde0123456789abcdefghij", response);
-    }
-
-    [Fact]
-    public async Task MissingFileEndsIn500()
-    {
-        Exception seen = null;
-        String response = await Send(async context => throw (seen = await Record.ExceptionAsync(() => context.Response.TransmitFileAsync("missing.txt", 0, null))));
-
-        Assert.IsType<FileNotFoundException>(seen);
-        Assert.StartsWith("HTTP/1.1 500 ", response);
     }
 
     [Fact]
@@ -278,34 +269,6 @@ public class JobTests
     }
 
     [Fact]
-    public async Task PlainRequestIsNoWebSocket()
-    {
-        String response = await Send(async context => await Write(context, (await Assert.ThrowsAsync<InvalidOperationException>(context.AcceptWebSocketAsync)).Message));
-
-        Assert.EndsWith("\r\n\r\n" + Res.HttpContext_NotAWebSocketRequest, response);
-    }
-
-    [Fact]
-    public async Task ServerVariablesComeFromTheRequest()
-    {
-        String response = await Send(context =>
-        {
-            String before = String.Join("|", new[] { "REQUEST_METHOD", "URL", "QUERY_STRING", "REMOTE_ADDR", "HTTPS", "CONTENT_LENGTH", "IIS_EnableDynamicCompression" }.Select(name => context.ServerVariables[name]));
-            context.Response.DisableDynamicCompression();
-            return Write(context, before + "|" + context.ServerVariables["IIS_EnableDynamicCompression"]);
-        }, "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n");
-        String after = await Run(context =>
-        {
-            context.Response.DisableDynamicCompression();
-            context.Response.Headers["X-Compression"] = new[] { context.ServerVariables["IIS_EnableDynamicCompression"] };
-        });
-
-        Assert.EndsWith("\r\n\r\nPOST|/a|b=1|127.0.0.1|off|0|1|0", response);
-        Assert.Contains("X-Compression: 0\r\n", after);
-        Assert.Contains("compression=off", _log.ToString());
-    }
-
-    [Fact]
     public async Task ClientDisconnectCancelsTheToken()
     {
         var waiting = new TaskCompletionSource();
@@ -321,7 +284,7 @@ public class JobTests
 
         using (var client = new TcpClient("127.0.0.1", server.Start(0)))
         {
-            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\n\r\n"));
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(Get));
             await waiting.Task;
         }
 
@@ -331,63 +294,10 @@ public class JobTests
     }
 
     [Fact]
-    public async Task ConnectionControlsReachTheHost()
+    public async Task ResetConnectionResetsIt()
     {
-        await Assert.ThrowsAnyAsync<IOException>(() => Run(context => context.Response.ResetConnection()));
-        await Run(context => context.Response.SetNeedDisconnect());
-        String response = await Send(context =>
-        {
-            context.Response.SuppressHeaders();
-            return Write(context, "body");
-        });
+        await Assert.ThrowsAnyAsync<IOException>(() => Send(async context => context.Response.ResetConnection()));
 
-        Assert.Equal("body", response);
-        Assert.Matches("reset=True .*\n.*needDisconnect=True", _log.ToString());
-    }
-
-    [Fact]
-    public async Task KernelCachingOnlyForSuccess()
-    {
-        foreach (var (secondsToLive, statusCode) in new[] { (60, 200), (60, 404), (-5, 200) })
-        {
-            await Run(context =>
-            {
-                context.Response.SetKernelCacheTimeToLive(secondsToLive);
-                context.Response.StatusCode = (UInt16)statusCode;
-            });
-        }
-
-        Assert.Matches(" 200 cache=HttpCachePolicyTimeToLive/60s .*\n.* 404 cache=HttpCachePolicyNocache/0s .*\n.* 200 cache=HttpCachePolicyNocache/0s ", _log.ToString());
-    }
-
-    [Fact]
-    public async Task RequestMemoryIsUsable()
-    {
-        String response = await Send(context =>
-        {
-            IntPtr memory = context.AllocateRequestMemory(4);
-            Marshal.WriteInt32(memory, 1234);
-            Assert.Throws<OverflowException>(() => context.AllocateRequestMemory(-1));
-            return Write(context, Marshal.ReadInt32(memory).ToString());
-        });
-
-        Assert.EndsWith("\r\n\r\n1234", response);
-    }
-
-    [Fact]
-    public async Task SuppressHandlerExecuteDecidesTheCompletionStatus()
-    {
-        await Run(context => { });
-        await Run(context => context.SuppressHandlerExecute = false);
-
-        Assert.Matches("RQ_NOTIFICATION_FINISH_REQUEST\r?\n.*RQ_NOTIFICATION_CONTINUE", _log.ToString());
-    }
-
-    [Fact]
-    public async Task TraceActivityIdAndUserComeFromTheHost()
-    {
-        String response = await Send(context => Write(context, context.TraceActivityId + "|" + (context.User == null)));
-
-        Assert.EndsWith("\r\n\r\n" + _log.ToString().Split(' ')[0] + "|True", response);
+        Assert.Contains(" reset=True ", _log.ToString());
     }
 }
