@@ -9,8 +9,6 @@ using Microsoft.AspNet.Loader.IIS.Util;
 
 namespace Microsoft.AspNet.Loader.IIS.Infrastructure;
 
-// The managed entry points that the host calls: each request is wrapped in a HeliosHttpContext and handed to
-// the web application's handler.
 internal sealed class HeliosHttpApplication
 {
     private readonly InteropFunctions _interopFunctions;
@@ -36,7 +34,6 @@ internal sealed class HeliosHttpApplication
             pHttpRequest, pHttpResponse, pHttpServer, pNativeHttpRequest, pNativeHttpResponse, pHttpCachePolicy,
             pTraceActivityId, windowsPrincipal, isWebSocketRequest);
 
-        // The host finds the context through this handle when an asynchronous operation completes.
         pIntrinsics->pOpaqueManagedData = GCUtil.Alloc(context);
         RunRequestAsync(context);
         return REQUEST_NOTIFICATION_STATUS.RQ_NOTIFICATION_PENDING;
@@ -62,7 +59,6 @@ internal sealed class HeliosHttpApplication
         }
         catch (Exception)
         {
-            // The headers are out; the response ends as it is.
         }
 
         try
@@ -76,7 +72,7 @@ internal sealed class HeliosHttpApplication
         }
         catch (Exception)
         {
-            // The client is gone or the response can't be sent; the request ends all the same.
+            // The client is gone; the request ends all the same.
         }
 
         EndRequest(context);

@@ -172,7 +172,6 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
             bool negotiated;
             Marshal.ThrowExceptionForHR(_interopFunctions.IHttpRequest_GetClientCertificate(_pHttpRequest, out pClientCertInfo, out negotiated));
 
-            // A client that sent no certificate leaves nothing to read.
             if (pClientCertInfo == null || pClientCertInfo->CertEncodedSize == 0)
             {
                 return null;

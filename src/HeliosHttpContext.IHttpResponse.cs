@@ -133,7 +133,6 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
 
             (_responseWriter ?? (_responseWriter = new ResponseWriter(_pNativeHttpResponse))).Append(buffer, offset, count);
 
-            // The headers go out only with the first bytes that leave the buffer.
             if (_responseBufferingDisabled || _responseWriter.ShouldFlushToResponse)
             {
                 EnsureHeadersWritten();
@@ -302,13 +301,12 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
 
         private void SendStatusCodeAndReasonPhrase()
         {
-            // A status never set here leaves the native response's own.
             if (_statusCode == 0)
             {
                 return;
             }
 
-            // The reason phrase is the status's name with its words spaced, such as "Not Found".
+            // The phrase is the status's name with its words spaced: "Not Found".
             String reason = Regex.Replace(((HttpStatusCode)_statusCode).ToString(), "(?<=[a-z])(?=[A-Z])", " ");
             _pNativeHttpResponse->ResponseV1.StatusCode = _statusCode;
             _pNativeHttpResponse->ResponseV1.pReason = HeaderUtil.CopyToRequestMemory(_interopFunctions, _pHttpContext,
@@ -419,7 +417,6 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
             SafeFileHandle fileHandle = File.OpenHandle(GetAbsolutePathToFile(fileName));
             UInt64 length = (UInt64)(count ?? RandomAccess.GetLength(fileHandle) - offset);
 
-            // What was written before the file has to reach the client before it.
             if (ResponseWriterHasData)
             {
                 await ((IHttpResponse)this).FlushAsync(false);

@@ -297,7 +297,6 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
                 Char* pValue;
                 UInt32 valueLength;
 
-                // A variable that the host does not know is left out rather than failing the whole set.
                 if (_interopFunctions.IHttpContext_GetServerVariable(_pHttpContext, name, out pValue, out valueLength) >= 0)
                 {
                     serverVariables[name] = new String(pValue, 0, (Int32)valueLength);
@@ -307,9 +306,7 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
             return serverVariables;
         }
 
-        /// <summary>
-        /// Response writes go out at once from here on, since WebSocket frames can't wait in a buffer.
-        /// </summary>
+        // WebSocket frames can't wait in a buffer.
         private WebSocket GetWebSocketAfterHandshake()
         {
             ((IHttpResponse)this).DisableBuffering();

@@ -8,9 +8,6 @@ using Microsoft.AspNet.Loader.IIS;
 
 namespace Microsoft.AspNet.Http;
 
-/// <summary>
-/// One request as IIS hands it to the web application's handler.
-/// </summary>
 public interface IHttpContext
 {
     CancellationToken ClientDisconnectedToken { get; }

@@ -3,7 +3,7 @@ using Microsoft.AspNet.Loader.IIS.NativeStructures;
 
 namespace Microsoft.AspNet.Loader.IIS.Infrastructure;
 
-// The native exports that the managed side calls, filled in by the host. HRESULTs are Int32.
+// The native exports, filled in by the host.
 internal sealed unsafe class InteropFunctions
 {
     internal delegate Int32 ReadEntityBodyFunction(IIS_IHttpRequest3* pHttpRequest, Byte* pvBuffer, UInt32 cbBuffer, Boolean fAsync, out UInt32 pcbBytesReceived, out Boolean pfCompletionPending);

@@ -1,7 +1,4 @@
-using System;
 using System.Buffers.Text;
-using System.IO;
-using System.Linq;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -9,8 +6,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using IisStandIn;
 using Microsoft.AspNet.Http;
 using Microsoft.AspNet.Loader.IIS.Util;

@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.AspNet.Loader.IIS.NativeStructures;
 
-// The Windows HTTP Server API types (http.h) that the module uses, laid out sequentially as in that header.
-
 internal enum HTTP_VERB
 {
     HttpVerbUnparsed, HttpVerbUnknown, HttpVerbInvalid, HttpVerbOPTIONS, HttpVerbGET, HttpVerbHEAD, HttpVerbPOST,
@@ -36,7 +34,6 @@ internal struct HTTP_VERSION
 
 internal unsafe struct HTTP_COOKED_URL
 {
-    // The lengths are in bytes; the strings are UTF-16.
     internal UInt16 FullUrlLength, HostLength, AbsPathLength, QueryStringLength;
     internal Char* pFullUrl, pHost, pAbsPath, pQueryString;
 

@@ -1,7 +1,6 @@
 namespace Microsoft.AspNet.Loader.IIS.NativeStructures;
 
-// The IIS types (httpserv.h) and the native module's objects. The objects are only ever handled through
-// pointers, so they carry no fields here.
+// The objects are only handled through pointers.
 
 internal enum REQUEST_NOTIFICATION_STATUS
 {

@@ -5,8 +5,7 @@ using Microsoft.AspNet.Loader.IIS.Infrastructure;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-// Completes the task of one native I/O operation and until then holds what native code uses: a pinned buffer,
-// the response writer or a file handle.
+// Holds what native code uses (a pinned buffer, the response writer, a file handle) until the I/O completes.
 internal sealed class CompletionCallbackHelper
 {
     // HRESULT_FROM_WIN32(ERROR_HANDLE_EOF): a read at the end of the request body.
@@ -34,7 +33,7 @@ internal sealed class CompletionCallbackHelper
 
     internal void CompleteSynchronously(Int32 hr, Int32 completionBytes)
     {
-        // The I/O slot is freed before the task completes, so a continuation can start the next operation.
+        // The slot is freed first, so that a continuation can start the next operation.
         _state?.Dispose();
         _context.ReleaseCompletionCallbackHelper();
 
@@ -49,7 +48,6 @@ internal sealed class CompletionCallbackHelper
     }
 }
 
-// Which failed HRESULTs fault an operation: all, or all but the end of the request body.
 internal enum CompletionCallbackFailFlags
 {
     OnAllFailures,

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-// GC handles, which native memory keeps as pointers to managed objects.
 internal static class GCUtil
 {
     internal static IntPtr Alloc(Object target) => GCHandle.ToIntPtr(GCHandle.Alloc(target));

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-// The response headers, case-insensitive. Once they are sent, a change through the interface throws, since
-// it could no longer reach the client.
+// Once the headers are sent, a change could no longer reach the client, so it throws.
 internal sealed class HeaderCollection : Dictionary<String, String[]>, IDictionary<String, String[]>
 {
     internal Boolean Sent;

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-// Keeps a managed buffer at one address while native code reads or writes it.
 internal sealed unsafe class PinnedBuffer : IDisposable
 {
     private GCHandle _handle;

@@ -2,7 +2,6 @@ using System;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-// The messages of the module's exceptions.
 internal static class Res
 {
     internal const String HttpContext_NotAWebSocketRequest = "The request is not a WebSocket request.";

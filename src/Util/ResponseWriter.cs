@@ -5,11 +5,9 @@ using Microsoft.AspNet.Loader.IIS.NativeStructures;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-// Buffers the response body. A flush hands the bytes to the native response as one entity chunk in native
-// memory, which stays valid until the flush completes and the writer is disposed; the writer then buffers anew.
+// A flush hands the bytes to the native response in native memory, freed when the writer is disposed.
 internal sealed unsafe class ResponseWriter : IDisposable
 {
-    // Past this many buffered bytes a write flushes rather than let the buffer grow.
     private const Int32 FlushThreshold = 64 * 1024;
 
     private readonly HTTP_RESPONSE_V2* _pNativeHttpResponse;

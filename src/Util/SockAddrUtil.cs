@@ -6,7 +6,7 @@ namespace Microsoft.AspNet.Loader.IIS.Util;
 
 internal static unsafe class SockAddrUtil
 {
-    // Reads a SOCKADDR_IN (AF_INET, 2) or SOCKADDR_IN6 (AF_INET6, 23 on Windows); the port is big-endian.
+    // AF_INET is 2, AF_INET6 23 on Windows; the port is big-endian.
     internal static IPEndPoint GetIPEndPoint(SOCKADDR* pSockAddr)
     {
         var pBytes = (Byte*)pSockAddr;

@@ -5,9 +5,8 @@ namespace Microsoft.AspNet.Loader.IIS.Util;
 
 internal static unsafe class TokenBindingUtil
 {
-    // A token binding message (RFC 8471) is a list of TokenBindings behind a two-byte big-endian length. Each is
-    // its type (0 provided, 1 referred), the TokenBindingID (a key parameters byte and the length-prefixed key),
-    // then the length-prefixed signature and extensions. A message cut short fails on its bounds.
+    // RFC 8471: TokenBindings, each a type (0 provided, 1 referred), the TokenBindingID (key parameters, key), a
+    // signature and extensions; lengths are two bytes big-endian. A message cut short fails on the span bounds.
     internal static void GetTokenBindingIds(Byte* pMessage, UInt32 messageSize, out Byte[] providedTokenBindingId, out Byte[] referredTokenBindingId)
     {
         providedTokenBindingId = referredTokenBindingId = null;

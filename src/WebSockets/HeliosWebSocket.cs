@@ -6,9 +6,7 @@ using System.Threading.Tasks;
 
 namespace Microsoft.AspNet.Loader.IIS.WebSockets;
 
-// The WebSocket of an upgraded request: the framework's framing over the request's own body reads and
-// unbuffered response writes. Those allow one operation at a time, so keep-alive pings, which would write
-// beside a pending read, are off.
+// Keep-alive pings are off: they would write beside a pending read, and the request allows one I/O at a time.
 internal sealed class HeliosWebSocket : WebSocket
 {
     private readonly WebSocket _webSocket;
@@ -39,7 +37,6 @@ internal sealed class HeliosWebSocket : WebSocket
     public override Task SendAsync(ArraySegment<Byte> buffer, WebSocketMessageType messageType, Boolean endOfMessage, CancellationToken cancellationToken) =>
         _webSocket.SendAsync(buffer, messageType, endOfMessage, cancellationToken);
 
-    // The request has ended: whatever the application left open is cut off.
     internal void DisposeInternal() => _webSocket.Abort();
 
     private sealed class RequestStream : Stream

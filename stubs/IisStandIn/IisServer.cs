@@ -1,10 +1,4 @@
-// Stands in for IIS and the module's native half: a small HTTP/1.1 server on loopback. For each connection it
-// reads one request, lays out the native structures in unmanaged memory, calls HeliosHttpApplication and
-// carries out the interop calls of the managed side.
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
+// Stands in for IIS and the module's native half: an HTTP/1.1 server on loopback, one request a connection.
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -12,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading.Tasks;
 using Microsoft.AspNet.Http;
 using Microsoft.AspNet.Loader.IIS.Infrastructure;
 using Microsoft.AspNet.Loader.IIS.NativeStructures;
@@ -35,12 +28,10 @@ public sealed class IisServer
         PhysicalPath = Path.GetFullPath(physicalPath);
         Certificate = certificate;
         Log = TextWriter.Synchronized(log);
-        // Reads complete later through OnAsyncCompletion; everything else completes at once.
         InteropFunctions = new InteropFunctions
         {
             IHttpRequest_ReadEntityBody = (pHttpRequest, pvBuffer, cbBuffer, fAsync, out pcbBytesReceived, out pfCompletionPending) =>
                 Exchange.Of(pHttpRequest).StartRead((IntPtr)pvBuffer, cbBuffer, out pcbBytesReceived, out pfCompletionPending),
-            // The TLS handshake has already asked for the certificate.
             IHttpRequest_NegotiateClientCertificate = (pHttpRequest, fAsync, out pfCompletionPending) => Exchange.Completed(0, out _, out pfCompletionPending),
             IHttpRequest_GetClientCertificate = (pHttpRequest, out ppClientCertInfo, out pfClientCertNegotiated) =>
                 Exchange.Of(pHttpRequest).GetClientCertificate(out ppClientCertInfo, out pfClientCertNegotiated),
@@ -48,7 +39,6 @@ public sealed class IisServer
                 Exchange.Completed(Exchange.Of(pHttpResponse).Send(null, 0, fMoreData), out pcbSent, out pfCompletionExpected),
             IHttpResponse_WriteEntityChunks = (pHttpResponse, pDataChunks, nChunks, fAsync, fMoreData, out pcbSent, out pfCompletionExpected) =>
                 Exchange.Completed(Exchange.Of(pHttpResponse).Send(pDataChunks, nChunks, fMoreData), out pcbSent, out pfCompletionExpected),
-            // Writes go out as they come, so there is no buffering to turn off.
             IHttpResponse_DisableBuffering = pHttpResponse => { },
             IHttpResponse_ResetConnection = pHttpResponse => Exchange.Of(pHttpResponse).Reset(),
             IHttpResponse_SetNeedDisconnect = pHttpResponse => Exchange.Of(pHttpResponse).NeedDisconnect = true,
@@ -63,7 +53,6 @@ public sealed class IisServer
         Application = new HeliosHttpApplication(InteropFunctions, PhysicalPath, handler);
     }
 
-    // Listens on 127.0.0.1; port 0 picks a free port. Returns the port.
     public Int32 Start(Int32 port)
     {
         _listener = new TcpListener(IPAddress.Loopback, port);
@@ -94,8 +83,7 @@ public sealed class IisServer
     }
 }
 
-// One connection and its one request. All the opaque IIS objects of the request are one block that holds a GC
-// handle to the exchange, which is how an interop call finds it.
+// The opaque IIS objects of a request are one block holding a GC handle to its exchange.
 internal sealed unsafe class Exchange
 {
     private readonly IisServer _server;
@@ -168,7 +156,6 @@ internal sealed unsafe class Exchange
 
             if (_server.Certificate != null)
             {
-                // Any client certificate is accepted; judging it is the application's part.
                 var sslStream = new SslStream(_stream, false, (sender, certificate, chain, errors) => true);
                 sslStream.AuthenticateAsServer(new SslServerAuthenticationOptions { ServerCertificate = _server.Certificate, ClientCertificateRequired = true });
                 _stream = sslStream;
@@ -184,7 +171,7 @@ internal sealed unsafe class Exchange
         }
         catch (Exception e)
         {
-            _server.Log.WriteLine("connection failed: " + e.Message);
+            _server.Log.WriteLine(e.Message);
         }
         finally
         {
@@ -230,7 +217,7 @@ internal sealed unsafe class Exchange
         pRequest->pRawUrl = Copy(_requestLine[1], out pRequest->RawUrlLength);
         pRequest->CookedUrl.pAbsPath = CopyUtf16(_path, out pRequest->CookedUrl.AbsPathLength);
         pRequest->CookedUrl.pQueryString = CopyUtf16(_queryString, out pRequest->CookedUrl.QueryStringLength);
-        // The framework lays out an IPv4 address as Windows does: family 2, the port in network order, the address.
+        // The framework lays out an IPv4 address as Windows does.
         pRequest->Address.pLocalAddress = (SOCKADDR*)Copy(_client.Client.LocalEndPoint.Serialize().Buffer.ToArray());
         pRequest->Address.pRemoteAddress = (SOCKADDR*)Copy(_client.Client.RemoteEndPoint.Serialize().Buffer.ToArray());
 
@@ -250,7 +237,6 @@ internal sealed unsafe class Exchange
                 pRequest->pSslInfo->SslClientCertNegotiated = 1;
             }
 
-            // The message is handed on as sent: checking its signatures is the TLS layer's part.
             if (GetHeader("Sec-Token-Binding") != null)
             {
                 Byte[] message = System.Buffers.Text.Base64Url.DecodeFromChars(GetHeader("Sec-Token-Binding"));
@@ -265,8 +251,7 @@ internal sealed unsafe class Exchange
         }
     }
 
-    // Sends the chunks (none given: those of the native response), the first time after the status line and the
-    // headers of the native response.
+    // No chunks given: those of the native response.
     internal Int32 Send(HTTP_DATA_CHUNK* pChunks, Int32 chunkCount, Boolean moreData)
     {
         try
@@ -275,7 +260,6 @@ internal sealed unsafe class Exchange
 
             if (!_headersSent && !SuppressHeaders)
             {
-                // RFC 6455: the accept value is the SHA-1 of the client's key and the protocol's GUID.
                 _upgraded = _isWebSocketRequest && pResponse->StatusCode == 101;
                 String head = "HTTP/1.1 " + pResponse->StatusCode + " " + NativeStructuresUtil.GetString(pResponse->pReason, pResponse->ReasonLength) + "\r\n"
                     + String.Concat(NativeStructuresUtil.GetHeaders(_pResponse).Select(header => header.Key + ": " + header.Value + "\r\n"))
@@ -307,7 +291,6 @@ internal sealed unsafe class Exchange
                 }
             }
 
-            // The last data of the response ends the body: the client sees the end of the stream.
             if (!moreData && !_finished)
             {
                 _finished = true;
@@ -341,7 +324,6 @@ internal sealed unsafe class Exchange
 
             try
             {
-                // Before an upgrade only the declared body is read; after it the bytes pass as they come.
                 var wanted = (Int32)(_upgraded ? size : Math.Min(size, _bodyRemaining));
                 count = (wanted == 0) ? 0 : _stream.Read(new Span<Byte>((Byte*)pBuffer, wanted));
                 _bodyRemaining -= count;
@@ -383,7 +365,7 @@ internal sealed unsafe class Exchange
         {
             try
             {
-                // A socket that is ready to read with nothing to read has been closed by the client.
+                // Readable with nothing to read: the client has closed.
                 while (!_completed.Task.IsCompleted && !(_client.Client.Poll(100000, SelectMode.SelectRead) && _client.Client.Available == 0))
                 {
                 }
@@ -395,7 +377,6 @@ internal sealed unsafe class Exchange
             }
             catch (ObjectDisposedException)
             {
-                // A reset closed the connection here.
             }
         });
         return 0;
@@ -426,8 +407,7 @@ internal sealed unsafe class Exchange
         };
         pValue = CopyUtf16(value ?? "", out _);
         length = (UInt32)(value ?? "").Length;
-        // HRESULT_FROM_WIN32(ERROR_INVALID_INDEX) for a name that isn't known.
-        return (value == null) ? unchecked((Int32)0x80070585) : 0;
+        return (value == null) ? unchecked((Int32)0x80070585) /* ERROR_INVALID_INDEX */ : 0;
     }
 
     internal Int32 PostCompletion()
