@@ -41,15 +41,15 @@ public class JobTests
     private static X509Certificate2 Certificate(String subject) =>
         new CertificateRequest(subject, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
 
-    // The jobs that one request shows: a handler, and a pattern for the response followed by the stand-in's log.
-    public static TheoryData<String, String, Func<IHttpContext, Task>, String> Jobs => new()
+    // The jobs that one request shows: a request, a handler, and a pattern for the response and the stand-in's log.
+    public static TheoryData<String, Func<IHttpContext, Task>, String> Jobs => new()
     {
-        { "request line", "PURGE /a%20b?x=1&y HTTP/1.0\r\nAccept: a\r\nX-Custom: b c\r\nX-Twice: 1\r\nAccept: */*\r\nX-Twice: 2\r\n\r\n", context => Write(context,
+        { "PURGE /a%20b?x=1&y HTTP/1.0\r\nAccept: a\r\nX-Custom: b c\r\nX-Twice: 1\r\nAccept: */*\r\nX-Twice: 2\r\n\r\n", context => Write(context,
             $"{context.Request.HttpMethod}|{context.Request.Path}|{context.Request.QueryString}|{context.Request.HttpVersion}|{context.Request.IsHttps}|{context.Request.LocalEndPoint}|{context.Request.RemoteEndPoint.Address}|"
             + String.Join("|", new[] { "Accept", "x-custom", "X-Twice" }.Select(name => String.Join(",", context.Request.Headers[name])))),
-            "\r\n\r\nPURGE\\|/a b\\|x=1&y\\|1.0\\|False\\|127.0.0.1:[1-9][0-9]*\\|127.0.0.1\\|a,\\*/\\*\\|b c\\|1,2[0-9a-f-]{36} PURGE " },
-        { "known verb", Get, context => Write(context, context.Request.HttpMethod + context.Request.HttpVersion), "\r\n\r\nGET1.1" },
-        { "response", Get, async context =>
+            "\r\n\r\nPURGE\\|/a b\\|x=1&y\\|1.0\\|False\\|127.0.0.1:[1-9][0-9]*\\|127.0.0.1\\|a,\\*/\\*\\|b c\\|1,2[-0-9a-f]{36} PURGE " },
+        { Get, context => Write(context, context.Request.HttpMethod + context.Request.HttpVersion), "\r\n\r\nGET1.1" },
+        { Get, async context =>
         {
             Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 100);
             Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 600);
@@ -63,69 +63,69 @@ public class JobTests
             Assert.Throws<InvalidOperationException>(() => context.Response.Headers["X-Late"] = new[] { "c" });
             await Write(context, "three");
         }, "^HTTP/1.1 404 Not Found\r\nContent-Length: 13\r\nX-Custom: a\r\nX-Custom: b\r\nConnection: close\r\n\r\none two three[^\r]*\n$" },
-        { "failure", Get, async context =>
+        { Get, async context =>
         {
             await Write(context, "dropped");
             throw new InvalidOperationException();
         }, "^HTTP/1.1 500 Internal Server Error\r\nConnection: close\r\n\r\n[^\r]*\n$" },
-        { "file", Get, async context =>
+        { Get, async context =>
         {
             File.WriteAllText(Path.GetTempPath() + "transmitted.txt", "0123456789abcdefghij");
             await Write(context, "before|");
             await context.Response.TransmitFileAsync("transmitted.txt", 10, 5);
             await context.Response.TransmitFileAsync(Path.GetTempPath() + "transmitted.txt", 0, null);
         }, "\r\n\r\nbefore\\|abcde0123456789abcdefghij[^\r]*\n$" },
-        { "missing file", Get, async context =>
+        { Get, async context =>
         {
             Exception seen = await Record.ExceptionAsync(() => context.Response.TransmitFileAsync("missing.txt", 0, null));
             context.Response.Headers["X-Seen"] = new[] { seen.GetType().Name };
             throw seen;
         }, "^HTTP/1.1 500 Internal Server Error\r\nX-Seen: FileNotFoundException\r\n" },
-        { "no WebSocket", Get, async context => await Write(context, (await Assert.ThrowsAsync<InvalidOperationException>(context.AcceptWebSocketAsync)).Message),
+        { Get, async context => await Write(context, (await Assert.ThrowsAsync<InvalidOperationException>(context.AcceptWebSocketAsync)).Message),
             "\r\n\r\n" + Res.HttpContext_NotAWebSocketRequest },
-        { "server variables", "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n", context =>
+        { "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n", context =>
         {
             String before = String.Join("|", new[] { "REQUEST_METHOD", "URL", "QUERY_STRING", "REMOTE_ADDR", "HTTPS", "CONTENT_LENGTH", "IIS_EnableDynamicCompression" }.Select(name => context.ServerVariables[name]));
             context.Response.DisableDynamicCompression();
             return Write(context, before + "|" + context.ServerVariables["IIS_EnableDynamicCompression"]);
         }, "\r\n\r\nPOST\\|/a\\|b=1\\|127.0.0.1\\|off\\|0\\|1\\|0.* compression=off " },
-        { "compression", Get, context =>
+        { Get, context =>
         {
             context.Response.DisableDynamicCompression();
             return Write(context, context.ServerVariables["IIS_EnableDynamicCompression"]);
         }, "\r\n\r\n0.* compression=off " },
-        { "suppressed headers", Get, context =>
+        { Get, context =>
         {
             context.Response.SuppressHeaders();
             return Write(context, "body");
         }, "^body[^\r]*\n$" },
-        { "need disconnect", Get, async context => context.Response.SetNeedDisconnect(), " needDisconnect=True " },
-        { "cache", Get, async context => context.Response.SetKernelCacheTimeToLive(60), " 200 cache=HttpCachePolicyTimeToLive/60s " },
-        { "no cache on 404", Get, async context =>
+        { Get, async context =>
+        {
+            context.Response.SetNeedDisconnect();
+            context.Response.SetKernelCacheTimeToLive(60);
+            context.SuppressHandlerExecute = false;
+        }, " 200 cache=HttpCachePolicyTimeToLive/60s compression=on needDisconnect=True reset=False RQ_NOTIFICATION_CONTINUE" },
+        { Get, async context =>
         {
             context.Response.SetKernelCacheTimeToLive(60);
             context.Response.StatusCode = 404;
-        }, " 404 cache=HttpCachePolicyNocache/0s " },
-        { "no cache below 0", Get, async context => context.Response.SetKernelCacheTimeToLive(-5), " 200 cache=HttpCachePolicyNocache/0s " },
-        { "request memory", Get, context =>
+        }, " 404 cache=HttpCachePolicyNocache/0s .* RQ_NOTIFICATION_FINISH_REQUEST" },
+        { Get, async context => context.Response.SetKernelCacheTimeToLive(-5), " 200 cache=HttpCachePolicyNocache/0s " },
+        { Get, context =>
         {
             IntPtr memory = context.AllocateRequestMemory(4);
             Marshal.WriteInt32(memory, 1234);
             Assert.Throws<OverflowException>(() => context.AllocateRequestMemory(-1));
             return Write(context, Marshal.ReadInt32(memory));
         }, "\r\n\r\n1234" },
-        { "handler suppressed", Get, async context => { }, " RQ_NOTIFICATION_FINISH_REQUEST" },
-        { "handler not suppressed", Get, async context => context.SuppressHandlerExecute = false, " RQ_NOTIFICATION_CONTINUE" },
-        { "trace id and user", Get, context => Write(context, context.TraceActivityId + "|" + (context.User == null)), "\r\n\r\n([0-9a-f-]{36})\\|True\\1 " }
+        { Get, context => Write(context, context.TraceActivityId + "|" + (context.User == null)), "\r\n\r\n([-0-9a-f]{36})\\|True\\1 " }
     };
 
     [Theory]
     [MemberData(nameof(Jobs))]
-    public async Task Job(String job, String request, Func<IHttpContext, Task> handler, String pattern)
+    public async Task Job(String request, Func<IHttpContext, Task> handler, String pattern)
     {
-        String response = await Send(handler, request);
-
-        Assert.Matches(pattern, response + _log);
+        Assert.Matches(pattern, await Send(handler, request) + _log);
     }
 
     [Fact]

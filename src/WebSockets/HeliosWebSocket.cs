@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.WebSockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -39,31 +40,22 @@ internal sealed class HeliosWebSocket : WebSocket
 
     internal void DisposeInternal() => _webSocket.Abort();
 
-    private sealed class RequestStream : Stream
+    // A MemoryStream only for its plumbing: every read and write goes to the request instead.
+    private sealed class RequestStream : MemoryStream
     {
         internal IHttpRequest Request;
         internal IHttpResponse Response;
 
-        public override Boolean CanRead => true;
-        public override Boolean CanSeek => false;
-        public override Boolean CanWrite => true;
-        public override Int64 Length => throw new NotSupportedException();
-        public override Int64 Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-
-        public override void Flush()
+        public override ValueTask<Int32> ReadAsync(Memory<Byte> buffer, CancellationToken cancellationToken)
         {
+            MemoryMarshal.TryGetArray((ReadOnlyMemory<Byte>)buffer, out ArraySegment<Byte> segment);
+            return new ValueTask<Int32>(Request.ReadEntityBodyAsync(segment.Array, segment.Offset, segment.Count));
         }
 
-        public override Int32 Read(Byte[] buffer, Int32 offset, Int32 count) => Request.ReadEntityBodyAsync(buffer, offset, count).GetAwaiter().GetResult();
-
-        public override Task<Int32> ReadAsync(Byte[] buffer, Int32 offset, Int32 count, CancellationToken cancellationToken) => Request.ReadEntityBodyAsync(buffer, offset, count);
-
-        public override Int64 Seek(Int64 offset, SeekOrigin origin) => throw new NotSupportedException();
-
-        public override void SetLength(Int64 value) => throw new NotSupportedException();
-
-        public override void Write(Byte[] buffer, Int32 offset, Int32 count) => Response.WriteEntityBodyAsync(buffer, offset, count).GetAwaiter().GetResult();
-
-        public override Task WriteAsync(Byte[] buffer, Int32 offset, Int32 count, CancellationToken cancellationToken) => Response.WriteEntityBodyAsync(buffer, offset, count);
+        public override ValueTask WriteAsync(ReadOnlyMemory<Byte> buffer, CancellationToken cancellationToken)
+        {
+            MemoryMarshal.TryGetArray(buffer, out ArraySegment<Byte> segment);
+            return new ValueTask(Response.WriteEntityBodyAsync(segment.Array, segment.Offset, segment.Count));
+        }
     }
 }
