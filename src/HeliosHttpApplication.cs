@@ -9,20 +9,9 @@ using Microsoft.AspNet.Loader.IIS.Util;
 
 namespace Microsoft.AspNet.Loader.IIS.Infrastructure;
 
-internal sealed class HeliosHttpApplication
+internal sealed class HeliosHttpApplication(InteropFunctions interopFunctions, String applicationPhysicalPath, Func<IHttpContext, Task> processRequest)
 {
-    private readonly InteropFunctions _interopFunctions;
-    private readonly String _applicationPhysicalPath;
-    private readonly Func<IHttpContext, Task> _processRequest;
-
-    public HeliosHttpApplication(InteropFunctions interopFunctions, String applicationPhysicalPath, Func<IHttpContext, Task> processRequest)
-    {
-        _interopFunctions = interopFunctions;
-        _applicationPhysicalPath = applicationPhysicalPath;
-        _processRequest = processRequest;
-    }
-
-    internal String MapPath(String relativePath) => Path.Combine(_applicationPhysicalPath, relativePath);
+    internal String MapPath(String relativePath) => Path.Combine(applicationPhysicalPath, relativePath);
 
     internal unsafe REQUEST_NOTIFICATION_STATUS ProcessRequest(HeliosPipelineProcessingIntrinsics* pIntrinsics,
         Helios_CHeliosHttpStoredContext* pHttpStoredContext, IIS_IHttpContext3* pHttpContext, IIS_IHttpRequest3* pHttpRequest,
@@ -30,7 +19,7 @@ internal sealed class HeliosHttpApplication
         HTTP_RESPONSE_V2* pNativeHttpResponse, HTTP_CACHE_POLICY* pHttpCachePolicy, Guid* pTraceActivityId,
         WindowsPrincipal windowsPrincipal, Boolean isWebSocketRequest)
     {
-        var context = new HeliosHttpContext(_interopFunctions, this, pIntrinsics, pHttpStoredContext, pHttpContext,
+        var context = new HeliosHttpContext(interopFunctions, this, pIntrinsics, pHttpStoredContext, pHttpContext,
             pHttpRequest, pHttpResponse, pHttpServer, pNativeHttpRequest, pNativeHttpResponse, pHttpCachePolicy,
             pTraceActivityId, windowsPrincipal, isWebSocketRequest);
 
@@ -49,7 +38,7 @@ internal sealed class HeliosHttpApplication
     {
         try
         {
-            await Task.Run(() => _processRequest(context));
+            await Task.Run(() => processRequest(context));
         }
         catch (Exception) when (!context._responseHeadersWritten)
         {
@@ -59,6 +48,7 @@ internal sealed class HeliosHttpApplication
         }
         catch (Exception)
         {
+            // The headers are out: the response ends as it is.
         }
 
         try
@@ -85,6 +75,6 @@ internal sealed class HeliosHttpApplication
             ? REQUEST_NOTIFICATION_STATUS.RQ_NOTIFICATION_FINISH_REQUEST
             : REQUEST_NOTIFICATION_STATUS.RQ_NOTIFICATION_CONTINUE;
         context._pIntrinsics->MarkRequestProcessingCompleted();
-        _interopFunctions.IHttpContext_PostCompletion(context._pHttpContext, 0);
+        interopFunctions.IHttpContext_PostCompletion(context._pHttpContext, 0);
     }
 }

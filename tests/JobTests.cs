@@ -39,7 +39,7 @@ public class JobTests
     private static Task Write(IHttpContext context, Object text) => context.Response.WriteEntityBodyAsync(Encoding.UTF8.GetBytes(text.ToString()), 0, Encoding.UTF8.GetByteCount(text.ToString()));
 
     private static X509Certificate2 Certificate(String subject) =>
-        new CertificateRequest(subject, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
+        new CertificateRequest(subject, ECDsa.Create(), HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
 
     // The jobs that one request shows: a request, a handler, and a pattern for the response and the stand-in's log.
     public static TheoryData<String, Func<IHttpContext, Task>, String> Jobs => new()
@@ -48,7 +48,6 @@ public class JobTests
             $"{context.Request.HttpMethod}|{context.Request.Path}|{context.Request.QueryString}|{context.Request.HttpVersion}|{context.Request.IsHttps}|{context.Request.LocalEndPoint}|{context.Request.RemoteEndPoint.Address}|"
             + String.Join("|", new[] { "Accept", "x-custom", "X-Twice" }.Select(name => String.Join(",", context.Request.Headers[name])))),
             "\r\n\r\nPURGE\\|/a b\\|x=1&y\\|1.0\\|False\\|127.0.0.1:[1-9][0-9]*\\|127.0.0.1\\|a,\\*/\\*\\|b c\\|1,2[-0-9a-f]{36} PURGE " },
-        { Get, context => Write(context, context.Request.HttpMethod + context.Request.HttpVersion), "\r\n\r\nGET1.1" },
         { Get, async context =>
         {
             Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 100);
@@ -118,7 +117,7 @@ public class JobTests
             Assert.Throws<OverflowException>(() => context.AllocateRequestMemory(-1));
             return Write(context, Marshal.ReadInt32(memory));
         }, "\r\n\r\n1234" },
-        { Get, context => Write(context, context.TraceActivityId + "|" + (context.User == null)), "\r\n\r\n([-0-9a-f]{36})\\|True\\1 " }
+        { Get, context => Write(context, $"{context.Request.HttpMethod}{context.Request.HttpVersion}|{context.TraceActivityId}|{context.User == null}"), "\r\n\r\nGET1.1\\|([-0-9a-f]{36})\\|True\\1 " }
     };
 
     [Theory]
@@ -189,15 +188,6 @@ public class JobTests
     }
 
     [Fact]
-    public async Task EndedContextIsDisposed()
-    {
-        IHttpContext ended = null;
-        await Send(async context => ended = context);
-
-        Assert.Throws<ObjectDisposedException>(() => ended.Response.SetNeedDisconnect());
-    }
-
-    [Fact]
     public async Task ClientCertificateReachesHandler()
     {
         Func<IHttpContext, Task> handler = async context =>
@@ -214,8 +204,7 @@ public class JobTests
     [Fact]
     public async Task TokenBindingIdsAreRead()
     {
-        // A TokenBinding (RFC 8471): its type, the TokenBindingID (key parameters, the key behind its length), a
-        // 64-byte signature and no extensions. The message is the list of them behind its length.
+        // RFC 8471: type, TokenBindingID (key parameters, key length, key), signature, no extensions.
         Func<Byte, Byte, Byte[]> tokenBinding = (type, key) => new Byte[] { type, 2, 0, 3, key, key, key, 0, 64 }.Concat(new Byte[66]).ToArray();
         Func<Byte[], Task<String>> send = list => Send(context =>
         {
@@ -286,6 +275,7 @@ public class JobTests
         Assert.True(await cancelled.Task);
         SpinWait.SpinUntil(() => _log.ToString() != "");
         Assert.Equal(CancellationToken.None, ended.ClientDisconnectedToken);
+        Assert.Throws<ObjectDisposedException>(() => ended.Response.SetNeedDisconnect());
     }
 
     [Fact]

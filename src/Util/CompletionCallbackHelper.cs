@@ -6,22 +6,12 @@ using Microsoft.AspNet.Loader.IIS.Infrastructure;
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
 // Holds what native code uses (a pinned buffer, the response writer, a file handle) until the I/O completes.
-internal sealed class CompletionCallbackHelper
+internal sealed class CompletionCallbackHelper(HeliosHttpContext context, IDisposable state, CompletionCallbackFailFlags failFlags)
 {
     // HRESULT_FROM_WIN32(ERROR_HANDLE_EOF): a read at the end of the request body.
     internal const Int32 HResultEndOfFile = unchecked((Int32)0x80070026);
 
-    private readonly HeliosHttpContext _context;
-    private readonly IDisposable _state;
-    private readonly CompletionCallbackFailFlags _failFlags;
     private readonly TaskCompletionSource<Int32> _taskCompletionSource = new TaskCompletionSource<Int32>();
-
-    private CompletionCallbackHelper(HeliosHttpContext context, IDisposable state, CompletionCallbackFailFlags failFlags)
-    {
-        _context = context;
-        _state = state;
-        _failFlags = failFlags;
-    }
 
     internal Task<Int32> Task => _taskCompletionSource.Task;
 
@@ -34,10 +24,10 @@ internal sealed class CompletionCallbackHelper
     internal void CompleteSynchronously(Int32 hr, Int32 completionBytes)
     {
         // The slot is freed first, so that a continuation can start the next operation.
-        _state?.Dispose();
-        _context.ReleaseCompletionCallbackHelper();
+        state?.Dispose();
+        context.ReleaseCompletionCallbackHelper();
 
-        if (hr >= 0 || (hr == HResultEndOfFile && _failFlags == CompletionCallbackFailFlags.ExceptOnEof))
+        if (hr >= 0 || (hr == HResultEndOfFile && failFlags == CompletionCallbackFailFlags.ExceptOnEof))
         {
             _taskCompletionSource.SetResult((hr >= 0) ? completionBytes : 0);
         }

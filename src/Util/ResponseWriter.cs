@@ -6,18 +6,12 @@ using Microsoft.AspNet.Loader.IIS.NativeStructures;
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
 // A flush hands the bytes to the native response in native memory, freed when the writer is disposed.
-internal sealed unsafe class ResponseWriter : IDisposable
+internal sealed unsafe class ResponseWriter(HTTP_RESPONSE_V2* pNativeHttpResponse) : IDisposable
 {
     private const Int32 FlushThreshold = 64 * 1024;
 
-    private readonly HTTP_RESPONSE_V2* _pNativeHttpResponse;
     private readonly MemoryStream _buffer = new MemoryStream();
     private HTTP_DATA_CHUNK* _pFlushedChunk;
-
-    internal ResponseWriter(HTTP_RESPONSE_V2* pNativeHttpResponse)
-    {
-        _pNativeHttpResponse = pNativeHttpResponse;
-    }
 
     internal Boolean HasData => _buffer.Length > 0;
 
@@ -34,8 +28,8 @@ internal sealed unsafe class ResponseWriter : IDisposable
         _pFlushedChunk->Union.FromMemory.BufferLength = (UInt32)length;
         _buffer.GetBuffer().AsSpan(0, length).CopyTo(new Span<Byte>(_pFlushedChunk + 1, length));
         _buffer.SetLength(0);
-        _pNativeHttpResponse->ResponseV1.pEntityChunks = _pFlushedChunk;
-        _pNativeHttpResponse->ResponseV1.EntityChunkCount = 1;
+        pNativeHttpResponse->ResponseV1.pEntityChunks = _pFlushedChunk;
+        pNativeHttpResponse->ResponseV1.EntityChunkCount = 1;
         return length;
     }
 

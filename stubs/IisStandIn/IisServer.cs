@@ -1,4 +1,5 @@
 // Stands in for IIS and the module's native half: an HTTP/1.1 server on loopback, one request a connection.
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -61,10 +62,7 @@ public sealed class IisServer
         return ((IPEndPoint)_listener.LocalEndpoint).Port;
     }
 
-    public void Stop()
-    {
-        _listener.Stop();
-    }
+    public void Stop() => _listener.Stop();
 
     private async void AcceptConnectionsAsync()
     {
@@ -88,7 +86,7 @@ internal sealed unsafe class Exchange
 {
     private readonly IisServer _server;
     private readonly TcpClient _client;
-    private readonly List<IntPtr> _allocations = new List<IntPtr>();
+    private readonly ConcurrentBag<IntPtr> _allocations = new ConcurrentBag<IntPtr>();
     private readonly TaskCompletionSource _completed = new TaskCompletionSource();
     private Task _disconnectWatcher = Task.CompletedTask;
     private Stream _stream;
@@ -117,12 +115,7 @@ internal sealed unsafe class Exchange
     internal void* Allocate(UInt32 size)
     {
         void* pMemory = NativeMemory.AllocZeroed(size);
-
-        lock (_allocations)
-        {
-            _allocations.Add((IntPtr)pMemory);
-        }
-
+        _allocations.Add((IntPtr)pMemory);
         return pMemory;
     }
 
@@ -177,7 +170,7 @@ internal sealed unsafe class Exchange
         {
             _client.Dispose();
             GCUtil.Free(*(IntPtr*)_pObject);
-            _allocations.ForEach(pMemory => NativeMemory.Free((void*)pMemory));
+            _allocations.ToList().ForEach(pMemory => NativeMemory.Free((void*)pMemory));
         }
     }
 
