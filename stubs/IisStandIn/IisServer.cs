@@ -81,11 +81,20 @@ public sealed class IisServer
     }
 }
 
-// The opaque IIS objects of a request are one block holding a GC handle to its exchange.
-internal sealed unsafe class Exchange
+// The native memory of a request. Its address serves as every opaque IIS object of the request, whose first
+// field is a GC handle to the exchange.
+internal struct NativeRequest
 {
-    private readonly IisServer _server;
-    private readonly TcpClient _client;
+    internal IntPtr Exchange;
+    internal HeliosPipelineProcessingIntrinsics Intrinsics;
+    internal HTTP_REQUEST_V2 Request;
+    internal HTTP_RESPONSE_V2 Response;
+    internal HTTP_CACHE_POLICY CachePolicy;
+    internal Guid TraceActivityId;
+}
+
+internal sealed unsafe class Exchange(IisServer server, TcpClient client)
+{
     private readonly ConcurrentBag<IntPtr> _allocations = new ConcurrentBag<IntPtr>();
     private readonly TaskCompletionSource _completed = new TaskCompletionSource();
     private Task _disconnectWatcher = Task.CompletedTask;
@@ -97,18 +106,7 @@ internal sealed unsafe class Exchange
     private Int64 _bodyRemaining;
     private Boolean _isWebSocketRequest, _upgraded, _headersSent, _finished, _reset, _compressionOff;
     internal Boolean NeedDisconnect, SuppressHeaders;
-    private void* _pObject;
-    private HeliosPipelineProcessingIntrinsics* _pIntrinsics;
-    private HTTP_REQUEST_V2* _pRequest;
-    private HTTP_RESPONSE_V2* _pResponse;
-    private HTTP_CACHE_POLICY* _pCachePolicy;
-    private Guid* _pTraceActivityId;
-
-    internal Exchange(IisServer server, TcpClient client)
-    {
-        _server = server;
-        _client = client;
-    }
+    private NativeRequest* _pNative;
 
     internal static Exchange Of(void* pObject) => (Exchange)GCUtil.GetTarget(*(IntPtr*)pObject);
 
@@ -128,7 +126,7 @@ internal sealed unsafe class Exchange
         return pValue;
     }
 
-    private SByte* Copy(String value, out UInt16 length) => HeaderUtil.CopyToRequestMemory(_server.InteropFunctions, (IIS_IHttpContext3*)_pObject, value, out length);
+    private SByte* Copy(String value, out UInt16 length) => HeaderUtil.CopyToRequestMemory(server.InteropFunctions, (IIS_IHttpContext3*)_pNative, value, out length);
 
     private Char* CopyUtf16(String value, out UInt16 byteLength)
     {
@@ -140,36 +138,37 @@ internal sealed unsafe class Exchange
 
     internal void Run()
     {
-        _pObject = Allocate<IntPtr>();
-        *(IntPtr*)_pObject = GCUtil.Alloc(this);
+        _pNative = Allocate<NativeRequest>();
+        _pNative->Exchange = GCUtil.Alloc(this);
+        _pNative->TraceActivityId = Guid.NewGuid();
 
         try
         {
-            _stream = _client.GetStream();
+            _stream = client.GetStream();
 
-            if (_server.Certificate != null)
+            if (server.Certificate != null)
             {
                 var sslStream = new SslStream(_stream, false, (sender, certificate, chain, errors) => true);
-                sslStream.AuthenticateAsServer(new SslServerAuthenticationOptions { ServerCertificate = _server.Certificate, ClientCertificateRequired = true });
+                sslStream.AuthenticateAsServer(new SslServerAuthenticationOptions { ServerCertificate = server.Certificate, ClientCertificateRequired = true });
                 _stream = sslStream;
             }
 
             LayOutRequest();
-            _server.Application.ProcessRequest(_pIntrinsics, (Helios_CHeliosHttpStoredContext*)_pObject,
-                (IIS_IHttpContext3*)_pObject, (IIS_IHttpRequest3*)_pObject, (IIS_IHttpResponse2*)_pObject,
-                (IIS_IHttpServer2*)_pObject, _pRequest, _pResponse, _pCachePolicy, _pTraceActivityId, null, _isWebSocketRequest);
+            server.Application.ProcessRequest(&_pNative->Intrinsics, (Helios_CHeliosHttpStoredContext*)_pNative, (IIS_IHttpContext3*)_pNative,
+                (IIS_IHttpRequest3*)_pNative, (IIS_IHttpResponse2*)_pNative, (IIS_IHttpServer2*)_pNative, &_pNative->Request,
+                &_pNative->Response, &_pNative->CachePolicy, &_pNative->TraceActivityId, null, _isWebSocketRequest);
             _completed.Task.Wait();
             _disconnectWatcher.Wait();
-            GCUtil.Free(_pIntrinsics->pClientDisconnectedTokenCancellationTokenSource);
+            GCUtil.Free(_pNative->Intrinsics.pClientDisconnectedTokenCancellationTokenSource);
         }
         catch (Exception e)
         {
-            _server.Log.WriteLine(e.Message);
+            server.Log.WriteLine(e.Message);
         }
         finally
         {
-            _client.Dispose();
-            GCUtil.Free(*(IntPtr*)_pObject);
+            client.Dispose();
+            GCUtil.Free(_pNative->Exchange);
             _allocations.ToList().ForEach(pMemory => NativeMemory.Free((void*)pMemory));
         }
     }
@@ -193,15 +192,9 @@ internal sealed unsafe class Exchange
         _bodyRemaining = Int64.Parse(GetHeader("Content-Length") ?? "0");
         _isWebSocketRequest = "websocket".Equals(GetHeader("Upgrade"), StringComparison.OrdinalIgnoreCase);
 
-        _pIntrinsics = Allocate<HeliosPipelineProcessingIntrinsics>();
-        _pCachePolicy = Allocate<HTTP_CACHE_POLICY>();
-        _pTraceActivityId = Allocate<Guid>();
-        *_pTraceActivityId = Guid.NewGuid();
-        _pResponse = Allocate<HTTP_RESPONSE_V2>();
-        _pResponse->ResponseV1.StatusCode = 200;
-        _pResponse->ResponseV1.pReason = Copy("OK", out _pResponse->ResponseV1.ReasonLength);
-        _pRequest = Allocate<HTTP_REQUEST_V2>();
-        HTTP_REQUEST_V1* pRequest = &_pRequest->RequestV1;
+        _pNative->Response.ResponseV1.StatusCode = 200;
+        _pNative->Response.ResponseV1.pReason = Copy("OK", out _pNative->Response.ResponseV1.ReasonLength);
+        HTTP_REQUEST_V1* pRequest = &_pNative->Request.RequestV1;
         pRequest->Version.MajorVersion = (UInt16)(_requestLine[2][5] - '0');
         pRequest->Version.MinorVersion = (UInt16)(_requestLine[2][7] - '0');
         HTTP_VERB verb;
@@ -211,11 +204,11 @@ internal sealed unsafe class Exchange
         pRequest->CookedUrl.pAbsPath = CopyUtf16(_path, out pRequest->CookedUrl.AbsPathLength);
         pRequest->CookedUrl.pQueryString = CopyUtf16(_queryString, out pRequest->CookedUrl.QueryStringLength);
         // The framework lays out an IPv4 address as Windows does.
-        pRequest->Address.pLocalAddress = (SOCKADDR*)Copy(_client.Client.LocalEndPoint.Serialize().Buffer.ToArray());
-        pRequest->Address.pRemoteAddress = (SOCKADDR*)Copy(_client.Client.RemoteEndPoint.Serialize().Buffer.ToArray());
+        pRequest->Address.pLocalAddress = (SOCKADDR*)Copy(client.Client.LocalEndPoint.Serialize().Buffer.ToArray());
+        pRequest->Address.pRemoteAddress = (SOCKADDR*)Copy(client.Client.RemoteEndPoint.Serialize().Buffer.ToArray());
 
         HeaderUtil.SetHeaders(HeaderUtil.ListToDictionary(_headers), HeaderUtil.RequestHeaderNames, &pRequest->Headers.KnownHeaders,
-            &pRequest->Headers.UnknownHeaderCount, &pRequest->Headers.pUnknownHeaders, _server.InteropFunctions, (IIS_IHttpContext3*)_pObject);
+            &pRequest->Headers.UnknownHeaderCount, &pRequest->Headers.pUnknownHeaders, server.InteropFunctions, (IIS_IHttpContext3*)_pNative);
 
         if (_stream is SslStream sslStream)
         {
@@ -236,10 +229,10 @@ internal sealed unsafe class Exchange
                 var pTokenBindingInfo = Allocate<HTTP_REQUEST_TOKEN_BINDING_INFO>();
                 pTokenBindingInfo->TokenBinding = Copy(message);
                 pTokenBindingInfo->TokenBindingSize = (UInt32)message.Length;
-                _pRequest->pRequestInfo = Allocate<HTTP_REQUEST_INFO>();
-                _pRequest->pRequestInfo->InfoType = HTTP_REQUEST_INFO_TYPE.HttpRequestInfoTypeSslTokenBinding;
-                _pRequest->pRequestInfo->pInfo = pTokenBindingInfo;
-                _pRequest->RequestInfoCount = 1;
+                _pNative->Request.pRequestInfo = Allocate<HTTP_REQUEST_INFO>();
+                _pNative->Request.pRequestInfo->InfoType = HTTP_REQUEST_INFO_TYPE.HttpRequestInfoTypeSslTokenBinding;
+                _pNative->Request.pRequestInfo->pInfo = pTokenBindingInfo;
+                _pNative->Request.RequestInfoCount = 1;
             }
         }
     }
@@ -249,13 +242,13 @@ internal sealed unsafe class Exchange
     {
         try
         {
-            HTTP_RESPONSE_V1* pResponse = &_pResponse->ResponseV1;
+            HTTP_RESPONSE_V1* pResponse = &_pNative->Response.ResponseV1;
 
             if (!_headersSent && !SuppressHeaders)
             {
                 _upgraded = _isWebSocketRequest && pResponse->StatusCode == 101;
                 String head = "HTTP/1.1 " + pResponse->StatusCode + " " + NativeStructuresUtil.GetString(pResponse->pReason, pResponse->ReasonLength) + "\r\n"
-                    + String.Concat(NativeStructuresUtil.GetHeaders(_pResponse).Select(header => header.Key + ": " + header.Value + "\r\n"))
+                    + String.Concat(NativeStructuresUtil.GetHeaders(&_pNative->Response).Select(header => header.Key + ": " + header.Value + "\r\n"))
                     + (_upgraded ? "Upgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(GetHeader("Sec-WebSocket-Key") + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"))) : "Connection: close");
                 _stream.Write(Encoding.Latin1.GetBytes(head + "\r\n\r\n"));
             }
@@ -288,7 +281,7 @@ internal sealed unsafe class Exchange
             {
                 _finished = true;
                 (_stream as SslStream)?.ShutdownAsync().Wait();
-                _client.Client.Shutdown(SocketShutdown.Send);
+                client.Client.Shutdown(SocketShutdown.Send);
             }
 
             return 0;
@@ -327,14 +320,14 @@ internal sealed unsafe class Exchange
                 hr = e.HResult;
             }
 
-            _server.Application.OnAsyncCompletion(_pIntrinsics, hr, (UInt32)count);
+            server.Application.OnAsyncCompletion(&_pNative->Intrinsics, hr, (UInt32)count);
         });
         return 0;
     }
 
     internal Int32 GetClientCertificate(out HTTP_SSL_CLIENT_CERT_INFO* pClientCertInfo, out Boolean negotiated)
     {
-        pClientCertInfo = (_pRequest->RequestV1.pSslInfo == null) ? null : _pRequest->RequestV1.pSslInfo->pClientCertInfo;
+        pClientCertInfo = (_pNative->Request.RequestV1.pSslInfo == null) ? null : _pNative->Request.RequestV1.pSslInfo->pClientCertInfo;
         negotiated = pClientCertInfo != null;
         return 0;
     }
@@ -348,8 +341,8 @@ internal sealed unsafe class Exchange
     internal void Reset()
     {
         _reset = _finished = true;
-        _client.Client.LingerState = new LingerOption(true, 0);
-        _client.Client.Close();
+        client.Client.LingerState = new LingerOption(true, 0);
+        client.Client.Close();
     }
 
     internal Int32 WatchForDisconnect()
@@ -359,13 +352,13 @@ internal sealed unsafe class Exchange
             try
             {
                 // Readable with nothing to read: the client has closed.
-                while (!_completed.Task.IsCompleted && !(_client.Client.Poll(100000, SelectMode.SelectRead) && _client.Client.Available == 0))
+                while (!_completed.Task.IsCompleted && !(client.Client.Poll(100000, SelectMode.SelectRead) && client.Client.Available == 0))
                 {
                 }
 
                 if (!_completed.Task.IsCompleted)
                 {
-                    _server.Application.OnClientDisconnected(_pIntrinsics);
+                    server.Application.OnClientDisconnected(&_pNative->Intrinsics);
                 }
             }
             catch (ObjectDisposedException)
@@ -377,15 +370,15 @@ internal sealed unsafe class Exchange
 
     internal Int32 GetServerVariable(String name, out Char* pValue, out UInt32 length)
     {
-        var localEndPoint = (IPEndPoint)_client.Client.LocalEndPoint;
-        var remoteEndPoint = (IPEndPoint)_client.Client.RemoteEndPoint;
+        var localEndPoint = (IPEndPoint)client.Client.LocalEndPoint;
+        var remoteEndPoint = (IPEndPoint)client.Client.RemoteEndPoint;
         String value = name switch
         {
-            "APPL_PHYSICAL_PATH" => _server.PhysicalPath,
+            "APPL_PHYSICAL_PATH" => server.PhysicalPath,
             "AUTH_TYPE" => "",
             "CONTENT_LENGTH" => GetHeader("Content-Length") ?? "0",
             "CONTENT_TYPE" => GetHeader("Content-Type") ?? "",
-            "HTTPS" => (_server.Certificate != null) ? "on" : "off",
+            "HTTPS" => (server.Certificate != null) ? "on" : "off",
             "IIS_EnableDynamicCompression" => _compressionOff ? "0" : "1",
             "LOCAL_ADDR" => localEndPoint.Address.ToString(),
             "QUERY_STRING" => _queryString.TrimStart('?'),
@@ -405,9 +398,9 @@ internal sealed unsafe class Exchange
 
     internal Int32 PostCompletion()
     {
-        _server.Log.WriteLine("{0} {1} {2} {3} cache={4}/{5}s compression={6} needDisconnect={7} reset={8} {9}", *_pTraceActivityId,
-            _requestLine[0], _path, _pResponse->ResponseV1.StatusCode, _pCachePolicy->Policy, _pCachePolicy->SecondsToLive,
-            _compressionOff ? "off" : "on", NeedDisconnect, _reset, _pIntrinsics->dwAsyncCompletionStatus);
+        server.Log.WriteLine("{0} {1} {2} {3} cache={4}/{5}s compression={6} needDisconnect={7} reset={8} {9}", _pNative->TraceActivityId,
+            _requestLine[0], _path, _pNative->Response.ResponseV1.StatusCode, _pNative->CachePolicy.Policy, _pNative->CachePolicy.SecondsToLive,
+            _compressionOff ? "off" : "on", NeedDisconnect, _reset, _pNative->Intrinsics.dwAsyncCompletionStatus);
 
         if (!_finished)
         {
