@@ -42,13 +42,11 @@ internal sealed class HeliosHttpApplication(InteropFunctions interopFunctions, S
         }
         catch (Exception) when (!context._responseHeadersWritten)
         {
-            // A failure before anything was sent still gets an answer.
             context.ClearResponseBuffer();
             ((IHttpResponse)context).StatusCode = 500;
         }
         catch (Exception)
         {
-            // The headers are out: the response ends as it is.
         }
 
         try
@@ -62,7 +60,6 @@ internal sealed class HeliosHttpApplication(InteropFunctions interopFunctions, S
         }
         catch (Exception)
         {
-            // The client is gone; the request ends all the same.
         }
 
         EndRequest(context);

@@ -3,7 +3,6 @@ using Microsoft.AspNet.Loader.IIS.NativeStructures;
 
 namespace Microsoft.AspNet.Loader.IIS.Infrastructure;
 
-// The native exports, filled in by the host.
 internal sealed unsafe class InteropFunctions
 {
     internal delegate Int32 ReadEntityBodyFunction(IIS_IHttpRequest3* pHttpRequest, Byte* pvBuffer, UInt32 cbBuffer, Boolean fAsync, out UInt32 pcbBytesReceived, out Boolean pfCompletionPending);

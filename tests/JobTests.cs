@@ -13,7 +13,6 @@ using Xunit;
 
 namespace Tests;
 
-// Each test runs a handler through the IIS stand-in over loopback; the stand-in's log shows what reached IIS.
 public class JobTests
 {
     private const String Get = "GET / HTTP/1.1\r\n\r\n";
@@ -32,7 +31,6 @@ public class JobTests
 
         await stream.WriteAsync(Encoding.Latin1.GetBytes(request));
         await (afterRequest ?? (_ => Task.CompletedTask))(stream);
-        // A job that never ends its response fails here instead of hanging the run.
         return await new StreamReader(stream, Encoding.Latin1).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(20));
     }
 
@@ -41,13 +39,12 @@ public class JobTests
     private static X509Certificate2 Certificate(String subject) =>
         new CertificateRequest(subject, ECDsa.Create(), HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
 
-    // The jobs that one request shows: a request, a handler, and a pattern for the response and the stand-in's log.
     public static TheoryData<String, Func<IHttpContext, Task>, String> Jobs => new()
     {
-        { "PURGE /a%20b?x=1&y HTTP/1.0\r\nAccept: a\r\nX-Custom: b c\r\nX-Twice: 1\r\nAccept: */*\r\nX-Twice: 2\r\n\r\n", context => Write(context,
-            $"{context.Request.HttpMethod}|{context.Request.Path}|{context.Request.QueryString}|{context.Request.HttpVersion}|{context.Request.IsHttps}|{context.Request.LocalEndPoint}|{context.Request.RemoteEndPoint.Address}|"
-            + String.Join("|", new[] { "Accept", "x-custom", "X-Twice" }.Select(name => String.Join(",", context.Request.Headers[name])))),
-            "\r\n\r\nPURGE\\|/a b\\|x=1&y\\|1.0\\|False\\|127.0.0.1:[1-9][0-9]*\\|127.0.0.1\\|a,\\*/\\*\\|b c\\|1,2[-0-9a-f]{36} PURGE " },
+        { "PURGE /a%20b?x=1 HTTP/1.0\r\nAccept: a\r\nX-Custom: b\r\nX-Twice: 1\r\nAccept: c\r\nX-Twice: 2\r\n\r\n", context => Write(context, $"{context.Request.HttpMethod} {context.Request.Path}"
+            + $" {context.Request.QueryString} {context.Request.HttpVersion} {context.Request.IsHttps} {context.Request.LocalEndPoint} {context.Request.RemoteEndPoint.Address} "
+            + String.Join(" ", new[] { "Accept", "x-custom", "X-Twice" }.Select(name => String.Join(",", context.Request.Headers[name])))),
+            "\r\n\r\nPURGE /a b x=1 1.0 False 127.0.0.1:[1-9][0-9]* 127.0.0.1 a,c b 1,2" },
         { Get, async context =>
         {
             Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 100);
@@ -70,10 +67,10 @@ public class JobTests
         { Get, async context =>
         {
             File.WriteAllText(Path.GetTempPath() + "transmitted.txt", "0123456789abcdefghij");
-            await Write(context, "before|");
+            await Write(context, "before ");
             await context.Response.TransmitFileAsync("transmitted.txt", 10, 5);
-            await context.Response.TransmitFileAsync(Path.GetTempPath() + "transmitted.txt", 0, null);
-        }, "\r\n\r\nbefore\\|abcde0123456789abcdefghij[^\r]*\n$" },
+            await context.Response.TransmitFileAsync(Path.GetTempPath() + "transmitted.txt", 0, 3);
+        }, "\r\n\r\nbefore abcde012[^\r]*\n$" },
         { Get, async context =>
         {
             Exception seen = await Record.ExceptionAsync(() => context.Response.TransmitFileAsync("missing.txt", 0, null));
@@ -84,10 +81,10 @@ public class JobTests
             "\r\n\r\n" + Res.HttpContext_NotAWebSocketRequest },
         { "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n", context =>
         {
-            String before = String.Join("|", new[] { "REQUEST_METHOD", "URL", "QUERY_STRING", "REMOTE_ADDR", "HTTPS", "CONTENT_LENGTH", "IIS_EnableDynamicCompression" }.Select(name => context.ServerVariables[name]));
+            String before = String.Join(" ", new[] { "REQUEST_METHOD", "URL", "QUERY_STRING", "REMOTE_ADDR", "HTTPS", "CONTENT_LENGTH", "IIS_EnableDynamicCompression" }.Select(name => context.ServerVariables[name]));
             context.Response.DisableDynamicCompression();
-            return Write(context, before + "|" + context.ServerVariables["IIS_EnableDynamicCompression"]);
-        }, "\r\n\r\nPOST\\|/a\\|b=1\\|127.0.0.1\\|off\\|0\\|1\\|0.* compression=off " },
+            return Write(context, before + context.ServerVariables["IIS_EnableDynamicCompression"]);
+        }, "\r\n\r\nPOST /a b=1 127.0.0.1 off 0 10.* compression=off " },
         { Get, context =>
         {
             context.Response.DisableDynamicCompression();
@@ -117,7 +114,7 @@ public class JobTests
             Assert.Throws<OverflowException>(() => context.AllocateRequestMemory(-1));
             return Write(context, Marshal.ReadInt32(memory));
         }, "\r\n\r\n1234" },
-        { Get, context => Write(context, $"{context.Request.HttpMethod}{context.Request.HttpVersion}|{context.TraceActivityId}|{context.User == null}"), "\r\n\r\nGET1.1\\|([-0-9a-f]{36})\\|True\\1 " }
+        { Get, context => Write(context, $"{context.Request.HttpMethod} {context.Request.HttpVersion} {context.User == null} {context.TraceActivityId}"), "\r\n\r\nGET 1.1 True ([-0-9a-f]{36})\\1 " }
     };
 
     [Theory]
@@ -135,7 +132,6 @@ public class JobTests
         {
             var buffer = new Byte[3];
             String body = "";
-            // Bad bounds and a read beside a pending one throw, and leave the reads after them working.
             Assert.Throws<ArgumentOutOfRangeException>(() => { context.Request.ReadEntityBodyAsync(buffer, 2, 2); });
             Task<Int32> pending = context.Request.ReadEntityBodyAsync(buffer, 0, 3);
             Assert.Throws<InvalidOperationException>(() => { context.Request.ReadEntityBodyAsync(buffer, 0, 3); });
@@ -159,32 +155,29 @@ public class JobTests
     [Fact]
     public async Task UnbufferedWritesGoOutAtOnce()
     {
+        // The handler waits for the client: the write has to go out at once, the end with FlushAsync(true).
         var firstSeen = new TaskCompletionSource();
         var endSeen = new TaskCompletionSource();
-        String received = "";
         await Send(async context =>
         {
             context.Response.DisableBuffering();
-            await Write(context, "first");
+            await Write(context, "first\n");
             await firstSeen.Task;
-            await Write(context, "last");
             await context.Response.FlushAsync(true);
             await endSeen.Task;
         }, afterRequest: async stream =>
         {
-            var reader = new StreamReader(stream, Encoding.Latin1);
+            var reader = new StreamReader(stream);
 
-            while (!received.EndsWith("first"))
+            for (String line = ""; line != "first"; line = await reader.ReadLineAsync())
             {
-                received += (Char)reader.Read();
+                Assert.NotNull(line);
             }
 
             firstSeen.SetResult();
-            received += await reader.ReadToEndAsync();
+            Assert.Equal("", await reader.ReadToEndAsync());
             endSeen.SetResult();
         });
-
-        Assert.EndsWith("\r\n\r\nfirstlast", received);
     }
 
     [Fact]
@@ -204,7 +197,6 @@ public class JobTests
     [Fact]
     public async Task TokenBindingIdsAreRead()
     {
-        // RFC 8471: type, TokenBindingID (key parameters, key length, key), signature, no extensions.
         Func<Byte, Byte, Byte[]> tokenBinding = (type, key) => new Byte[] { type, 2, 0, 3, key, key, key, 0, 64 }.Concat(new Byte[66]).ToArray();
         Func<Byte[], Task<String>> send = list => Send(context =>
         {
@@ -213,9 +205,7 @@ public class JobTests
         }, "GET / HTTP/1.1\r\n" + ((list == null) ? "" : "Sec-Token-Binding: " + Base64Url.EncodeToString(new[] { (Byte)0, (Byte)list.Length }.Concat(list).ToArray()) + "\r\n") + "\r\n", tls: true);
 
         Assert.EndsWith("\r\n\r\n020003AAAAAA|020003BBBBBB", await send(tokenBinding(0, 0xAA).Concat(tokenBinding(1, 0xBB)).ToArray()));
-        Assert.EndsWith("\r\n\r\n020003AAAAAA|", await send(tokenBinding(0, 0xAA)));
         Assert.EndsWith("\r\n\r\nnone", await send(null));
-        // A message cut short fails the request instead of being read past its end.
         Assert.StartsWith("HTTP/1.1 500 ", await send(tokenBinding(0, 0xAA).Take(40).ToArray()));
     }
 

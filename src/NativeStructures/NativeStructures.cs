@@ -39,7 +39,6 @@ internal unsafe struct HTTP_COOKED_URL
 
     internal String GetAbsolutePath() => new String(pAbsPath, 0, AbsPathLength / 2);
 
-    // The native query string starts with its '?'.
     internal String GetQueryString() => (QueryStringLength == 0) ? String.Empty : new String(pQueryString, 1, QueryStringLength / 2 - 1);
 }
 
@@ -208,7 +207,6 @@ internal struct HTTP_CACHE_POLICY
     internal UInt32 SecondsToLive;
 }
 
-// The objects are only handled through pointers.
 
 internal enum REQUEST_NOTIFICATION_STATUS
 {

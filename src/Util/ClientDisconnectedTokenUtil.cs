@@ -11,7 +11,6 @@ internal static unsafe class ClientDisconnectedTokenUtil
     {
         var helper = new CancellationTokenHelper();
 
-        // When another thread stored its helper first, its token is shared.
         if (Interlocked.CompareExchange(ref helperField, helper, null) is CancellationTokenHelper existingHelper)
         {
             helper.Dispose();

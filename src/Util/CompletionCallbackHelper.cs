@@ -5,7 +5,6 @@ using Microsoft.AspNet.Loader.IIS.Infrastructure;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-// Holds what native code uses (a pinned buffer, the response writer, a file handle) until the I/O completes.
 internal sealed class CompletionCallbackHelper(HeliosHttpContext context, IDisposable state, CompletionCallbackFailFlags failFlags)
 {
     // HRESULT_FROM_WIN32(ERROR_HANDLE_EOF): a read at the end of the request body.
@@ -23,7 +22,6 @@ internal sealed class CompletionCallbackHelper(HeliosHttpContext context, IDispo
 
     internal void CompleteSynchronously(Int32 hr, Int32 completionBytes)
     {
-        // The slot is freed first, so that a continuation can start the next operation.
         state?.Dispose();
         context.ReleaseCompletionCallbackHelper();
 

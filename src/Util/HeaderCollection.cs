@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-// Once the headers are sent, a change could no longer reach the client, so it throws.
 internal sealed class HeaderCollection : Dictionary<String, String[]>, IDictionary<String, String[]>
 {
     internal Boolean Sent;

@@ -10,7 +10,6 @@ namespace Microsoft.AspNet.Loader.IIS.Util;
 
 internal static unsafe class HeaderUtil
 {
-    // In the order of http.h's header ids; the first 20 are shared.
     internal static readonly String[] RequestHeaderNames =
     {
         "Cache-Control", "Connection", "Date", "Keep-Alive", "Pragma", "Trailer", "Transfer-Encoding", "Upgrade",
@@ -47,7 +46,6 @@ internal static unsafe class HeaderUtil
         SetHeaders(headers, ResponseHeaderNames, &pHeaders->KnownHeaders, &pHeaders->UnknownHeaderCount, &pHeaders->pUnknownHeaders, interopFunctions, pHttpContext);
     }
 
-    // A known name with one value takes its slot; every other value is an unknown header.
     internal static void SetHeaders(IDictionary<String, String[]> headers, String[] knownNames, void* pKnownHeaders, UInt16* pUnknownHeaderCount, HTTP_UNKNOWN_HEADER** ppUnknownHeaders, InteropFunctions interopFunctions, IIS_IHttpContext3* pHttpContext)
     {
         *ppUnknownHeaders = (HTTP_UNKNOWN_HEADER*)interopFunctions.IHttpContext_AllocateRequestMemory(pHttpContext, (UInt32)(headers.Values.Sum(values => values.Length) * sizeof(HTTP_UNKNOWN_HEADER)));

@@ -15,7 +15,6 @@ internal static unsafe class NativeStructuresUtil
     internal static List<KeyValuePair<String, String>> GetHeaders(HTTP_RESPONSE_V2* pResponse) =>
         GetHeaders(HeaderUtil.ResponseHeaderNames, &pResponse->ResponseV1.Headers.KnownHeaders, pResponse->ResponseV1.Headers.pUnknownHeaders, pResponse->ResponseV1.Headers.UnknownHeaderCount);
 
-    // Latin-1 keeps every byte as one character.
     internal static String GetString(SByte* pValue, Int32 length) => new String(pValue, 0, length, Encoding.Latin1);
 
     private static List<KeyValuePair<String, String>> GetHeaders(String[] knownNames, void* pKnownHeaders, HTTP_UNKNOWN_HEADER* pUnknownHeaders, Int32 unknownCount)

@@ -5,7 +5,6 @@ using Microsoft.AspNet.Loader.IIS.NativeStructures;
 
 namespace Microsoft.AspNet.Loader.IIS.Util;
 
-// A flush hands the bytes to the native response in native memory, freed when the writer is disposed.
 internal sealed unsafe class ResponseWriter(HTTP_RESPONSE_V2* pNativeHttpResponse) : IDisposable
 {
     private const Int32 FlushThreshold = 64 * 1024;

@@ -6,7 +6,6 @@ namespace Microsoft.AspNet.Loader.IIS.Util;
 
 internal static unsafe class SockAddrUtil
 {
-    // AF_INET is 2, AF_INET6 23 on Windows; the port is big-endian.
     internal static IPEndPoint GetIPEndPoint(SOCKADDR* pSockAddr)
     {
         var pBytes = (Byte*)pSockAddr;

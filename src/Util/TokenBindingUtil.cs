@@ -5,8 +5,7 @@ namespace Microsoft.AspNet.Loader.IIS.Util;
 
 internal static unsafe class TokenBindingUtil
 {
-    // RFC 8471: TokenBindings, each a type (0 provided, 1 referred), the TokenBindingID (key parameters, key), a
-    // signature and extensions; lengths are two bytes big-endian. A message cut short fails on the span bounds.
+    // RFC 8471: each TokenBinding is a type, the TokenBindingID (key parameters, key), signature and extensions.
     internal static void GetTokenBindingIds(Byte* pMessage, UInt32 messageSize, out Byte[] providedTokenBindingId, out Byte[] referredTokenBindingId)
     {
         providedTokenBindingId = referredTokenBindingId = null;

@@ -76,13 +76,10 @@ public sealed class IisServer
         }
         catch (Exception)
         {
-            // Stop closed the listener.
         }
     }
 }
 
-// The native memory of a request. Its address serves as every opaque IIS object of the request, whose first
-// field is a GC handle to the exchange.
 internal struct NativeRequest
 {
     internal IntPtr Exchange;
@@ -237,7 +234,6 @@ internal sealed unsafe class Exchange(IisServer server, TcpClient client)
         }
     }
 
-    // No chunks given: those of the native response.
     internal Int32 Send(HTTP_DATA_CHUNK* pChunks, Int32 chunkCount, Boolean moreData)
     {
         try
@@ -351,7 +347,6 @@ internal sealed unsafe class Exchange(IisServer server, TcpClient client)
         {
             try
             {
-                // Readable with nothing to read: the client has closed.
                 while (!_completed.Task.IsCompleted && !(client.Client.Poll(100000, SelectMode.SelectRead) && client.Client.Available == 0))
                 {
                 }
