@@ -18,13 +18,12 @@ internal enum HTTP_DATA_CHUNK_TYPE
 
 internal enum HTTP_CACHE_POLICY_TYPE
 {
-    HttpCachePolicyNocache, HttpCachePolicyUserInvalidates, HttpCachePolicyTimeToLive
+    HttpCachePolicyNocache, HttpCachePolicyTimeToLive = 2
 }
 
 internal enum HTTP_REQUEST_INFO_TYPE
 {
-    HttpRequestInfoTypeAuth, HttpRequestInfoTypeChannelBind, HttpRequestInfoTypeSslProtocol,
-    HttpRequestInfoTypeSslTokenBindingDraft, HttpRequestInfoTypeSslTokenBinding
+    HttpRequestInfoTypeSslTokenBinding = 4
 }
 
 internal struct HTTP_VERSION
@@ -65,13 +64,13 @@ internal unsafe struct HTTP_UNKNOWN_HEADER
     internal SByte* pName, pRawValue;
 }
 
-[InlineArray(41 /* HttpHeaderRequestMaximum */)]
+[InlineArray(41)]
 internal struct HTTP_REQUEST_KNOWN_HEADERS
 {
     private HTTP_KNOWN_HEADER _element0;
 }
 
-[InlineArray(30 /* HttpHeaderResponseMaximum */)]
+[InlineArray(30)]
 internal struct HTTP_RESPONSE_KNOWN_HEADERS
 {
     private HTTP_KNOWN_HEADER _element0;

@@ -10,13 +10,7 @@ internal static unsafe class ClientDisconnectedTokenUtil
     internal static CancellationToken CreateClientDisconnectedToken(ref Object helperField, HeliosHttpContext context)
     {
         var helper = new CancellationTokenHelper();
-
-        if (Interlocked.CompareExchange(ref helperField, helper, null) is CancellationTokenHelper existingHelper)
-        {
-            helper.Dispose();
-            return existingHelper.Token;
-        }
-
+        helperField = helper;
         context._pIntrinsics->pClientDisconnectedTokenCancellationTokenSource = GCUtil.Alloc(helper);
         Marshal.ThrowExceptionForHR(context.InitializeClientDisconnectedListener());
         return helper.Token;

@@ -18,9 +18,5 @@ internal sealed class HeaderCollection : Dictionary<String, String[]>, IDictiona
         set => this[EnsureNotSent(key)] = value;
     }
 
-    void IDictionary<String, String[]>.Add(String key, String[] value) => Add(EnsureNotSent(key), value);
-
-    Boolean IDictionary<String, String[]>.Remove(String key) => Remove(EnsureNotSent(key));
-
     private String EnsureNotSent(String key) => Sent ? throw new InvalidOperationException(Res.HttpContext_ResponseAlreadySent) : key;
 }

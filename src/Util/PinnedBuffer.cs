@@ -19,7 +19,6 @@ internal sealed unsafe class PinnedBuffer : IDisposable
 
     internal static void ValidateBufferOffsets(Byte[] buffer, Int32 offset, Int32 count)
     {
-        ArgumentNullException.ThrowIfNull(buffer);
         ArgumentOutOfRangeException.ThrowIfGreaterThan((UInt32)offset, (UInt32)buffer.Length, nameof(offset));
         ArgumentOutOfRangeException.ThrowIfGreaterThan((UInt32)count, (UInt32)(buffer.Length - offset), nameof(count));
     }
