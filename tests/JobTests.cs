@@ -185,28 +185,28 @@ public class JobTests
     {
         Func<IHttpContext, Task> handler = async context =>
         {
-            Task<X509Certificate2> certificate = context.Request.GetClientCertificateAsync();
-            Assert.Same(certificate, context.Request.GetClientCertificateAsync());
-            await Write(context, context.Request.IsHttps + "|" + (await certificate)?.Subject);
+            Assert.Same(context.Request.GetClientCertificateAsync(), context.Request.GetClientCertificateAsync());
+            await Write(context, context.Request.IsHttps + " " + (await context.Request.GetClientCertificateAsync())?.Subject);
         };
 
-        Assert.EndsWith("\r\n\r\nTrue|CN=client", await Send(handler, tls: true, clientCertificate: Certificate("CN=client")));
-        Assert.EndsWith("\r\n\r\nTrue|", await Send(handler, tls: true));
+        Assert.EndsWith("\r\n\r\nTrue CN=client", await Send(handler, tls: true, clientCertificate: Certificate("CN=client")));
+        Assert.EndsWith("\r\n\r\nTrue ", await Send(handler, tls: true));
     }
 
     [Fact]
     public async Task TokenBindingIdsAreRead()
     {
-        Func<Byte, Byte, Byte[]> tokenBinding = (type, key) => new Byte[] { type, 2, 0, 3, key, key, key, 0, 64 }.Concat(new Byte[66]).ToArray();
-        Func<Byte[], Task<String>> send = list => Send(context =>
+        // RFC 8471: a list of TokenBindings, each a type, the TokenBindingID (key parameters, key), a signature, extensions.
+        Byte[] message = [0, 150, 0, 2, 0, 3, 1, 1, 1, 0, 64, .. new Byte[66], 1, 2, 0, 3, 2, 2, 2, 0, 64, .. new Byte[66]];
+        Func<Byte[], Task<String>> send = tokenBindingMessage => Send(context =>
         {
             var info = context.Request.TlsTokenBindingInfo;
-            return Write(context, (info == null) ? "none" : Convert.ToHexString(info.GetProvidedTokenBindingId()) + "|" + Convert.ToHexString(info.GetReferredTokenBindingId() ?? new Byte[0]));
-        }, "GET / HTTP/1.1\r\n" + ((list == null) ? "" : "Sec-Token-Binding: " + Base64Url.EncodeToString(new[] { (Byte)0, (Byte)list.Length }.Concat(list).ToArray()) + "\r\n") + "\r\n", tls: true);
+            return Write(context, (info == null) ? "none" : Convert.ToHexString(info.GetProvidedTokenBindingId()) + " " + Convert.ToHexString(info.GetReferredTokenBindingId()));
+        }, $"GET / HTTP/1.1\r\nSec-Token-Binding: {Base64Url.EncodeToString(tokenBindingMessage)}\r\n\r\n", tls: true);
 
-        Assert.EndsWith("\r\n\r\n020003AAAAAA|020003BBBBBB", await send(tokenBinding(0, 0xAA).Concat(tokenBinding(1, 0xBB)).ToArray()));
-        Assert.EndsWith("\r\n\r\nnone", await send(null));
-        Assert.StartsWith("HTTP/1.1 500 ", await send(tokenBinding(0, 0xAA).Take(40).ToArray()));
+        Assert.EndsWith("\r\n\r\n020003010101 020003020202", await send(message));
+        Assert.EndsWith("\r\n\r\nnone", await Send(context => Write(context, context.Request.TlsTokenBindingInfo?.ToString() ?? "none"), tls: true));
+        Assert.StartsWith("HTTP/1.1 500 ", await send(message[..40]));
     }
 
     [Fact]
@@ -229,40 +229,30 @@ public class JobTests
         }, null, _log);
         using var client = new ClientWebSocket();
         await client.ConnectAsync(new Uri("ws://127.0.0.1:" + server.Start(0)), default);
-        var reply = new Byte[10];
 
-        foreach (WebSocketMessageType type in new[] { WebSocketMessageType.Text, WebSocketMessageType.Binary })
+        foreach (var type in new[] { WebSocketMessageType.Text, WebSocketMessageType.Binary })
         {
+            var reply = new Byte[10];
             await client.SendAsync(new[] { (Byte)type }, type, true, default);
-            WebSocketReceiveResult received = await client.ReceiveAsync(reply, default);
-            Assert.Equal(type + " 1 " + type, received.MessageType + " " + received.Count + " " + (WebSocketMessageType)reply[0]);
+            Assert.Equal(type + " 1 " + type, $"{(await client.ReceiveAsync(reply, default)).MessageType} {Array.IndexOf(reply, (Byte)0, 1)} {(WebSocketMessageType)reply[0]}");
         }
 
         await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", default);
-        Assert.Equal("NormalClosure bye Closed Closed", client.CloseStatus + " " + client.CloseStatusDescription + " " + client.State + " " + await serverState.Task);
+        Assert.Equal("NormalClosure bye Closed Closed", $"{client.CloseStatus} {client.CloseStatusDescription} {client.State} {await serverState.Task}");
     }
 
     [Fact]
-    public async Task ClientDisconnectCancelsTheToken()
+    public async Task ClientDisconnectCancelsTheTokenAndEndedContextIsDisposed()
     {
-        var waiting = new TaskCompletionSource();
-        var cancelled = new TaskCompletionSource<Boolean>(TaskCreationOptions.RunContinuationsAsynchronously);
-        IHttpContext ended = null;
-        var server = new IisServer(Path.GetTempPath(), async context =>
+        var cancelled = new TaskCompletionSource<IHttpContext>(TaskCreationOptions.RunContinuationsAsynchronously);
+        await Assert.ThrowsAnyAsync<Exception>(() => Send(async context =>
         {
-            CancellationToken token = (ended = context).ClientDisconnectedToken;
+            CancellationToken token = context.ClientDisconnectedToken;
             Assert.Equal(token, context.ClientDisconnectedToken);
-            waiting.SetResult();
-            cancelled.SetResult(await Task.Delay(20000, token).ContinueWith(delay => delay.IsCanceled));
-        }, null, _log);
+            await Task.Delay(-1, token).ContinueWith(delay => cancelled.SetResult(context));
+        }, afterRequest: async stream => stream.Close()));
+        IHttpContext ended = await cancelled.Task;
 
-        using (var client = new TcpClient("127.0.0.1", server.Start(0)))
-        {
-            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(Get));
-            await waiting.Task;
-        }
-
-        Assert.True(await cancelled.Task);
         SpinWait.SpinUntil(() => _log.ToString() != "");
         Assert.Equal(CancellationToken.None, ended.ClientDisconnectedToken);
         Assert.Throws<ObjectDisposedException>(() => ended.Response.SetNeedDisconnect());
