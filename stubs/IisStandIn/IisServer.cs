@@ -96,7 +96,7 @@ internal sealed unsafe class Exchange(IisServer server, TcpClient client)
     private readonly TaskCompletionSource _completed = new TaskCompletionSource();
     private Task _disconnectWatcher = Task.CompletedTask;
     private Stream _stream;
-    private List<KeyValuePair<String, String>> _headers;
+    private Dictionary<String, String[]> _headers;
     private String[] _requestLine;
     private String _path;
     private String _queryString;
@@ -131,7 +131,7 @@ internal sealed unsafe class Exchange(IisServer server, TcpClient client)
         return (Char*)Copy(Encoding.Unicode.GetBytes(value));
     }
 
-    private String GetHeader(String name) => _headers.FirstOrDefault(header => header.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
+    private String GetHeader(String name) => _headers.GetValueOrDefault(name)?[0];
 
     internal void Run()
     {
@@ -185,7 +185,7 @@ internal sealed unsafe class Exchange(IisServer server, TcpClient client)
         Int32 queryStart = (_requestLine[1] + "?").IndexOf('?');
         _path = Uri.UnescapeDataString(_requestLine[1].Substring(0, queryStart));
         _queryString = _requestLine[1].Substring(queryStart);
-        _headers = lines.Skip(1).Select(line => line.Split(':', 2)).Select(parts => KeyValuePair.Create(parts[0].Trim(), parts[1].Trim())).ToList();
+        _headers = HeaderUtil.ListToDictionary(lines.Skip(1).Select(line => line.Split(':', 2)).Select(parts => KeyValuePair.Create(parts[0].Trim(), parts[1].Trim())).ToList());
         _bodyRemaining = Int64.Parse(GetHeader("Content-Length") ?? "0");
         _isWebSocketRequest = "websocket".Equals(GetHeader("Upgrade"), StringComparison.OrdinalIgnoreCase);
 
@@ -204,7 +204,7 @@ internal sealed unsafe class Exchange(IisServer server, TcpClient client)
         pRequest->Address.pLocalAddress = (SOCKADDR*)Copy(client.Client.LocalEndPoint.Serialize().Buffer.ToArray());
         pRequest->Address.pRemoteAddress = (SOCKADDR*)Copy(client.Client.RemoteEndPoint.Serialize().Buffer.ToArray());
 
-        HeaderUtil.SetHeaders(HeaderUtil.ListToDictionary(_headers), HeaderUtil.RequestHeaderNames, &pRequest->Headers.KnownHeaders,
+        HeaderUtil.SetHeaders(_headers, HeaderUtil.RequestHeaderNames, &pRequest->Headers.KnownHeaders,
             &pRequest->Headers.UnknownHeaderCount, &pRequest->Headers.pUnknownHeaders, server.InteropFunctions, (IIS_IHttpContext3*)_pNative);
 
         if (_stream is SslStream sslStream)
@@ -217,7 +217,6 @@ internal sealed unsafe class Exchange(IisServer server, TcpClient client)
                 HTTP_SSL_CLIENT_CERT_INFO* pClientCertInfo = pRequest->pSslInfo->pClientCertInfo = Allocate<HTTP_SSL_CLIENT_CERT_INFO>();
                 pClientCertInfo->pCertEncoded = Copy(encodedCertificate);
                 pClientCertInfo->CertEncodedSize = (UInt32)encodedCertificate.Length;
-                pRequest->pSslInfo->SslClientCertNegotiated = 1;
             }
 
             if (GetHeader("Sec-Token-Binding") != null)
