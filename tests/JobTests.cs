@@ -77,6 +77,23 @@ public class JobTests
             context.Response.Headers["X-Seen"] = new[] { seen.GetType().Name };
             throw seen;
         }, "^HTTP/1.1 500 Internal Server Error\r\nX-Seen: FileNotFoundException\r\n" },
+        { "GET / HTTP/1.1\r\nUpgrade: websocket\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n\u0081\u0082\0\0\0\0hi\u0082\u0081\0\0\0\0\u0001\u0088\u0085\0\0\0\0\u0003\u00E8bye", async context =>
+        {
+            // Masked client frames: text "hi", binary 1, close 1000 "bye"; the server echoes them unmasked.
+            WebSocket webSocket = await context.AcceptWebSocketAsync();
+            var buffer = new Byte[10];
+            WebSocketReceiveResult received;
+
+            while ((received = await webSocket.ReceiveAsync(buffer, default)).CloseStatus == null)
+            {
+                await webSocket.SendAsync(buffer.AsMemory(0, received.Count), received.MessageType, true, default);
+            }
+
+            await webSocket.CloseAsync(received.CloseStatus.Value, received.CloseStatusDescription, default);
+            // The log's completion status shows the server's state: CONTINUE only when it ended Closed.
+            context.SuppressHandlerExecute = webSocket.State != WebSocketState.Closed;
+        }, "^HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK\\+xOo=\r\n\r\n"
+            + "\u0081\u0002hi\u0082\u0001\u0001\u0088\u0005\u0003\u00E8bye[^\r]*RQ_NOTIFICATION_CONTINUE" },
         { Get, async context => await Write(context, (await Assert.ThrowsAsync<InvalidOperationException>(context.AcceptWebSocketAsync)).Message),
             "\r\n\r\n" + Res.HttpContext_NotAWebSocketRequest },
         { "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n", context =>
@@ -207,38 +224,6 @@ public class JobTests
         Assert.EndsWith("\r\n\r\n020003010101 020003020202", await send(message));
         Assert.EndsWith("\r\n\r\nnone", await Send(context => Write(context, context.Request.TlsTokenBindingInfo?.ToString() ?? "none"), tls: true));
         Assert.StartsWith("HTTP/1.1 500 ", await send(message[..40]));
-    }
-
-    [Fact]
-    public async Task WebSocketEchoesAndCloses()
-    {
-        var serverState = new TaskCompletionSource<WebSocketState>();
-        var server = new IisServer(Path.GetTempPath(), async context =>
-        {
-            WebSocket webSocket = await context.AcceptWebSocketAsync();
-            var buffer = new Byte[10];
-            WebSocketReceiveResult received;
-
-            while ((received = await webSocket.ReceiveAsync(buffer, default)).CloseStatus == null)
-            {
-                await webSocket.SendAsync(buffer.AsMemory(0, received.Count), received.MessageType, true, default);
-            }
-
-            await webSocket.CloseAsync(received.CloseStatus.Value, received.CloseStatusDescription, default);
-            serverState.SetResult(webSocket.State);
-        }, null, _log);
-        using var client = new ClientWebSocket();
-        await client.ConnectAsync(new Uri("ws://127.0.0.1:" + server.Start(0)), default);
-
-        foreach (var type in new[] { WebSocketMessageType.Text, WebSocketMessageType.Binary })
-        {
-            var reply = new Byte[10];
-            await client.SendAsync(new[] { (Byte)type }, type, true, default);
-            Assert.Equal(type + " 1 " + type, $"{(await client.ReceiveAsync(reply, default)).MessageType} {Array.IndexOf(reply, (Byte)0, 1)} {(WebSocketMessageType)reply[0]}");
-        }
-
-        await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", default);
-        Assert.Equal("NormalClosure bye Closed Closed", $"{client.CloseStatus} {client.CloseStatusDescription} {client.State} {await serverState.Task}");
     }
 
     [Fact]
