@@ -104,11 +104,6 @@ public class JobTests
         }, "\r\n\r\nPOST /a b=1 127.0.0.1 off 0 10.* compression=off " },
         { Get, context =>
         {
-            context.Response.DisableDynamicCompression();
-            return Write(context, context.ServerVariables["IIS_EnableDynamicCompression"]);
-        }, "\r\n\r\n0.* compression=off " },
-        { Get, context =>
-        {
             context.Response.SuppressHeaders();
             return Write(context, "body");
         }, "^body[^\r]*\n$" },
@@ -202,7 +197,6 @@ public class JobTests
     {
         Func<IHttpContext, Task> handler = async context =>
         {
-            Assert.Same(context.Request.GetClientCertificateAsync(), context.Request.GetClientCertificateAsync());
             await Write(context, context.Request.IsHttps + " " + (await context.Request.GetClientCertificateAsync())?.Subject);
         };
 

@@ -14,9 +14,9 @@ internal sealed class CompletionCallbackHelper(HeliosHttpContext context, IDispo
 
     internal Task<Int32> Task => _taskCompletionSource.Task;
 
-    internal static CompletionCallbackHelper Create(HeliosHttpContext context, CompletionCallbackFailFlags failFlags) => new CompletionCallbackHelper(context, null, failFlags);
+    internal static CompletionCallbackHelper Create(HeliosHttpContext context, CompletionCallbackFailFlags failFlags) => new(context, null, failFlags);
 
-    internal static CompletionCallbackHelper Create(HeliosHttpContext context, IDisposable state, CompletionCallbackFailFlags failFlags) => new CompletionCallbackHelper(context, state, failFlags);
+    internal static CompletionCallbackHelper Create(HeliosHttpContext context, IDisposable state, CompletionCallbackFailFlags failFlags) => new(context, state, failFlags);
 
     internal void CompleteAsynchronously(Int32 hr, UInt32 completionBytes) => CompleteSynchronously(hr, (Int32)completionBytes);
 
