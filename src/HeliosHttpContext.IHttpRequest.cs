@@ -95,10 +95,8 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
                     return null;
                 }
 
-                Byte[] providedTokenBindingId;
-                Byte[] referredTokenBindingId;
                 TokenBindingUtil.GetTokenBindingIds(pTokenBindingInfo->TokenBinding, pTokenBindingInfo->TokenBindingSize,
-                    out providedTokenBindingId, out referredTokenBindingId);
+                    out Byte[] providedTokenBindingId, out Byte[] referredTokenBindingId);
                 return new HeliosTlsTokenBindingInfo(providedTokenBindingId, referredTokenBindingId);
             }
         }
@@ -169,8 +167,7 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
         private X509Certificate2 GetClientCertificateAfterNegotiation()
         {
             HTTP_SSL_CLIENT_CERT_INFO* pClientCertInfo;
-            bool negotiated;
-            Marshal.ThrowExceptionForHR(_interopFunctions.IHttpRequest_GetClientCertificate(_pHttpRequest, out pClientCertInfo, out negotiated));
+            Marshal.ThrowExceptionForHR(_interopFunctions.IHttpRequest_GetClientCertificate(_pHttpRequest, out pClientCertInfo, out _));
 
             if (pClientCertInfo == null || pClientCertInfo->CertEncodedSize == 0)
             {

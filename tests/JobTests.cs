@@ -41,9 +41,12 @@ public class JobTests
 
     public static TheoryData<String, Func<IHttpContext, Task>, String> Jobs => new()
     {
-        { "PURGE /a%20b?x=1 HTTP/1.0\r\nAccept: a\r\nX-Custom: b\r\nX-Twice: 1\r\nAccept: c\r\nX-Twice: 2\r\n\r\n", context => Write(context, $"{context.Request.HttpMethod} {context.Request.Path}"
-            + $" {context.Request.QueryString} {context.Request.HttpVersion} {context.Request.IsHttps} {context.Request.LocalEndPoint} {context.Request.RemoteEndPoint.Address} "
-            + String.Join(" ", new[] { "Accept", "x-custom", "X-Twice" }.Select(name => String.Join(",", context.Request.Headers[name])))),
+        { "PURGE /a%20b?x=1 HTTP/1.0\r\nAccept: a\r\nX-Custom: b\r\nX-Twice: 1\r\nAccept: c\r\nX-Twice: 2\r\n\r\n", context =>
+        {
+            var request = context.Request;
+            return Write(context, $"{request.HttpMethod} {request.Path} {request.QueryString} {request.HttpVersion} {request.IsHttps} {request.LocalEndPoint} {request.RemoteEndPoint.Address} "
+                + String.Join(" ", new[] { "Accept", "x-custom", "X-Twice" }.Select(name => String.Join(",", request.Headers[name]))));
+        },
             "\r\n\r\nPURGE /a b x=1 1.0 False 127.0.0.1:[1-9][0-9]* 127.0.0.1 a,c b 1,2" },
         { Get, async context =>
         {
