@@ -196,31 +196,20 @@ public class JobTests
     }
 
     [Fact]
-    public async Task ClientCertificateReachesHandler()
-    {
-        Func<IHttpContext, Task> handler = async context =>
-        {
-            await Write(context, context.Request.IsHttps + " " + (await context.Request.GetClientCertificateAsync())?.Subject);
-        };
-
-        Assert.EndsWith("\r\n\r\nTrue CN=client", await Send(handler, tls: true, clientCertificate: Certificate("CN=client")));
-        Assert.EndsWith("\r\n\r\nTrue ", await Send(handler, tls: true));
-    }
-
-    [Fact]
-    public async Task TokenBindingIdsAreRead()
+    public async Task ClientCertificateAndTokenBindingReachHandler()
     {
         // RFC 8471: a list of TokenBindings, each a type, the TokenBindingID (key parameters, key), a signature, extensions.
         Byte[] message = [0, 150, 0, 2, 0, 3, 1, 1, 1, 0, 64, .. new Byte[66], 1, 2, 0, 3, 2, 2, 2, 0, 64, .. new Byte[66]];
-        Func<Byte[], Task<String>> send = tokenBindingMessage => Send(context =>
+        Func<String, X509Certificate2, Task<String>> send = (header, certificate) => Send(async context =>
         {
             var info = context.Request.TlsTokenBindingInfo;
-            return Write(context, (info == null) ? "none" : Convert.ToHexString(info.GetProvidedTokenBindingId()) + " " + Convert.ToHexString(info.GetReferredTokenBindingId()));
-        }, $"GET / HTTP/1.1\r\nSec-Token-Binding: {Base64Url.EncodeToString(tokenBindingMessage)}\r\n\r\n", tls: true);
+            await Write(context, $"{context.Request.IsHttps} {(await context.Request.GetClientCertificateAsync())?.Subject} "
+                + ((info == null) ? "none" : Convert.ToHexString(info.GetProvidedTokenBindingId()) + " " + Convert.ToHexString(info.GetReferredTokenBindingId())));
+        }, $"GET / HTTP/1.1\r\n{header}\r\n", tls: true, clientCertificate: certificate);
 
-        Assert.EndsWith("\r\n\r\n020003010101 020003020202", await send(message));
-        Assert.EndsWith("\r\n\r\nnone", await Send(context => Write(context, context.Request.TlsTokenBindingInfo?.ToString() ?? "none"), tls: true));
-        Assert.StartsWith("HTTP/1.1 500 ", await send(message[..40]));
+        Assert.EndsWith("\r\n\r\nTrue CN=client 020003010101 020003020202", await send($"Sec-Token-Binding: {Base64Url.EncodeToString(message)}\r\n", Certificate("CN=client")));
+        Assert.EndsWith("\r\n\r\nTrue  none", await send("", null));
+        Assert.StartsWith("HTTP/1.1 500 ", await send($"Sec-Token-Binding: {Base64Url.EncodeToString(message[..40])}\r\n", null));
     }
 
     [Fact]
