@@ -294,10 +294,7 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
                 "IIS_EnableDynamicCompression", "LOCAL_ADDR", "QUERY_STRING", "REMOTE_ADDR", "REMOTE_PORT",
                 "REQUEST_METHOD", "SERVER_NAME", "SERVER_PORT", "SERVER_PROTOCOL", "URL" })
             {
-                Char* pValue;
-                UInt32 valueLength;
-
-                if (_interopFunctions.IHttpContext_GetServerVariable(_pHttpContext, name, out pValue, out valueLength) >= 0)
+                if (_interopFunctions.IHttpContext_GetServerVariable(_pHttpContext, name, out Char* pValue, out UInt32 valueLength) >= 0)
                 {
                     serverVariables[name] = new String(pValue, 0, (Int32)valueLength);
                 }

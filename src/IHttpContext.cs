@@ -19,6 +19,5 @@ public interface IHttpContext
     Boolean SuppressHandlerExecute { get; set; }
 
     Task<WebSocket> AcceptWebSocketAsync();
-
     IntPtr AllocateRequestMemory(Int32 bytesToAllocate);
 }

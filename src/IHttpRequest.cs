@@ -20,6 +20,5 @@ public interface IHttpRequest
     ITlsTokenBindingInfo TlsTokenBindingInfo { get; }
 
     Task<X509Certificate2> GetClientCertificateAsync();
-
     Task<Int32> ReadEntityBodyAsync(Byte[] buffer, Int32 offset, Int32 count);
 }

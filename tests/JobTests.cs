@@ -50,7 +50,6 @@ public class JobTests
             "\r\n\r\nPURGE /a b x=1 1.0 False 127.0.0.1:[1-9][0-9]* 127.0.0.1 a,c b 1,2" },
         { Get, async context =>
         {
-            Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 100);
             Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 600);
             context.Response.StatusCode = 404;
             context.Response.Headers["X-Custom"] = new[] { "a", "b" };

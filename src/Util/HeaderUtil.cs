@@ -34,9 +34,7 @@ internal static unsafe class HeaderUtil
 
     internal static void SetResponseHeaders(HeaderCollection headers, InteropFunctions interopFunctions, IIS_IHttpContext3* pHttpContext, HTTP_RESPONSE_V2* pNativeHttpResponse, ref UInt64? responseBodyRemainingBytes)
     {
-        String[] contentLength;
-
-        if (headers.TryGetValue("Content-Length", out contentLength))
+        if (headers.TryGetValue("Content-Length", out String[] contentLength))
         {
             responseBodyRemainingBytes = UInt64.Parse(contentLength[0]);
         }
