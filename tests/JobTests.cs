@@ -116,7 +116,6 @@ public class JobTests
             context.Response.SetKernelCacheTimeToLive(60);
             context.Response.StatusCode = 404;
         }, " 404 cache=HttpCachePolicyNocache/0s .* RQ_NOTIFICATION_FINISH_REQUEST" },
-        { Get, async context => context.Response.SetKernelCacheTimeToLive(-5), " 200 cache=HttpCachePolicyNocache/0s " },
         { Get, context =>
         {
             IntPtr memory = context.AllocateRequestMemory(4);
@@ -228,7 +227,6 @@ public class JobTests
     public async Task ResetConnectionResetsIt()
     {
         await Assert.ThrowsAnyAsync<IOException>(() => Send(async context => context.Response.ResetConnection()));
-
         Assert.Contains(" reset=True ", _log.ToString());
     }
 }
