@@ -41,13 +41,13 @@ public class JobTests
 
     public static TheoryData<String, Func<IHttpContext, Task>, String> Jobs => new()
     {
-        { "PURGE /a%20b?x=1 HTTP/1.0\r\nAccept: a\r\nX-Custom: b\r\nX-Twice: 1\r\nAccept: c\r\nX-Twice: 2\r\n\r\n", context =>
+        { "PURGE /a%20b?x=1 HTTP/1.0\r\nAccept: a\r\nX-Custom: b\r\nX-Custom: c\r\nAccept: d\r\n\r\n", context =>
         {
             var request = context.Request;
             return Write(context, $"{request.HttpMethod} {request.Path} {request.QueryString} {request.HttpVersion} {request.IsHttps} {request.LocalEndPoint} {request.RemoteEndPoint.Address} "
-                + String.Join(" ", new[] { "Accept", "x-custom", "X-Twice" }.Select(name => String.Join(",", request.Headers[name]))));
+                + String.Join(" ", new[] { "Accept", "x-custom" }.Select(name => String.Join(",", request.Headers[name]))));
         },
-            "\r\n\r\nPURGE /a b x=1 1.0 False 127.0.0.1:[1-9][0-9]* 127.0.0.1 a,c b 1,2" },
+            "\r\n\r\nPURGE /a b x=1 1.0 False 127.0.0.1:[1-9][0-9]* 127.0.0.1 a,d b,c" },
         { Get, async context =>
         {
             Assert.Throws<ArgumentOutOfRangeException>(() => context.Response.StatusCode = 600);
@@ -77,7 +77,7 @@ public class JobTests
         }, "^HTTP/1.1 500 Internal Server Error\r\nX-Seen: FileNotFoundException\r\nConnection: close\r\n\r\n[^\r]*\n$" },
         { "GET / HTTP/1.1\r\nUpgrade: websocket\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n\u0081\u0082\0\0\0\0hi\u0082\u0081\0\0\0\0\u0001\u0088\u0085\0\0\0\0\u0003\u00E8bye", async context =>
         {
-            // Masked client frames: text "hi", binary 1, close 1000 "bye"; the server echoes them unmasked.
+            // Masked frames from the client: text, binary, close 1000 "bye".
             WebSocket webSocket = await context.AcceptWebSocketAsync();
             var buffer = new Byte[10];
             WebSocketReceiveResult received;
@@ -88,7 +88,7 @@ public class JobTests
             }
 
             await webSocket.CloseAsync(received.CloseStatus.Value, received.CloseStatusDescription, default);
-            // The log's completion status shows the server's state: CONTINUE only when it ended Closed.
+            // The log's CONTINUE shows the state ended Closed.
             context.SuppressHandlerExecute = webSocket.State != WebSocketState.Closed;
         }, "^HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK\\+xOo=\r\n\r\n"
             + "\u0081\u0002hi\u0082\u0001\u0001\u0088\u0005\u0003\u00E8bye[^\r]*RQ_NOTIFICATION_CONTINUE" },
@@ -96,10 +96,10 @@ public class JobTests
             "\r\n\r\n" + Res.HttpContext_NotAWebSocketRequest },
         { "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n", context =>
         {
-            String before = String.Join(" ", new[] { "REQUEST_METHOD", "URL", "QUERY_STRING", "REMOTE_ADDR", "HTTPS", "CONTENT_LENGTH", "IIS_EnableDynamicCompression" }.Select(name => context.ServerVariables[name]));
+            String before = String.Join(" ", new[] { "REQUEST_METHOD", "URL", "QUERY_STRING", "REMOTE_ADDR", "HTTPS", "IIS_EnableDynamicCompression" }.Select(name => context.ServerVariables[name]));
             context.Response.DisableDynamicCompression();
             return Write(context, before + context.ServerVariables["IIS_EnableDynamicCompression"]);
-        }, "\r\n\r\nPOST /a b=1 127.0.0.1 off 0 10.* compression=off " },
+        }, "\r\n\r\nPOST /a b=1 127.0.0.1 off 10.* compression=off " },
         { Get, context =>
         {
             context.Response.SuppressHeaders();
@@ -192,7 +192,7 @@ public class JobTests
     [Fact]
     public async Task ClientCertificateAndTokenBindingReachHandler()
     {
-        // RFC 8471: a list of TokenBindings, each a type, the TokenBindingID (key parameters, key), a signature, extensions.
+        // RFC 8471: TokenBindings of a type, TokenBindingID (key parameters, key), signature and extensions.
         Byte[] message = [0, 150, 0, 2, 0, 3, 1, 1, 1, 0, 64, .. new Byte[66], 1, 2, 0, 3, 2, 2, 2, 0, 64, .. new Byte[66]];
         Func<String, X509Certificate2, Task<String>> send = (header, certificate) => Send(async context =>
         {

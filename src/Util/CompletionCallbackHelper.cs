@@ -7,7 +7,7 @@ namespace Microsoft.AspNet.Loader.IIS.Util;
 
 internal sealed class CompletionCallbackHelper(HeliosHttpContext context, IDisposable state, CompletionCallbackFailFlags failFlags)
 {
-    // HRESULT_FROM_WIN32(ERROR_HANDLE_EOF): a read at the end of the request body.
+    // HRESULT_FROM_WIN32(ERROR_HANDLE_EOF)
     internal const Int32 HResultEndOfFile = unchecked((Int32)0x80070026);
 
     private readonly TaskCompletionSource<Int32> _taskCompletionSource = new TaskCompletionSource<Int32>();

@@ -14,7 +14,7 @@ internal sealed class HeliosWebSocket : WebSocket
 
     internal HeliosWebSocket(IHttpRequest request, IHttpResponse response)
     {
-        _webSocket = CreateFromStream(new RequestStream { Request = request, Response = response }, true, null, Timeout.InfiniteTimeSpan);
+        _webSocket = CreateFromStream(new RequestStream(request, response), true, null, Timeout.InfiniteTimeSpan);
     }
 
     public override WebSocketCloseStatus? CloseStatus => _webSocket.CloseStatus;
@@ -41,21 +41,18 @@ internal sealed class HeliosWebSocket : WebSocket
     internal void DisposeInternal() => _webSocket.Abort();
 
     // A MemoryStream only for its plumbing: every read and write goes to the request instead.
-    private sealed class RequestStream : MemoryStream
+    private sealed class RequestStream(IHttpRequest request, IHttpResponse response) : MemoryStream
     {
-        internal IHttpRequest Request;
-        internal IHttpResponse Response;
-
         public override ValueTask<Int32> ReadAsync(Memory<Byte> buffer, CancellationToken cancellationToken)
         {
             MemoryMarshal.TryGetArray((ReadOnlyMemory<Byte>)buffer, out ArraySegment<Byte> segment);
-            return new ValueTask<Int32>(Request.ReadEntityBodyAsync(segment.Array, segment.Offset, segment.Count));
+            return new ValueTask<Int32>(request.ReadEntityBodyAsync(segment.Array, segment.Offset, segment.Count));
         }
 
         public override ValueTask WriteAsync(ReadOnlyMemory<Byte> buffer, CancellationToken cancellationToken)
         {
             MemoryMarshal.TryGetArray(buffer, out ArraySegment<Byte> segment);
-            return new ValueTask(Response.WriteEntityBodyAsync(segment.Array, segment.Offset, segment.Count));
+            return new ValueTask(response.WriteEntityBodyAsync(segment.Array, segment.Offset, segment.Count));
         }
     }
 }

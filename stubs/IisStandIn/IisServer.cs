@@ -392,9 +392,8 @@ internal sealed unsafe class Exchange(IisServer server, TcpClient client)
 
     internal Int32 PostCompletion()
     {
-        server.Log.WriteLine("{0} {1} {2} {3} cache={4}/{5}s compression={6} needDisconnect={7} reset={8} {9}", _pNative->TraceActivityId,
-            _requestLine[0], _path, _pNative->Response.ResponseV1.StatusCode, _pNative->CachePolicy.Policy, _pNative->CachePolicy.SecondsToLive,
-            _compressionOff ? "off" : "on", NeedDisconnect, _reset, _pNative->Intrinsics.dwAsyncCompletionStatus);
+        server.Log.WriteLine($"{_pNative->TraceActivityId} {_requestLine[0]} {_path} {_pNative->Response.ResponseV1.StatusCode} cache={_pNative->CachePolicy.Policy}/"
+            + $"{_pNative->CachePolicy.SecondsToLive}s compression={(_compressionOff ? "off" : "on")} needDisconnect={NeedDisconnect} reset={_reset} {_pNative->Intrinsics.dwAsyncCompletionStatus}");
 
         if (!_finished)
         {

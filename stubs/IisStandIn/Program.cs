@@ -1,4 +1,4 @@
-// The example: the IIS stand-in on PORT with ROOT as the physical path (TLS with a PFX), echoing each request.
+// The example: the IIS stand-in (PORT ROOT [PFX]) with a handler that echoes each request.
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using IisStandIn;
