@@ -30,7 +30,7 @@ public class JobTests
         }
 
         await stream.WriteAsync(Encoding.Latin1.GetBytes(request));
-        await (afterRequest ?? (_ => Task.CompletedTask))(stream);
+        await (afterRequest?.Invoke(stream) ?? Task.CompletedTask);
         return await new StreamReader(stream, Encoding.Latin1).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(20));
     }
 
@@ -139,26 +139,26 @@ public class JobTests
         var secondReadFailed = new TaskCompletionSource();
         String response = await Send(async context =>
         {
-            var buffer = new Byte[3];
-            String body = "";
-            Assert.Throws<ArgumentOutOfRangeException>(() => { context.Request.ReadEntityBodyAsync(buffer, 2, 2); });
-            Task<Int32> pending = context.Request.ReadEntityBodyAsync(buffer, 0, 3);
-            Assert.Throws<InvalidOperationException>(() => { context.Request.ReadEntityBodyAsync(buffer, 0, 3); });
+            var body = new Byte[12];
+            Int32 length = 0;
+            Assert.Throws<ArgumentOutOfRangeException>(() => { context.Request.ReadEntityBodyAsync(body, 11, 2); });
+            Task<Int32> pending = context.Request.ReadEntityBodyAsync(body, 0, 3);
+            Assert.Throws<InvalidOperationException>(() => { context.Request.ReadEntityBodyAsync(body, 0, 3); });
             secondReadFailed.SetResult();
 
-            for (Int32 read = await pending; read > 0; read = await context.Request.ReadEntityBodyAsync(buffer, 0, 3))
+            for (Int32 read = await pending; read > 0; read = await context.Request.ReadEntityBodyAsync(body, length, 12 - length))
             {
-                body += Encoding.ASCII.GetString(buffer, 0, read);
+                length += read;
             }
 
-            await Write(context, body + await context.Request.ReadEntityBodyAsync(buffer, 0, 3));
+            await context.Response.WriteEntityBodyAsync(body, 0, length);
         }, "POST / HTTP/1.1\r\nContent-Length: 11\r\n\r\n", async stream =>
         {
             await secondReadFailed.Task;
             await stream.WriteAsync(Encoding.ASCII.GetBytes("hello world"));
         });
 
-        Assert.EndsWith("\r\n\r\nhello world0", response);
+        Assert.EndsWith("\r\n\r\nhello world", response);
     }
 
     [Fact]
