@@ -40,7 +40,7 @@ internal sealed class HeliosWebSocket : WebSocket
 
     internal void DisposeInternal() => _webSocket.Abort();
 
-    // A MemoryStream only for its plumbing: every read and write goes to the request instead.
+    // Reads and writes go to the request; MemoryStream only lends the rest.
     private sealed class RequestStream(IHttpRequest request, IHttpResponse response) : MemoryStream
     {
         public override ValueTask<Int32> ReadAsync(Memory<Byte> buffer, CancellationToken cancellationToken)

@@ -197,7 +197,6 @@ internal sealed unsafe class Exchange(IisServer server, TcpClient client)
         HTTP_VERB verb;
         pRequest->Verb = (Enum.TryParse("HttpVerb" + _requestLine[0], out verb) && verb > HTTP_VERB.HttpVerbInvalid) ? verb : HTTP_VERB.HttpVerbUnknown;
         pRequest->pUnknownVerb = Copy(_requestLine[0], out pRequest->UnknownVerbLength);
-        pRequest->pRawUrl = Copy(_requestLine[1], out pRequest->RawUrlLength);
         pRequest->CookedUrl.pAbsPath = CopyUtf16(_path, out pRequest->CookedUrl.AbsPathLength);
         pRequest->CookedUrl.pQueryString = CopyUtf16(_queryString, out pRequest->CookedUrl.QueryStringLength);
         // The framework lays out an IPv4 address as Windows does.
