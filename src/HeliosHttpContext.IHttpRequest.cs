@@ -179,7 +179,7 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
 
         private Dictionary<String, String[]> PopulateRequestHeaders()
         {
-            return HeaderUtil.ListToDictionary(NativeStructuresUtil.GetHeaders(_pNativeHttpRequest));
+            return HeaderUtil.ListToDictionary(NativeStructuresUtil.GetHeaders(&_pNativeHttpRequest->RequestV1.Headers));
         }
 
         private HTTP_REQUEST_TOKEN_BINDING_INFO* GetTlsTokenBindingRequestInfo()

@@ -9,11 +9,11 @@ internal static unsafe class NativeStructuresUtil
 {
     internal static Version GetHttpVersion(HTTP_VERSION version) => new Version(version.MajorVersion, version.MinorVersion);
 
-    internal static List<KeyValuePair<String, String>> GetHeaders(HTTP_REQUEST_V2* pRequest) =>
-        GetHeaders(HeaderUtil.RequestHeaderNames, &pRequest->RequestV1.Headers.KnownHeaders, pRequest->RequestV1.Headers.pUnknownHeaders, pRequest->RequestV1.Headers.UnknownHeaderCount);
-
     internal static List<KeyValuePair<String, String>> GetHeaders(HTTP_RESPONSE_V2* pResponse) =>
         GetHeaders(HeaderUtil.ResponseHeaderNames, &pResponse->ResponseV1.Headers.KnownHeaders, pResponse->ResponseV1.Headers.pUnknownHeaders, pResponse->ResponseV1.Headers.UnknownHeaderCount);
+
+    internal static List<KeyValuePair<String, String>> GetHeaders(HTTP_REQUEST_HEADERS* pHeaders) =>
+        GetHeaders(HeaderUtil.RequestHeaderNames, &pHeaders->KnownHeaders, pHeaders->pUnknownHeaders, pHeaders->UnknownHeaderCount);
 
     internal static String GetString(SByte* pValue, Int32 length) => new String(pValue, 0, length, Encoding.Latin1);
 
