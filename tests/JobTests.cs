@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using IisStandIn;
 using Microsoft.AspNet.Http;
-using Microsoft.AspNet.Loader.IIS.Util;
 using Xunit;
 
 namespace Tests;
@@ -93,7 +92,7 @@ public class JobTests
         }, "^HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK\\+xOo=\r\n\r\n"
             + "\u0081\u0002hi\u0082\u0001\u0001\u0088\u0005\u0003\u00E8bye[^\r]*RQ_NOTIFICATION_CONTINUE" },
         { Get, async context => await Write(context, (await Assert.ThrowsAsync<InvalidOperationException>(context.AcceptWebSocketAsync)).Message),
-            "\r\n\r\n" + Res.HttpContext_NotAWebSocketRequest },
+            "\r\n\r\nThe request is not a WebSocket request." },
         { "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n", context =>
         {
             String before = String.Join(" ", new[] { "REQUEST_METHOD", "URL", "QUERY_STRING", "REMOTE_ADDR", "HTTPS", "IIS_EnableDynamicCompression" }.Select(name => context.ServerVariables[name]));
@@ -192,7 +191,7 @@ public class JobTests
     [Fact]
     public async Task ClientCertificateAndTokenBindingReachHandler()
     {
-        // RFC 8471: TokenBindings of a type, TokenBindingID (key parameters, key), signature and extensions.
+        // RFC 8471: TokenBindings of a type, TokenBindingID, signature and extensions.
         Byte[] message = [0, 150, 0, 2, 0, 3, 1, 1, 1, 0, 64, .. new Byte[66], 1, 2, 0, 3, 2, 2, 2, 0, 64, .. new Byte[66]];
         Func<String, X509Certificate2, Task<String>> send = (header, certificate) => Send(async context =>
         {
@@ -212,9 +211,8 @@ public class JobTests
         var cancelled = new TaskCompletionSource<IHttpContext>(TaskCreationOptions.RunContinuationsAsynchronously);
         await Assert.ThrowsAnyAsync<Exception>(() => Send(async context =>
         {
-            CancellationToken token = context.ClientDisconnectedToken;
-            Assert.Equal(token, context.ClientDisconnectedToken);
-            await Task.Delay(-1, token).ContinueWith(delay => cancelled.SetResult(context));
+            Assert.Equal(context.ClientDisconnectedToken, context.ClientDisconnectedToken);
+            await Task.Delay(-1, context.ClientDisconnectedToken).ContinueWith(delay => cancelled.SetResult(context));
         }, afterRequest: async stream => stream.Close()));
         IHttpContext ended = await cancelled.Task;
 

@@ -8,14 +8,9 @@ internal static unsafe class SockAddrUtil
 {
     internal static IPEndPoint GetIPEndPoint(SOCKADDR* pSockAddr)
     {
+        // SOCKADDR_IN (AF_INET, 2) or SOCKADDR_IN6 (AF_INET6, 23 on Windows); the port is big-endian.
         var pBytes = (Byte*)pSockAddr;
-        Int32 port = pBytes[2] << 8 | pBytes[3];
-
-        return pSockAddr->sa_family switch
-        {
-            2 => new IPEndPoint(new IPAddress(new ReadOnlySpan<Byte>(pBytes + 4, 4)), port),
-            23 => new IPEndPoint(new IPAddress(new ReadOnlySpan<Byte>(pBytes + 8, 16), *(UInt32*)(pBytes + 24)), port),
-            _ => null
-        };
+        var address = (pSockAddr->sa_family == 2) ? new IPAddress(new ReadOnlySpan<Byte>(pBytes + 4, 4)) : new IPAddress(new ReadOnlySpan<Byte>(pBytes + 8, 16), *(UInt32*)(pBytes + 24));
+        return new IPEndPoint(address, pBytes[2] << 8 | pBytes[3]);
     }
 }

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace Microsoft.AspNet.Loader.IIS.WebSockets;
 
-// Keep-alive pings are off: they would write beside a pending read, and the request allows one I/O at a time.
+// No keep-alive pings: they would write beside a pending read, and a request allows one I/O at a time.
 internal sealed class HeliosWebSocket : WebSocket
 {
     private readonly WebSocket _webSocket;
