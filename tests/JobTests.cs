@@ -87,7 +87,7 @@ public class JobTests
             }
 
             await webSocket.CloseAsync(received.CloseStatus.Value, received.CloseStatusDescription, default);
-            // The log's CONTINUE shows the state ended Closed.
+            // CONTINUE in the log: Closed.
             context.SuppressHandlerExecute = webSocket.State != WebSocketState.Closed;
         }, "^HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK\\+xOo=\r\n\r\n"
             + "\u0081\u0002hi\u0082\u0001\u0001\u0088\u0005\u0003\u00E8bye[^\r]*RQ_NOTIFICATION_CONTINUE" },
