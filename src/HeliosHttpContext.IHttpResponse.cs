@@ -306,7 +306,7 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
                 return;
             }
 
-            // The phrase is the status's name with its words spaced: "Not Found".
+            // "Not Found": the status's name with its words spaced.
             String reason = Regex.Replace(((HttpStatusCode)_statusCode).ToString(), "(?<=[a-z])(?=[A-Z])", " ");
             _pNativeHttpResponse->ResponseV1.StatusCode = _statusCode;
             _pNativeHttpResponse->ResponseV1.pReason = HeaderUtil.CopyToRequestMemory(_interopFunctions, _pHttpContext,

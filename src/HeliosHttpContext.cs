@@ -303,7 +303,6 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
             return serverVariables;
         }
 
-        // WebSocket frames can't wait in a buffer.
         private WebSocket GetWebSocketAfterHandshake()
         {
             ((IHttpResponse)this).DisableBuffering();

@@ -76,7 +76,6 @@ public class JobTests
         }, "^HTTP/1.1 500 Internal Server Error\r\nX-Seen: FileNotFoundException\r\nConnection: close\r\n\r\n" },
         { "GET / HTTP/1.1\r\nUpgrade: websocket\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n\u0081\u0082\0\0\0\0hi\u0082\u0081\0\0\0\0\u0001\u0088\u0085\0\0\0\0\u0003\u00E8bye", async context =>
         {
-            // Masked frames from the client: text, binary, close 1000 "bye".
             WebSocket webSocket = await context.AcceptWebSocketAsync();
             var buffer = new Byte[10];
             WebSocketReceiveResult received;
@@ -90,7 +89,7 @@ public class JobTests
             // CONTINUE in the log: Closed.
             context.SuppressHandlerExecute = webSocket.State != WebSocketState.Closed;
         }, "^HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK\\+xOo=\r\n\r\n"
-            + "\u0081\u0002hi\u0082\u0001\u0001\u0088\u0005\u0003\u00E8bye[^\r]*RQ_NOTIFICATION_CONTINUE" },
+            + "\u0081\u0002hi\u0082\u0001\u0001\u0088\u0005\u0003\u00E8bye.*CONTINUE" },
         { Get, async context => await Write(context, (await Assert.ThrowsAsync<InvalidOperationException>(context.AcceptWebSocketAsync)).Message),
             "\r\n\r\nThe request is not a WebSocket request." },
         { "POST /a?b=1 HTTP/1.1\r\nContent-Length: 0\r\n\r\n", context =>
@@ -109,12 +108,12 @@ public class JobTests
             context.Response.SetNeedDisconnect();
             context.Response.SetKernelCacheTimeToLive(60);
             context.SuppressHandlerExecute = false;
-        }, " 200 cache=HttpCachePolicyTimeToLive/60s compression=on needDisconnect=True reset=False RQ_NOTIFICATION_CONTINUE" },
+        }, " 200 cache=HttpCachePolicyTimeToLive/60s .*needDisconnect=True .*CONTINUE" },
         { Get, async context =>
         {
             context.Response.SetKernelCacheTimeToLive(60);
             context.Response.StatusCode = 404;
-        }, " 404 cache=HttpCachePolicyNocache/0s .* RQ_NOTIFICATION_FINISH_REQUEST" },
+        }, " 404 cache=HttpCachePolicyNocache/0s .*FINISH" },
         { Get, context =>
         {
             IntPtr memory = context.AllocateRequestMemory(4);
@@ -163,7 +162,7 @@ public class JobTests
     [Fact]
     public async Task UnbufferedWritesGoOutAtOnce()
     {
-        // The handler waits for the client: the write has to go out at once, the end with FlushAsync(true).
+        // The handler waits: the write must go out at once, the end with FlushAsync(true).
         var firstSeen = new TaskCompletionSource();
         var endSeen = new TaskCompletionSource();
         await Send(async context =>

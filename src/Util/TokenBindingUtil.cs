@@ -5,7 +5,7 @@ namespace Microsoft.AspNet.Loader.IIS.Util;
 
 internal static unsafe class TokenBindingUtil
 {
-    // RFC 8471: each TokenBinding is a type, the TokenBindingID (key parameters, key), a signature, extensions.
+    // RFC 8471 TokenBindings: type, TokenBindingID (key parameters, key), signature, extensions.
     internal static void GetTokenBindingIds(Byte* pMessage, UInt32 messageSize, out Byte[] providedTokenBindingId, out Byte[] referredTokenBindingId)
     {
         providedTokenBindingId = referredTokenBindingId = null;

@@ -19,14 +19,12 @@ public sealed class IisServer
 {
     internal readonly HeliosHttpApplication Application;
     internal readonly InteropFunctions InteropFunctions;
-    internal readonly String PhysicalPath;
     internal readonly X509Certificate2 Certificate;
     internal readonly TextWriter Log;
     private TcpListener _listener;
 
     public unsafe IisServer(String physicalPath, Func<IHttpContext, Task> handler, X509Certificate2 certificate, TextWriter log)
     {
-        PhysicalPath = Path.GetFullPath(physicalPath);
         Certificate = certificate;
         Log = TextWriter.Synchronized(log);
         InteropFunctions = new InteropFunctions
@@ -51,7 +49,7 @@ public sealed class IisServer
             Helios_DisableDynamicCompression = pHttpContext => Exchange.Of(pHttpContext).DisableDynamicCompression(),
             CHeliosHttpStoredContext_InitializeClientDisconnectedListener = (pHttpStoredContext, pHttpContext) => Exchange.Of(pHttpContext).WatchForDisconnect()
         };
-        Application = new HeliosHttpApplication(InteropFunctions, PhysicalPath, handler);
+        Application = new HeliosHttpApplication(InteropFunctions, Path.GetFullPath(physicalPath), handler);
     }
 
     public Int32 Start(Int32 port)
@@ -321,8 +319,8 @@ internal sealed unsafe class Exchange(IisServer server, TcpClient client)
 
     internal Int32 GetClientCertificate(out HTTP_SSL_CLIENT_CERT_INFO* pClientCertInfo, out Boolean negotiated)
     {
-        pClientCertInfo = (_pNative->Request.RequestV1.pSslInfo == null) ? null : _pNative->Request.RequestV1.pSslInfo->pClientCertInfo;
-        negotiated = pClientCertInfo != null;
+        HTTP_SSL_INFO* pSslInfo = _pNative->Request.RequestV1.pSslInfo;
+        negotiated = (pClientCertInfo = (pSslInfo == null) ? null : pSslInfo->pClientCertInfo) != null;
         return 0;
     }
 
@@ -367,7 +365,7 @@ internal sealed unsafe class Exchange(IisServer server, TcpClient client)
         var remoteEndPoint = (IPEndPoint)client.Client.RemoteEndPoint;
         String value = name switch
         {
-            "APPL_PHYSICAL_PATH" => server.PhysicalPath,
+            "APPL_PHYSICAL_PATH" => server.Application.MapPath(""),
             "AUTH_TYPE" => "",
             "CONTENT_LENGTH" => GetHeader("Content-Length") ?? "0",
             "CONTENT_TYPE" => GetHeader("Content-Type") ?? "",
