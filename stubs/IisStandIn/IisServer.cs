@@ -74,10 +74,12 @@ public sealed class IisServer
         }
         catch (Exception)
         {
+            // Stop closed the listener.
         }
     }
 }
 
+// A request's native memory; its address is every opaque IIS object.
 internal struct NativeRequest
 {
     internal IntPtr Exchange;
