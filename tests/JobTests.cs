@@ -29,7 +29,7 @@ public class JobTests
         }
 
         await stream.WriteAsync(Encoding.Latin1.GetBytes(request));
-        await (afterRequest?.Invoke(stream) ?? Task.CompletedTask);
+        await (afterRequest?.Invoke(stream) ?? Task.CompletedTask).WaitAsync(TimeSpan.FromSeconds(20));
         return await new StreamReader(stream, Encoding.Latin1).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(20));
     }
 
@@ -162,7 +162,7 @@ public class JobTests
     [Fact]
     public async Task UnbufferedWritesGoOutAtOnce()
     {
-        // The handler waits: the write must go out at once, the end with FlushAsync(true).
+        // The handler waits: the write goes out at once, the end with FlushAsync(true).
         var firstSeen = new TaskCompletionSource();
         var endSeen = new TaskCompletionSource();
         await Send(async context =>
