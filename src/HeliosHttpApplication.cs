@@ -55,8 +55,6 @@ internal sealed class HeliosHttpApplication(InteropFunctions interopFunctions, S
             {
                 await ((IHttpResponse)context).FlushAsync(true);
             }
-
-            context.EnsureHeadersWritten();
         }
         catch (Exception)
         {

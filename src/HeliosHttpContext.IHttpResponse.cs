@@ -145,7 +145,7 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
         {
             get
             {
-                return ResponseWriterHasData;
+                return !HasAnyFlushBeenPerformedYet || ResponseWriterHasData;
             }
         }
 
