@@ -395,14 +395,14 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
 
             uint cbSent;
             bool fCompletionExpected;
-            int i = _interopFunctions.IHttpResponse_WriteEntityChunks(_pHttpResponse, &chunk, 1, true,
+            int hr = _interopFunctions.IHttpResponse_WriteEntityChunks(_pHttpResponse, &chunk, 1, true,
                 !sendingFinalHttpChunk, out cbSent, out fCompletionExpected);
             
             if (!fCompletionExpected)
             {
                 // The cbSent parameter is by documented protocol only valid for async operations, so reset the
                 // out parameter's value.
-                completionWrapper.CompleteSynchronously(i, 0); // 0 bytes flushed
+                completionWrapper.CompleteSynchronously(hr, 0); // 0 bytes flushed
             }
 
             return completionWrapper.Task;
