@@ -209,10 +209,8 @@ namespace Microsoft.AspNet.Loader.IIS.Infrastructure
 
             // The checked cast throws OverflowException for a negative size rather than letting it
             // wrap to a huge unsigned request.
-            var pMemory = _interopFunctions.IHttpContext_AllocateRequestMemory(_pHttpContext,
+            return _interopFunctions.IHttpContext_AllocateRequestMemory(_pHttpContext,
                 checked((UInt32)bytesToAllocate));
-
-            return pMemory;
         }
 
         bool IHttpContext.SuppressHandlerExecute
